@@ -1,0 +1,42 @@
+using QuareRix.Base.Scripts.Common;
+using QuareRix.Base.Scripts.Common.Action;
+using UnityEngine;
+
+public class VideoPlayerManager : AMonoBehaviourAction
+{
+    AggregateAction m_action = new AggregateAction(new KeyInputAction());
+    protected override AAction Action { get { return m_action; } }
+
+    bool g_isPlaying = true;
+
+    void OnEnable()
+    {
+        m_action.GetAction<KeyInputAction>().OnKeyInput += OnKeyInput;
+    }
+
+    void OnDisable()
+    {
+        m_action.GetAction<KeyInputAction>().OnKeyInput -= OnKeyInput;
+    }
+
+    void OnKeyInput(char _key, KeyCode _keyCode)
+    {
+        if (_key == 'p')
+        {
+            var lArrayOfVideoPlayers = GameObject.FindObjectsOfType<UnityEngine.Video.VideoPlayer>();
+            foreach (var lVideoPlayer in lArrayOfVideoPlayers)
+            {
+                if (g_isPlaying)
+                {
+                    lVideoPlayer.Pause();
+                }
+                else
+                {
+                    lVideoPlayer.Play();
+                }
+            }
+
+            g_isPlaying = !g_isPlaying;
+        }
+    }
+}
