@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// dotnet run --project example -- &lt;scene&gt; [arguments of the application]. Standard input is the
+/// keyboard: each line is typed in one frame ("{F8}" presses a key, "{Hold LeftControl}" and
+/// "{Release LeftControl}" hold one); ":dump" prints the screen, ":quit" quits.
+/// </summary>
+public static class Program
+{
+    private const int k_framesPerLine = 5;
+
+    public static int Main(string[] _args)
+    {
+        Scenes.Register();
+        if (_args.Length == 0 || !Player.SceneNames.Contains(_args[0]))
+        {
+            Console.WriteLine("usage: dotnet run --project example -- <scene> [arguments]");
+            Console.WriteLine("scenes: " + string.Join(", ", Player.SceneNames));
+            return _args.Length == 0 ? 0 : 1;
+        }
+
+        var lLines = new ConcurrentQueue<string>();
+        var lReader = new Thread(() =>
+        {
+            string lLine;
+            while ((lLine = Console.ReadLine()) != null)
+            {
+                lLines.Enqueue(lLine);
+            }
+        }) { IsBackground = true };
+        lReader.Start();
+        Console.CancelKeyPress += (_sender, _event) => { _event.Cancel = true; lLines.Enqueue(":quit"); };
+
+        Player.Start(_args[0]);
+        int lFramesToWait = 0;
+        Player.Run(() =>
+        {
+            if (lFramesToWait-- > 0 || !lLines.TryDequeue(out string lLine))
+            {
+                return;
+            }
+            lFramesToWait = k_framesPerLine;
+            if (lLine == ":dump")
+            {
+                Console.Write(Player.Dump());
+            }
+            else if (lLine == ":quit")
+            {
+                UnityEngine.Application.Quit();
+            }
+            else
+            {
+                Keyboard.Line(lLine);
+            }
+        });
+        // A player's process ends with its last frame, whatever threads its components left running.
+        Environment.Exit(0);
+        return 0;
+    }
+}

@@ -1,0 +1,49 @@
+using QuareRix.Base.Scripts;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// The scenes, built in code from the project's components with the inspector values the jobs need
+/// (shared with the tests).
+/// </summary>
+public static class Scenes
+{
+    public static void Register()
+    {
+        Player.RegisterScene("installation", Installation);
+        Player.RegisterScene("product", Product);
+    }
+
+    /// <summary>
+    /// Keys and the object manager: 'n' steps through a cube (tag "cube", plate 1), a sphere (tag
+    /// "sphere", plate 2) and the bottle of the additive scene "product" (tag "bottle", plate 3).
+    /// </summary>
+    public static void Installation()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+
+        var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
+        lManager.m_objectByTag = new[]
+        {
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "cube", m_plate = 1, m_object = Child(lManager.transform, "Cube") },
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "sphere", m_plate = 2, m_object = Child(lManager.transform, "Sphere") },
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "bottle", m_plate = 3, m_sceneName = "product", m_objectPath = "Product/Bottle" },
+        };
+    }
+
+    /// <summary>
+    /// Loaded additively by the object manager.
+    /// </summary>
+    public static void Product()
+    {
+        Child(new GameObject("Product").transform, "Bottle");
+    }
+
+    public static GameObject Child(Transform _parent, string _name)
+    {
+        var lChild = new GameObject(_name);
+        lChild.transform.SetParent(_parent, false);
+        return lChild;
+    }
+}

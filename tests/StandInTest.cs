@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using QuareRix.Base.Scripts.Common;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+// The stand-in is one world per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Each test starts from an empty world in a temporary working folder, with 60 frames a second.
+/// </summary>
+public abstract class StandInTest : IDisposable
+{
+    private readonly string m_previousDirectory = Directory.GetCurrentDirectory();
+    protected readonly string m_directory;
+
+    protected StandInTest()
+    {
+        Player.Reset();
+        Player.FrameTime = 1f / 60f;
+        m_directory = Directory.CreateTempSubdirectory("standin").FullName;
+        Directory.SetCurrentDirectory(m_directory);
+        Scenes.Register();
+    }
+
+    public virtual void Dispose()
+    {
+        Player.Reset();
+        Player.FrameTime = null;
+        Directory.SetCurrentDirectory(m_previousDirectory);
+        try
+        {
+            Directory.Delete(m_directory, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+
+    protected static void Frames(int _count)
+    {
+        for (int i = 0; i < _count; i++)
+        {
+            Player.Step();
+        }
+    }
+
+    /// <summary>
+    /// Types the text in one frame and runs two more.
+    /// </summary>
+    protected static void Type(string _line)
+    {
+        Keyboard.Line(_line);
+        Frames(3);
+    }
+
+    protected static T Find<T>(string _path) where T : Component
+    {
+        return GameObject.Find(_path).GetComponent<T>();
+    }
+
+    /// <summary>
+    /// Records every datum of the given types that reaches the event manager, across scene loads.
+    /// </summary>
+    protected class Recorder : AAction
+    {
+        private readonly Type[] m_types;
+        public readonly List<ITriggerData> Received = new List<ITriggerData>();
+
+        public Recorder(params Type[] _types)
+        {
+            m_types = _types;
+            var lOwner = new GameObject("Recorder");
+            UnityEngine.Object.DontDestroyOnLoad(lOwner);
+            EventManager.Instance.RegisterAction(this, lOwner);
+        }
+
+        public override IEnumerable<Type> SupportedTriggerDataTypes { get { return m_types; } }
+
+        protected override void OnTriggerFired(ITriggerData _data)
+        {
+            Received.Add(_data);
+        }
+
+        public IEnumerable<T> Of<T>()
+        {
+            return Received.OfType<T>();
+        }
+    }
+}
