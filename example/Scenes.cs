@@ -8,6 +8,8 @@ using UnityEngine.StandIn;
 /// </summary>
 public static class Scenes
 {
+    public static int HttpPort = 8080;
+
     public static void Register()
     {
         Player.RegisterScene("installation", Installation);
@@ -15,18 +17,29 @@ public static class Scenes
     }
 
     /// <summary>
-    /// Keys and the object manager: 'n' steps through a cube (tag "cube", plate 1), a sphere (tag
+    /// Keys, HTTP commands (port 8080, base URL "app") and the object manager: 'n' steps through a
+    /// cube (tag "cube", plate 1; its lid is calibrated apart after Ctrl+F8), a sphere (tag
     /// "sphere", plate 2) and the bottle of the additive scene "product" (tag "bottle", plate 3).
     /// </summary>
     public static void Installation()
     {
         new GameObject("EventManager").AddComponent<EventManagerObject>();
         new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        var lHttp = new GameObject("Http").AddComponent<HttpCommandListenerTrigger>();
+        lHttp.m_baseURL = "app";
+        lHttp.m_port = HttpPort;
 
         var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
+        GameObject lCube = Child(lManager.transform, "Cube");
+        var lCalibration = lCube.AddComponent<SubmeshPositionManagerAction>();
+        var lLid = Child(lCube.transform, "Lid").AddComponent<SubmeshPositionManagerAction>();
+        lCalibration.m_shiftXTag = "Cube 1";
+        lLid.m_shiftXTag = "Lid";
+        lCalibration.m_possibleTags = new System.Collections.Generic.List<string> { "Cube 1", "Lid" };
+        lLid.m_possibleTags = lCalibration.m_possibleTags;
         lManager.m_objectByTag = new[]
         {
-            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "cube", m_plate = 1, m_object = Child(lManager.transform, "Cube") },
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "cube", m_plate = 1, m_object = lCube },
             new ObjectManagerBaseTriggerAction.TagObject { m_tag = "sphere", m_plate = 2, m_object = Child(lManager.transform, "Sphere") },
             new ObjectManagerBaseTriggerAction.TagObject { m_tag = "bottle", m_plate = 3, m_sceneName = "product", m_objectPath = "Product/Bottle" },
         };

@@ -11,7 +11,7 @@ public class ObjectManagerTests : StandInTest
 {
     private static string Shown()
     {
-        return string.Join(",", Player.Dump().Split('\n').Where(l => l.StartsWith("/Objects/") && l.Contains("[active]"))
+        return string.Join(",", Player.Dump().Split('\n').Where(l => l.StartsWith("/Objects/") && !l.StartsWith("/Objects/Cube/") && l.Contains("[active]"))
             .Select(l => l.Substring(9, l.IndexOf(' ') - 9)));
     }
 

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using QuareRix.Base.Scripts.Common;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -15,11 +19,22 @@ using Xunit;
 /// </summary>
 public abstract class StandInTest : IDisposable
 {
+    private static readonly HttpClient s_http = new HttpClient();
     private readonly string m_previousDirectory = Directory.GetCurrentDirectory();
     protected readonly string m_directory;
 
+    /// <summary>
+    /// The project's FileManager keeps the public share of its first use for the process.
+    /// </summary>
+    protected static readonly string s_publicShare = Directory.CreateTempSubdirectory("standin-share").FullName;
+
     protected StandInTest()
     {
+        Environment.SetEnvironmentVariable("QUARERIX_PUBLIC_SHARE", s_publicShare);
+        foreach (string lFile in Directory.GetFiles(s_publicShare, "*", SearchOption.AllDirectories))
+        {
+            File.Delete(lFile);
+        }
         Player.Reset();
         Player.FrameTime = 1f / 60f;
         m_directory = Directory.CreateTempSubdirectory("standin").FullName;
@@ -39,6 +54,25 @@ public abstract class StandInTest : IDisposable
         catch (IOException)
         {
         }
+    }
+
+    protected static int FreePort()
+    {
+        var lListener = new TcpListener(IPAddress.Loopback, 0);
+        lListener.Start();
+        int lPort = ((IPEndPoint)lListener.LocalEndpoint).Port;
+        lListener.Stop();
+        return lPort;
+    }
+
+    /// <summary>
+    /// Sends the request while frames run; the status code and the body.
+    /// </summary>
+    protected static (HttpStatusCode, string) Get(string _url)
+    {
+        Task<HttpResponseMessage> lResponse = s_http.GetAsync(_url);
+        Assert.True(Player.StepUntil(() => lResponse.IsCompleted), "no answer from " + _url);
+        return (lResponse.Result.StatusCode, lResponse.Result.Content.ReadAsStringAsync().Result);
     }
 
     protected static void Frames(int _count)

@@ -138,12 +138,48 @@ namespace UnityEngine.StandIn
                 Component.s_pendingGameObject = null;
             }
             lComponent.m_gameObject = _object;
+            InitializeSerializedFields(lComponent, 0);
             _object.m_components.Add(lComponent);
             if (lComponent is MonoBehaviour lBehaviour)
             {
                 s_behaviours.Add(lBehaviour);
             }
             return lComponent;
+        }
+
+        /// <summary>
+        /// As Unity's serializer: public and [SerializeField] strings, arrays, lists and
+        /// [Serializable] classes of a new component are never null.
+        /// </summary>
+        private static void InitializeSerializedFields(object _target, int _depth)
+        {
+            for (Type lType = _target.GetType(); _depth < 5 && lType != null && lType.Namespace?.StartsWith("UnityEngine") != true; lType = lType.BaseType)
+            {
+                foreach (FieldInfo lField in lType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    Type lFieldType = lField.FieldType;
+                    if (lField.IsInitOnly || lField.IsNotSerialized || !(lField.IsPublic || lField.IsDefined(typeof(SerializeField))) || lField.GetValue(_target) != null)
+                    {
+                        continue;
+                    }
+                    if (lFieldType == typeof(string))
+                    {
+                        lField.SetValue(_target, string.Empty);
+                    }
+                    else if (lFieldType.IsArray)
+                    {
+                        lField.SetValue(_target, Array.CreateInstance(lFieldType.GetElementType(), 0));
+                    }
+                    else if (lFieldType.IsGenericType && lFieldType.GetGenericTypeDefinition() == typeof(List<>)
+                        || lFieldType.IsClass && lFieldType.IsDefined(typeof(SerializableAttribute), false) && lFieldType.Namespace?.StartsWith("System") != true
+                        && !typeof(Object).IsAssignableFrom(lFieldType) && lFieldType.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        object lValue = Activator.CreateInstance(lFieldType);
+                        lField.SetValue(_target, lValue);
+                        InitializeSerializedFields(lValue, _depth + 1);
+                    }
+                }
+            }
         }
 
         internal static void ComponentAdded(Component _component)

@@ -239,7 +239,7 @@ namespace QuareRix.Base.Scripts
 					_query.TryGetParameterValue("tag", out _tag);
 
 					// The tag arrives URL-escaped.
-					m_shiftXTrigger.TriggerShiftXEvent(_action, _type, _axis, _value, Uri.UnescapeDataString(_tag));
+					m_shiftXTrigger.TriggerShiftXEvent(_action, _type, _axis, _value, Uri.UnescapeDataString(_tag ?? ""));
 				}
 			}
 		}

@@ -93,7 +93,15 @@ namespace QuareRix.Base.Scripts.Common
                 if ((ReferenceEquals(_action.Value, null) || _action.Value != null)
                     && _action.Key.SupportedTriggerDataTypes.Any(t => t.IsInstanceOfType(_data)))
                 {
-                    _action.Key.FireTrigger(_data);
+                    try
+                    {
+                        _action.Key.FireTrigger(_data);
+                    }
+                    catch (Exception _exception)
+                    {
+                        // One failing action does not keep the data from the others.
+                        Debug.LogException(_exception);
+                    }
                 }
             }
         }
