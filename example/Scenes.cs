@@ -8,7 +8,16 @@ using UnityEngine.StandIn;
 /// </summary>
 public static class Scenes
 {
-    public static int HttpPort = 8080;
+    /// <summary>
+    /// Inspector values of the ports; EXAMPLE_HTTP_PORT and EXAMPLE_TRACKING_PORT point them elsewhere.
+    /// </summary>
+    public static int HttpPort = Setting("EXAMPLE_HTTP_PORT", 8080);
+    public static int TrackingPort = Setting("EXAMPLE_TRACKING_PORT", 1717);
+
+    private static int Setting(string _name, int _default)
+    {
+        return int.TryParse(System.Environment.GetEnvironmentVariable(_name), out int lValue) ? lValue : _default;
+    }
 
     public static void Register()
     {
@@ -17,7 +26,8 @@ public static class Scenes
     }
 
     /// <summary>
-    /// Keys, HTTP commands (port 8080, base URL "app") and the object manager: 'n' steps through a
+    /// Keys, HTTP commands (port 8080, base URL "app"), a projector camera posed by the tracking
+    /// server (127.0.0.1:1717) and the object manager: 'n' steps through a
     /// cube (tag "cube", plate 1; its lid is calibrated apart after Ctrl+F8), a sphere (tag
     /// "sphere", plate 2) and the bottle of the additive scene "product" (tag "bottle", plate 3).
     /// </summary>
@@ -28,6 +38,10 @@ public static class Scenes
         var lHttp = new GameObject("Http").AddComponent<HttpCommandListenerTrigger>();
         lHttp.m_baseURL = "app";
         lHttp.m_port = HttpPort;
+
+        var lProjector = new GameObject("Projector");
+        lProjector.AddComponent<Camera>();
+        lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
 
         var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
         GameObject lCube = Child(lManager.transform, "Cube");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -75,6 +76,45 @@ public abstract class StandInTest : IDisposable
         return (lResponse.Result.StatusCode, lResponse.Result.Content.ReadAsStringAsync().Result);
     }
 
+    /// <summary>
+    /// The example as a user starts it, in the test's working folder: lines go to its standard
+    /// input; Output waits for it to quit.
+    /// </summary>
+    protected class ExampleProcess
+    {
+        private readonly Process m_process;
+        private readonly Task<string> m_output;
+
+        public ExampleProcess(string _arguments, params (string, string)[] _environment)
+        {
+            var lStart = new ProcessStartInfo("dotnet", "\"" + typeof(Scenes).Assembly.Location + "\" " + _arguments)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Directory.GetCurrentDirectory(),
+            };
+            foreach (var lVariable in _environment)
+            {
+                lStart.Environment[lVariable.Item1] = lVariable.Item2;
+            }
+            m_process = Process.Start(lStart);
+            m_output = m_process.StandardOutput.ReadToEndAsync();
+        }
+
+        public void Input(string _line)
+        {
+            m_process.StandardInput.WriteLine(_line);
+            m_process.StandardInput.Flush();
+        }
+
+        public string Output()
+        {
+            Input(":quit");
+            Assert.True(m_process.WaitForExit(30000), "the example did not quit");
+            return m_output.Result;
+        }
+    }
+
     protected static void Frames(int _count)
     {
         for (int i = 0; i < _count; i++)
@@ -90,6 +130,11 @@ public abstract class StandInTest : IDisposable
     {
         Keyboard.Line(_line);
         Frames(3);
+    }
+
+    protected static void AssertNear(Vector3 _expected, Vector3 _actual)
+    {
+        Assert.True((_expected - _actual).magnitude < 1e-4f, "expected " + _expected + ", got " + _actual);
     }
 
     protected static T Find<T>(string _path) where T : Component

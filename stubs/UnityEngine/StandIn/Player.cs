@@ -94,6 +94,10 @@ namespace UnityEngine.StandIn
         {
             lock (s_assets)
             {
+                if (s_assets.Count % 1024 == 1023)
+                {
+                    s_assets.RemoveAll(w => !w.TryGetTarget(out Object o));
+                }
                 s_assets.Add(new WeakReference<Object>(_asset));
             }
         }
@@ -839,6 +843,8 @@ namespace UnityEngine.StandIn
             Time.timeScale = 1f;
             s_unscaledTime = 0f;
             Application.targetFrameRate = -1;
+            Screen.SetResolution(1280, 720, true);
+            Cursor.visible = true;
             ResetDevices();
         }
 
