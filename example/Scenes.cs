@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using QuareRix.Base.Scripts;
 using UnityEngine;
+using UnityEngine.Video;
 using UnityEngine.StandIn;
 
 /// <summary>
@@ -13,6 +15,7 @@ public static class Scenes
     /// </summary>
     public static int HttpPort = Setting("EXAMPLE_HTTP_PORT", 8080);
     public static int TrackingPort = Setting("EXAMPLE_TRACKING_PORT", 1717);
+    public static int BrandingPort = Setting("EXAMPLE_BRANDING_PORT", 6969);
 
     private static int Setting(string _name, int _default)
     {
@@ -23,6 +26,7 @@ public static class Scenes
     {
         Player.RegisterScene("installation", Installation);
         Player.RegisterScene("product", Product);
+        Player.RegisterScene("showroom", Showroom);
     }
 
     /// <summary>
@@ -65,6 +69,65 @@ public static class Scenes
     public static void Product()
     {
         Child(new GameObject("Product").transform, "Bottle");
+    }
+
+    /// <summary>
+    /// A product whose parts (Cap, Body, Label) change material on HTTP commands (port 8080, base
+    /// URL "app", for example /app/Mat/Cap/Gold), a branding image server on TCP port 6969 for the
+    /// label, the clock and a looping video screen that 'p' pauses.
+    /// </summary>
+    public static void Showroom()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        var lHttp = new GameObject("Http").AddComponent<HttpCommandListenerTrigger>();
+        lHttp.m_baseURL = "app";
+        lHttp.m_port = HttpPort;
+
+        var lProduct = new GameObject("Product");
+        lProduct.AddComponent<ChangeMaterialAction>();
+        var lDefinitions = lProduct.AddComponent<MaterialDefinitions>();
+        foreach (var lColor in new[] { ("Silver", Color.white), ("Gold", new Color(1f, 0.8f, 0.2f)), ("Black", Color.black), ("color", Color.white) })
+        {
+            lDefinitions.m_materials.Add(new MaterialDefinitions.NamedMaterial { m_name = lColor.Item1, m_material = PartMaterial(lColor.Item1, lColor.Item2) });
+        }
+        lDefinitions.m_videoClips = new List<MaterialDefinitions.TransitionVideoClip>
+        {
+            new MaterialDefinitions.TransitionVideoClip { m_name = "Wipe", m_videoClip = Player.CreateVideoClip("Wipe", 30, 30) },
+        };
+        Part(lProduct.transform, "Cap", "Silver");
+        Part(lProduct.transform, "Body", "Silver");
+        Part(lProduct.transform, "Label", "Silver").sharedMaterial.SetTexture("_Branding_texture", null);
+
+        var lBranding = new GameObject("Branding").AddComponent<HttpBrandingTextureCreator>();
+        lBranding.m_port = BrandingPort;
+        lBranding.m_textureBrandingParts = new[] { GameObject.Find("Product/Label") };
+
+        new GameObject("Clock").AddComponent<DateTimeManagerTrigger>();
+
+        Part(new GameObject("Videos").transform, "Screen", "Black").gameObject.AddComponent<VideoPlayer>().clip = Player.CreateVideoClip("Intro", 300, 30);
+        GameObject.Find("Videos/Screen").GetComponent<VideoPlayer>().isLooping = true;
+        GameObject.Find("Videos").AddComponent<VideoPlayerManager>();
+    }
+
+    /// <summary>
+    /// A material of the (missing) product shader, with the properties the code sets.
+    /// </summary>
+    public static Material PartMaterial(string _name, Color _color)
+    {
+        var lMaterial = new Material(Shader.Find("QuareRix/ProductPart")) { name = _name, color = _color };
+        lMaterial.SetFloat("_AlphaValue", 1f);
+        lMaterial.SetTexture("_MainTex", null);
+        return lMaterial;
+    }
+
+    public static MeshRenderer Part(Transform _parent, string _name, string _material)
+    {
+        GameObject lPart = Child(_parent, _name);
+        lPart.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = _name };
+        var lRenderer = lPart.AddComponent<MeshRenderer>();
+        lRenderer.sharedMaterial = PartMaterial(_material, Color.white);
+        return lRenderer;
     }
 
     public static GameObject Child(Transform _parent, string _name)

@@ -373,6 +373,7 @@ namespace UnityEngine
             {
                 if (!m_instanced && sharedMaterial != null)
                 {
+                    m_materials = (Material[])m_materials.Clone();
                     m_materials[0] = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
                     m_instanced = true;
                 }

@@ -269,3 +269,13 @@ namespace UnityEngine
         internal bool m_done;
     }
 }
+
+namespace UnityEngine.Networking
+{
+    /// <summary>
+    /// src/ only imports this namespace; nothing in it is called.
+    /// </summary>
+    public class UnityWebRequest
+    {
+    }
+}

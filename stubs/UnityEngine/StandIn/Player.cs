@@ -738,6 +738,7 @@ namespace UnityEngine.StandIn
                     }
                 }
                 SendToAll("Update", b => b.m_started && b.isActiveAndEnabled);
+                UpdateVideos();
                 RunCoroutines(k_phaseUpdate);
                 SendToAll("LateUpdate", b => b.m_started && b.isActiveAndEnabled);
                 ProcessDestroys();
@@ -756,6 +757,8 @@ namespace UnityEngine.StandIn
         /// Rendering and IMGUI of the frame; the parts that draw add themselves here.
         /// </summary>
         static partial void Render();
+
+        static partial void UpdateVideos();
 
         /// <summary>
         /// Runs frames (paced by Application.targetFrameRate, else 60 per second) until

@@ -24,6 +24,6 @@ namespace QuareRix.Base.Scripts.Common
         public bool m_loop;
         public float m_playbackSpeed = 1f;
         public VideoPlayer VideoPlayer;
-        public Texture InitTexture;
+        public Texture2D InitTexture;
     }
 }

@@ -15,7 +15,7 @@ namespace QuareRix.Base.Scripts.Transitions
         float m_transitionDuration = -1;
 
         // Internal
-        private MaterialDefinitions.TransitionVideoClip.TransitionMode m_videoClipIsWhiteToBlack = MaterialDefinitions.TransitionVideoClip.TransitionMode.NORMAL;
+        private MaterialDefinitions.TransitionVideoClip.TransitionMode m_videoClipIsWhiteToBlack = MaterialDefinitions.TransitionVideoClip.TransitionMode.BlackToWhite;
         private VideoPlayer m_videoPlayer;
         private bool m_isVideoPlayerMaster;
 
@@ -153,7 +153,7 @@ namespace QuareRix.Base.Scripts.Transitions
             {
                 this.NewMesh.sharedMaterial.SetFloat("_AlphaValue", 1f);
                 this.NewMesh.sharedMaterial.SetTexture("_Alpha_texture_shader_morph", null);
-                this.NewMesh.sharedMaterial.SetInt("_Shader_morph_video_invert", (int)MaterialDefinitions.TransitionVideoClip.TransitionMode.NORMAL);
+                this.NewMesh.sharedMaterial.SetInt("_Shader_morph_video_invert", (int)MaterialDefinitions.TransitionVideoClip.TransitionMode.BlackToWhite);
             }
 
             if (this.OldMesh != null)
