@@ -2,12 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using Phidgets.StandIn;
 using UnityEngine.StandIn;
 
 /// <summary>
 /// dotnet run --project example -- &lt;scene&gt; [arguments of the application]. Standard input is the
 /// keyboard: each line is typed in one frame ("{F8}" presses a key, "{Hold LeftControl}" and
-/// "{Release LeftControl}" hold one); ":dump" prints the screen, ":quit" quits.
+/// "{Release LeftControl}" hold one); ":dump" prints the screen, ":quit" quits; ":tag &lt;serial&gt; &lt;tag&gt; [protocol]",
+/// ":untag &lt;serial&gt;" and ":input &lt;serial&gt; &lt;index&gt; &lt;true|false&gt;" work the stand-in Phidgets devices
+/// that EXAMPLE_PHIDGETS plugs in.
 /// </summary>
 public static class Program
 {
@@ -35,6 +38,12 @@ public static class Program
         lReader.Start();
         Console.CancelKeyPress += (_sender, _event) => { _event.Cancel = true; lLines.Enqueue(":quit"); };
 
+        // EXAMPLE_PHIDGETS="RFID:1000,InterfaceKit:2000" plugs in stand-in devices.
+        foreach (string lDevice in (Environment.GetEnvironmentVariable("EXAMPLE_PHIDGETS") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+        {
+            Hardware.Attach(lDevice.Split(':')[0], int.Parse(lDevice.Split(':')[1]));
+        }
+
         Player.Start(_args[0]);
         int lFramesToWait = 0;
         Player.Run(() =>
@@ -51,6 +60,22 @@ public static class Program
             else if (lLine == ":quit")
             {
                 UnityEngine.Application.Quit();
+            }
+            else if (lLine.StartsWith(":tag ") || lLine.StartsWith(":untag ") || lLine.StartsWith(":input "))
+            {
+                string[] lWords = lLine.Split(' ');
+                if (lWords[0] == ":tag")
+                {
+                    Hardware.PutTag(int.Parse(lWords[1]), lWords[2], lWords.Length > 3 ? Enum.Parse<Phidgets.RFID.RFIDTagProtocol>(lWords[3]) : Phidgets.RFID.RFIDTagProtocol.PHIDGETS);
+                }
+                else if (lWords[0] == ":untag")
+                {
+                    Hardware.RemoveTag(int.Parse(lWords[1]));
+                }
+                else
+                {
+                    Hardware.SetInput(int.Parse(lWords[1]), int.Parse(lWords[2]), bool.Parse(lWords[3]));
+                }
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using QuareRix.Base.Scripts;
 using UnityEngine;
 using UnityEngine.Video;
@@ -27,11 +28,13 @@ public static class Scenes
         Player.RegisterScene("installation", Installation);
         Player.RegisterScene("product", Product);
         Player.RegisterScene("showroom", Showroom);
+        Player.RegisterScene("readers", Readers);
     }
 
     /// <summary>
     /// Keys, HTTP commands (port 8080, base URL "app"), a projector camera posed by the tracking
-    /// server (127.0.0.1:1717) and the object manager: 'n' steps through a
+    /// server (127.0.0.1:1717), an RFID reader (or its TCP stand-in on port 23451; the screen goes
+    /// black 2 s after a tag is lost) and the object manager: 'n' steps through a
     /// cube (tag "cube", plate 1; its lid is calibrated apart after Ctrl+F8), a sphere (tag
     /// "sphere", plate 2) and the bottle of the additive scene "product" (tag "bottle", plate 3).
     /// </summary>
@@ -46,6 +49,10 @@ public static class Scenes
         var lProjector = new GameObject("Projector");
         lProjector.AddComponent<Camera>();
         lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+
+        var lReader = new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
+        lReader.m_enableBlackScreen = true;
+        lReader.m_blackScreenDelay = 2f;
 
         var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
         GameObject lCube = Child(lManager.transform, "Cube");
@@ -108,6 +115,56 @@ public static class Scenes
         Part(new GameObject("Videos").transform, "Screen", "Black").gameObject.AddComponent<VideoPlayer>().clip = Player.CreateVideoClip("Intro", 300, 30);
         GameObject.Find("Videos/Screen").GetComponent<VideoPlayer>().isLooping = true;
         GameObject.Find("Videos").AddComponent<VideoPlayerManager>();
+    }
+
+    /// <summary>
+    /// Two RFID readers (serials 1000 and 1001, device ids 1 and 2, or as RFIDDevices.json says)
+    /// switched round robin, their tags joined ("A§B") to pick an object; a magnet switch on input 0
+    /// of an InterfaceKit (serial 2000) sends "magnet-on"/"magnet-off"; that tag, or the key 'b',
+    /// runs ./hello.sh.
+    /// </summary>
+    public static void Readers()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+
+        var lReaders = new GameObject("Readers").AddComponent<MultipleRFIDManagerTriggerAction>();
+        lReaders.m_configFileName = "RFIDDevices.json";
+        lReaders.m_loadDevicesFromJson = true;
+        lReaders.m_devices = new[]
+        {
+            new MultipleRFIDManagerTriggerAction.DeviceDefinition { m_RFIDDevice = Child(lReaders.transform, "Reader0").AddComponent<MultipleRFIDSingleDeviceTrigger>(), m_serialNumber = 1000, m_deviceId = 1 },
+            new MultipleRFIDManagerTriggerAction.DeviceDefinition { m_RFIDDevice = Child(lReaders.transform, "Reader1").AddComponent<MultipleRFIDSingleDeviceTrigger>(), m_serialNumber = 1001, m_deviceId = 2 },
+        };
+
+        new GameObject("Joiner").AddComponent<RFIDDevicesManagerTriggerAction>().m_RFIDReaders = new[]
+        {
+            new RFIDDevicesManagerTriggerAction.RFIDDevice { m_propertyFriendlyName = "left", m_deviceId = 1 },
+            new RFIDDevicesManagerTriggerAction.RFIDDevice { m_propertyFriendlyName = "right", m_deviceId = 2 },
+        };
+
+        var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
+        lManager.m_usePlates = false;
+        lManager.m_RFIDReaders = new[] { new ObjectManagerBaseTriggerAction.RFIDDevice { m_propertyFriendlyName = "joined", m_deviceId = 0 } };
+        lManager.m_objectByTag = new[]
+        {
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "Swatch_gent_df_01§Swatch_gent_c_01", m_object = Child(lManager.transform, "Pair") },
+            new ObjectManagerBaseTriggerAction.TagObject { m_tag = "Swatch_gent_df_01§000000", m_object = Child(lManager.transform, "Left") },
+        };
+
+        var lMagnet = new GameObject("Magnet").AddComponent<PhidgetsInterfaceKitTrigger>();
+        lMagnet.m_serialNumber = 2000;
+        lMagnet.m_deviceId = 3;
+        lMagnet.m_tagStates = new[] { true, false }.Select(s => new PhidgetsInterfaceKitTrigger.TagState
+        {
+            m_tag = s ? "magnet-on" : "magnet-off",
+            m_digiInOutState = new PhidgetsInterfaceKitTrigger.DigitalInOutState { m_index = 0, m_state = s, m_sourceType = PhidgetsInterfaceKitTrigger.DigitalInOutState.SourceType.DigitalInput },
+        }).ToArray();
+
+        var lBatch = new GameObject("Batch").AddComponent<RunBatchFileAction>();
+        lBatch.m_objectTag = "magnet-on";
+        lBatch.m_key = 'b';
+        lBatch.m_batchFileName = "./hello.sh";
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public class ObjectManagerTests : StandInTest
     [Fact]
     public void SeveralReadersJoinTheirTagsAndUnknownDevicesAreIgnored()
     {
-        Player.RegisterScene("readers", () =>
+        Player.RegisterScene("two readers", () =>
         {
             var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
             lManager.m_RFIDReaders = new[] { new ObjectManagerBaseTriggerAction.RFIDDevice { m_deviceId = 1 }, new ObjectManagerBaseTriggerAction.RFIDDevice { m_deviceId = 2 } };
@@ -77,7 +77,7 @@ public class ObjectManagerTests : StandInTest
         });
         var lTrigger = new RFIDTagChangedTrigger();
         EventManager.Instance.RegisterTrigger(lTrigger);
-        Player.Start("readers");
+        Player.Start("two readers");
         Frames(1);
 
         lTrigger.TriggerRFIDTagChanged("B", 2);

@@ -37,6 +37,8 @@ public abstract class StandInTest : IDisposable
             File.Delete(lFile);
         }
         Player.Reset();
+        Phidgets.StandIn.Hardware.Reset();
+        Environment.SetEnvironmentVariable("RFID_SOCKET_PORT", FreePort().ToString());
         Player.FrameTime = 1f / 60f;
         m_directory = Directory.CreateTempSubdirectory("standin").FullName;
         Directory.SetCurrentDirectory(m_directory);
@@ -46,6 +48,7 @@ public abstract class StandInTest : IDisposable
     public virtual void Dispose()
     {
         Player.Reset();
+        Phidgets.StandIn.Hardware.Reset();
         Player.FrameTime = null;
         Directory.SetCurrentDirectory(m_previousDirectory);
         try

@@ -117,7 +117,7 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
         internal SceneData m_scene;
-        private readonly Transform m_transform;
+        private Transform m_transform;
 
         public GameObject() : this("New Game Object")
         {
@@ -177,6 +177,15 @@ namespace UnityEngine
                 {
                     AddComponent(lRequired.m_Type0);
                 }
+            }
+            if (_type == typeof(RectTransform) && !(m_transform is RectTransform))
+            {
+                var lRect = (RectTransform)Player.CreateComponent(this, _type);
+                m_components.Remove(lRect);
+                m_components[0] = lRect;
+                lRect.TakeOver(m_transform);
+                m_transform = lRect;
+                return lRect;
             }
             Component lComponent = Player.CreateComponent(this, _type);
             Player.ComponentAdded(lComponent);
@@ -548,6 +557,23 @@ namespace UnityEngine
             else
             {
                 rotation = lRotation * rotation;
+            }
+        }
+
+        /// <summary>
+        /// Takes the place of the object's plain Transform (a UI component makes it a RectTransform).
+        /// </summary>
+        internal void TakeOver(Transform _old)
+        {
+            m_parent = _old.m_parent;
+            m_localPosition = _old.m_localPosition;
+            m_localRotation = _old.m_localRotation;
+            m_localScale = _old.m_localScale;
+            m_children.AddRange(_old.m_children);
+            m_children.ForEach(c => c.m_parent = this);
+            if (m_parent != null)
+            {
+                m_parent.m_children[m_parent.m_children.IndexOf(_old)] = this;
             }
         }
 

@@ -203,6 +203,11 @@ namespace UnityEngine
             return Player.AllObjects<Object>(true).Where(_type.IsInstanceOfType).ToArray();
         }
 
+        public static T GetBuiltinResource<T>(string _path) where T : Object, new()
+        {
+            return new T { name = System.IO.Path.GetFileNameWithoutExtension(_path) };
+        }
+
         public static AsyncOperation UnloadUnusedAssets()
         {
             return new AsyncOperation { isDone = true };

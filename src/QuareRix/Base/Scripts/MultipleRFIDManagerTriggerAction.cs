@@ -156,9 +156,7 @@ namespace QuareRix.Base.Scripts
                 if (m_frameCnt % m_switchRFIDAfterFrameNumber == 0)
                 {
                     m_frameCnt = 0;
-                    // Assumes only one reader is active. After index i is switched, i+1 becomes
-                    // active and is visited next in the same loop, so with several readers the
-                    // activity keeps moving forward within one pass.
+                    // Assumes only one reader is active; the loop stops once it has been switched.
                     for (int i = 0; i < m_devices.Length; ++i)
                     {
                         if (m_devices[i].m_RFIDDevice.IsActive)
@@ -173,6 +171,7 @@ namespace QuareRix.Base.Scripts
                                 m_devices[i].m_RFIDDevice.Deactivate();
                                 m_devices[0].m_RFIDDevice.Activate();
                             }
+                            break;
                         }
                     }
                 }

@@ -435,9 +435,8 @@ namespace QuareRix.Base.Scripts
                     m_tagLost = string.Empty;
                     return;
                 }
-                // MoveNext runs the coroutine only up to its first yield, so the lost report and
-                // cleanup here run later, through the returned WaitForSeconds, not at this call.
-                PostTagLostEvent(0f, _phidgetsEvent.m_deviceId).MoveNext();
+                // Runs the whole coroutine here, so the lost report is sent before this event.
+                for (var lLost = PostTagLostEvent(0f, _phidgetsEvent.m_deviceId); lLost.MoveNext();) { }
                 flag = true;
             }
             switch (_phidgetsEvent.m_event)

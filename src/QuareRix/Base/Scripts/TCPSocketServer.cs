@@ -25,8 +25,8 @@ public class TCPSocketServer
 		if(!this.Running && this.m_thread == null)
 		{
 			this.m_thread = new Thread(new ThreadStart(this.ListenerThreadStart));
-			this.m_thread.Start();
 			this.Running = true;
+			this.m_thread.Start();
             bRet = true;
 		}
 
@@ -60,6 +60,7 @@ public class TCPSocketServer
 			Socket s = ConnectSocket("127.0.0.1", this.Port);
 			byte[] bytes = Encoding.ASCII.GetBytes("terminate");
 			s.Send(bytes, bytes.Length, SocketFlags.None);
+			s.Close();
 
 			this.m_thread.Join();
 			this.m_thread = null;
