@@ -29,6 +29,13 @@ public static class Scenes
         Player.RegisterScene("product", Product);
         Player.RegisterScene("showroom", Showroom);
         Player.RegisterScene("readers", Readers);
+        Player.RegisterScene("wraps", Wraps);
+        Player.RegisterScene("legacy", Legacy);
+        Player.RegisterScene("settings", Settings);
+        Player.RegisterScene("scenes", UnityScenes);
+        Player.RegisterScene("EmptyScene", () => { });
+        Player.RegisterScene("Scene A", () => new GameObject("A"));
+        Player.RegisterScene("Scene B", () => new GameObject("B"));
     }
 
     /// <summary>
@@ -165,6 +172,120 @@ public static class Scenes
         lBatch.m_objectTag = "magnet-on";
         lBatch.m_key = 'b';
         lBatch.m_batchFileName = "./hello.sh";
+    }
+
+    /// <summary>
+    /// Wraps: WrapFileBuilder writes Wraps/&lt;child&gt;.obj for the children of "Library" (the
+    /// product's parts with another shape under "A_W01"); the tag "A§B_W01" (from the RFID socket
+    /// or --rfid-tag) shows the product with that wrap, once Wraps/A_W01.wrap names the OBJ file.
+    /// "Inside" is turned inside out.
+    /// </summary>
+    public static void Wraps()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
+
+        var lLibrary = new GameObject("Library").AddComponent<WrapFileBuilder>();
+        lLibrary.m_wrapFolder = "Wraps";
+        GameObject lWrap = Child(lLibrary.transform, "A_W01");
+        Shape(lWrap.transform, "Cap", 2f);
+        Shape(lWrap.transform, "Body", 3f);
+
+        var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
+        lManager.m_usePlates = false;
+        GameObject lProduct = Child(lManager.transform, "Product");
+        Shape(lProduct.transform, "Cap", 1f);
+        Shape(lProduct.transform, "Body", 1f);
+        lManager.m_objectByTag = new[] { new ObjectManagerBaseTriggerAction.TagObject { m_tag = "A§B", m_object = lProduct } };
+
+        Shape(new GameObject("Room").transform, "Inside", 10f).AddComponent<ReverseNormals>();
+    }
+
+    /// <summary>
+    /// A square of the given size facing -z, as a mesh named after its object.
+    /// </summary>
+    public static GameObject Shape(Transform _parent, string _name, float _size)
+    {
+        GameObject lObject = Child(_parent, _name);
+        lObject.AddComponent<MeshFilter>().sharedMesh = new Mesh
+        {
+            name = _name,
+            vertices = new[] { new Vector3(0, 0, 0), new Vector3(_size, 0, 0), new Vector3(_size, _size, 0), new Vector3(0, _size, 0) },
+            uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) },
+            normals = Enumerable.Repeat(Vector3.back, 4).ToArray(),
+            triangles = new[] { 0, 2, 1, 0, 3, 2 },
+        };
+        lObject.AddComponent<MeshRenderer>().sharedMaterial = PartMaterial(_name, Color.white);
+        return lObject;
+    }
+
+    /// <summary>
+    /// The older object manager (SceneManagerTriggerAction): tags "cube" and "sphere" (from the RFID
+    /// socket, or keys) or 'n' pick the object; x/X.. u/U.. a/A.. nudge it and save PlayerPrefs.xml.
+    /// objects.xml, when present, replaces the list.
+    /// </summary>
+    public static void Legacy()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
+        var lManager = new GameObject("Objects").AddComponent<SceneManagerTriggerAction>();
+        lManager.m_objectsFilename = "objects.xml";
+        lManager.m_objectByTag = new[]
+        {
+            new SceneManagerTriggerAction.TagObject { m_tag = "cube", m_plate = 1, m_object = Child(lManager.transform, "Cube") },
+            new SceneManagerTriggerAction.TagObject { m_tag = "sphere", m_plate = 2, m_object = Child(lManager.transform, "Sphere") },
+        };
+    }
+
+    /// <summary>
+    /// A component that code cannot name ([Obsolete] as an error), added as a scene loader does,
+    /// by type, with its inspector values.
+    /// </summary>
+    public static Component AddObsolete(GameObject _object, string _typeName, params (string, object)[] _fields)
+    {
+        System.Type lType = typeof(ObjectManagerTriggerAction).Assembly.GetType(_typeName);
+        Component lComponent = _object.AddComponent(lType);
+        foreach (var lField in _fields)
+        {
+            lType.GetField(lField.Item1).SetValue(lComponent, lField.Item2);
+        }
+        return lComponent;
+    }
+
+    /// <summary>
+    /// ObjectSettingsManagerAction: x/X.. u/U.. a/A.. nudge the statue and save "settings Settings.xml".
+    /// </summary>
+    public static void Settings()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        AddObsolete(new GameObject("Settings"), "ObjectSettingsManagerAction", ("m_currentObject", new GameObject("Statue")));
+    }
+
+    /// <summary>
+    /// UnitySceneManagerAction, kept across loads: tag "a" or "b" (RFID socket or --rfid-tag) loads
+    /// "Scene A" or "Scene B", another tag "EmptyScene", 'n' the next; scenes.xml replaces the map.
+    /// </summary>
+    public static void UnityScenes()
+    {
+        var lManager = new GameObject("Manager");
+        Object.DontDestroyOnLoad(lManager);
+        lManager.AddComponent<EventManagerObject>();
+        lManager.AddComponent<KeyInputTrigger>();
+        lManager.AddComponent<PhidgetsRFIDManagerTrigger>();
+        Component lScenes = AddObsolete(lManager, "UnitySceneManagerAction", ("m_scenesFilename", "scenes.xml"));
+        System.Type lEntry = lScenes.GetType().GetNestedType("TagScene");
+        System.Array lEntries = System.Array.CreateInstance(lEntry, 2);
+        foreach (var (lIndex, lScene, lTag) in new[] { (0, "Scene A", "a"), (1, "Scene B", "b") })
+        {
+            object lValue = System.Activator.CreateInstance(lEntry);
+            lEntry.GetField("m_sceneName").SetValue(lValue, lScene);
+            lEntry.GetField("m_tag").SetValue(lValue, lTag);
+            lEntries.SetValue(lValue, lIndex);
+        }
+        lScenes.GetType().GetField("m_sceneByTag").SetValue(lScenes, lEntries);
     }
 
     /// <summary>

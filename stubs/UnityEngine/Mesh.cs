@@ -3,13 +3,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        private Vector3[] m_vertices = new Vector3[0];
-        private Vector3[] m_normals = new Vector3[0];
+        internal Vector3[] m_vertices = new Vector3[0];
+        internal Vector3[] m_normals = new Vector3[0];
         private Vector2[] m_uv = new Vector2[0];
         private List<int[]> m_submeshes = new List<int[]> { new int[0] };
 
@@ -78,7 +79,11 @@ namespace UnityEngine
         {
             if (m_sharedMesh != null)
             {
-                _builder.AppendLine(string.Format("{0}mesh {1}: {2} vertices, {3} triangles", _indent, m_sharedMesh.name, m_sharedMesh.vertexCount, m_sharedMesh.triangles.Length / 3));
+                int[] lTriangles = m_sharedMesh.triangles;
+                _builder.AppendLine(string.Format("{0}mesh {1}: {2} vertices, {3} triangles{4}{5}", _indent, m_sharedMesh.name, m_sharedMesh.vertexCount, lTriangles.Length / 3,
+                    m_sharedMesh.vertexCount > 0 ? ", from " + Player.Format(m_sharedMesh.m_vertices.Aggregate((a, b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z))))
+                        + " to " + Player.Format(m_sharedMesh.m_vertices.Aggregate((a, b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z)))) : "",
+                    m_sharedMesh.m_normals.Length > 0 ? " normal " + Player.Format(m_sharedMesh.m_normals[0]) : "") + (lTriangles.Length >= 3 ? string.Format(", first triangle {0} {1} {2}", lTriangles[0], lTriangles[1], lTriangles[2]) : ""));
             }
         }
     }

@@ -88,7 +88,13 @@ namespace UnityEngine.StandIn
         internal static void RegisterGameObject(GameObject _object)
         {
             s_gameObjects.Add(_object);
+            s_built?.Add(_object);
         }
+
+        /// <summary>
+        /// The objects a scene builder creates, in order.
+        /// </summary>
+        private static List<GameObject> s_built;
 
         internal static void RegisterAsset(Object _asset)
         {
@@ -665,6 +671,7 @@ namespace UnityEngine.StandIn
             LoadedScenes.Add(lScene);
             ActiveScene = ActiveScene ?? lScene;
             s_buildingScene = lScene;
+            s_built = new List<GameObject>();
             s_deferDepth++;
             try
             {
@@ -680,7 +687,9 @@ namespace UnityEngine.StandIn
                 s_buildingScene = null;
             }
             lScene.m_loaded = true;
-            foreach (GameObject lRoot in new Scene(lScene).GetRootGameObjects().Where(o => o.activeSelf))
+            List<GameObject> lBuilt = s_built;
+            s_built = null;
+            foreach (GameObject lRoot in lBuilt.Where(o => !o.m_destroyed && o.transform.parent == null && o.activeSelf))
             {
                 Activate(lRoot);
             }
@@ -731,7 +740,7 @@ namespace UnityEngine.StandIn
                 RunCoroutines(k_phaseFixed);
                 foreach (MonoBehaviour lBehaviour in s_behaviours.ToArray())
                 {
-                    if (!lBehaviour.m_started && lBehaviour.isActiveAndEnabled)
+                    if (!lBehaviour.m_started && lBehaviour.m_awoken && lBehaviour.isActiveAndEnabled)
                     {
                         lBehaviour.m_started = true;
                         Send(lBehaviour, "Start");

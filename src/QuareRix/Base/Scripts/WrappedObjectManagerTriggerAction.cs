@@ -72,7 +72,7 @@ namespace QuareRix.Base.Scripts
                     var lWrapReader = new Common.ObjFileGeometryReader(lWrapFilePath, 0.01f);
                     // Each child mesh is matched to an obj group by its GameObject name; the group
                     // map returned with the descriptor is not consulted here.
-                    foreach (var mesh in _object.m_object.GetComponentsInChildren<MeshFilter>())
+                    foreach (var mesh in _object.m_object.GetComponentsInChildren<MeshFilter>(true))
                     {
                         var lMeshGroupName = mesh.name;
                         lWrapReader.UpdateMeshWithGroup(mesh.mesh, lMeshGroupName);
