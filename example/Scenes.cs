@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using QuareRix.Base.Scripts;
+using QuareRix.Base.Scripts.MetaMotion;
 using UnityEngine;
 using UnityEngine.Video;
 using UnityEngine.StandIn;
@@ -17,6 +18,8 @@ public static class Scenes
     public static int HttpPort = Setting("EXAMPLE_HTTP_PORT", 8080);
     public static int TrackingPort = Setting("EXAMPLE_TRACKING_PORT", 1717);
     public static int BrandingPort = Setting("EXAMPLE_BRANDING_PORT", 6969);
+    public static int SensorPort = Setting("EXAMPLE_SENSOR_PORT", 5555);
+    public static int CraftPadPort = Setting("EXAMPLE_CRAFTPAD_PORT", 8001);
 
     private static int Setting(string _name, int _default)
     {
@@ -29,6 +32,9 @@ public static class Scenes
         Player.RegisterScene("product", Product);
         Player.RegisterScene("showroom", Showroom);
         Player.RegisterScene("readers", Readers);
+        Player.RegisterScene("dice", Dice);
+        Player.RegisterScene("wall", () => Wall(false));
+        Player.RegisterScene("wall replay", () => Wall(true));
         Player.RegisterScene("wraps", Wraps);
         Player.RegisterScene("legacy", Legacy);
         Player.RegisterScene("settings", Settings);
@@ -286,6 +292,66 @@ public static class Scenes
             lEntries.SetValue(lValue, lIndex);
         }
         lScenes.GetType().GetField("m_sceneByTag").SetValue(lScenes, lEntries);
+    }
+
+    /// <summary>
+    /// A motion sensor (TCP 127.0.0.1:5555, frames "[{...: [w, x, y, z]}]", logged to
+    /// quaternions_logged.txt) turns a die whose six faces are Face+X, Face-X, Face+Y, Face-Y,
+    /// Face+Z, Face-Z; the up face and the six heading sectors are sent, and the craft pad
+    /// (WebSocket ws://127.0.0.1:8001) gets "DiceTag:&lt;tag&gt;" from FaceTags.json, digits "OnTag:&lt;tag&gt;".
+    /// </summary>
+    public static void Dice()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        var lSensor = new GameObject("Sensor");
+        GameObject lDice = Child(lSensor.transform, "Dice");
+        foreach (var (lName, lNormal) in new[] { ("Face+X", Vector3.right), ("Face-X", Vector3.left), ("Face+Y", Vector3.up), ("Face-Y", Vector3.down), ("Face+Z", Vector3.forward), ("Face-Z", Vector3.back) })
+        {
+            Child(lDice.transform, lName).AddComponent<MeshFilter>().sharedMesh = new Mesh { name = lName, vertices = new[] { lNormal }, normals = new[] { lNormal } };
+        }
+        var lClient = lSensor.AddComponent<MetaMotionDiceClient>();
+        lClient.m_server = "127.0.0.1";
+        lClient.m_port = SensorPort;
+        lClient.m_sensor = lSensor;
+        lClient.m_dice = lDice;
+        lClient.m_log = true;
+        lSensor.AddComponent<MetaMotionDiceCraftPadInterface>().m_port = CraftPadPort;
+    }
+
+    /// <summary>
+    /// The product wall: the product follows the motion sensor (TCP 127.0.0.1:5555); a shake or N
+    /// gives its parts the next appearance of Appearances.json ([{"PartDefinitions": [{"MeshName":
+    /// "Cap", "MaterialName": "Gold"}, ...]}, ...]); C calibrates. "wall replay" plays
+    /// quaternions.txt instead, growing the product in and out, and saves each frame to
+    /// generated_files/image_NNNNNN.jpg.
+    /// </summary>
+    public static void Wall(bool _replay)
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        var lProduct = new GameObject("Product");
+        lProduct.AddComponent<ChangeMaterialAction>();
+        var lDefinitions = lProduct.AddComponent<MaterialDefinitions>();
+        foreach (var lColor in new[] { ("Silver", Color.white), ("Gold", new Color(1f, 0.8f, 0.2f)), ("Black", Color.black) })
+        {
+            lDefinitions.m_materials.Add(new MaterialDefinitions.NamedMaterial { m_name = lColor.Item1, m_material = PartMaterial(lColor.Item1, lColor.Item2) });
+        }
+        Part(lProduct.transform, "Cap", "Silver");
+        Part(lProduct.transform, "Body", "Silver");
+
+        var lCamera = new GameObject("Camera").AddComponent<Camera>();
+        var lSensor = new GameObject("Sensor");
+        var lClient = lSensor.AddComponent<MetaMotionProductWallClient>();
+        lClient.m_server = "127.0.0.1";
+        lClient.m_port = SensorPort;
+        lClient.m_sensor = lSensor;
+        lClient.m_object = lProduct;
+        lClient.m_mainCamera = lCamera;
+        lClient.m_renderTexture = new RenderTexture(64, 48, 24);
+        lClient.m_useReplayMode = _replay;
+        lClient.m_saveImages = _replay;
+        lClient.m_scaleStep = 0.25f;
     }
 
     /// <summary>

@@ -201,8 +201,8 @@ namespace UnityEngine
         {
             get
             {
-                float lNorm = Mathf.Sqrt(x * x + y * y + z * z + w * w);
-                return lNorm < Mathf.Epsilon ? identity : new Quaternion(x / lNorm, y / lNorm, z / lNorm, w / lNorm);
+                double lNorm = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+                return lNorm < 1e-30 ? identity : new Quaternion((float)(x / lNorm), (float)(y / lNorm), (float)(z / lNorm), (float)(w / lNorm));
             }
         }
 
@@ -250,9 +250,15 @@ namespace UnityEngine
                 _a.w * _b.w - _a.x * _b.x - _a.y * _b.y - _a.z * _b.z);
         }
 
+        /// <summary>
+        /// Computed in double precision, so right angles come out exact.
+        /// </summary>
         public static Vector3 operator *(Quaternion _q, Vector3 _v)
         {
-            return Matrix4x4.Rotate(_q).MultiplyVector(_v);
+            double x = _q.x, y = _q.y, z = _q.z, w = _q.w;
+            // v + 2 w (q x v) + 2 q x (q x v)
+            double tx = 2 * (y * _v.z - z * _v.y), ty = 2 * (z * _v.x - x * _v.z), tz = 2 * (x * _v.y - y * _v.x);
+            return new Vector3((float)(_v.x + w * tx + y * tz - z * ty), (float)(_v.y + w * ty + z * tx - x * tz), (float)(_v.z + w * tz + x * ty - y * tx));
         }
 
         public static bool operator ==(Quaternion _a, Quaternion _b)

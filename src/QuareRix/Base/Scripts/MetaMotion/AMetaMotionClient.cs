@@ -88,7 +88,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
         {
             AOnDisable();
 
-            if (m_tcpConnection != null && !m_tcpConnection.IsSocketReady)
+            if (m_tcpConnection != null && m_tcpConnection.IsSocketReady)
             {
                 m_tcpConnection.closeSocket();
             }
@@ -96,7 +96,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
 
         private void OnApplicationQuit()
         {
-            if (m_tcpConnection != null && !m_tcpConnection.IsSocketReady)
+            if (m_tcpConnection != null && m_tcpConnection.IsSocketReady)
             {
                 m_tcpConnection.closeSocket();
             }
