@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using QuareRix.Base.Scripts.Common;
 using QuareRix.Base.Scripts.Common.Triggers;
 using UnityEngine;
@@ -37,7 +38,7 @@ public class CalibrationTests : StandInTest
         Assert.Equal(0.0005f, Lid.localPosition.y, 6);
         Assert.Equal(0f, Cube.localPosition.y, 6);
         Assert.Contains("<Tx>0.00075</Tx>", File.ReadAllText(PlayerPrefs("Cube 1")));
-        Assert.Contains("<Rx>0.1</Rx>", File.ReadAllText(PlayerPrefs("Cube 1.Lid")));
+        Assert.Equal(0.1f, float.Parse(System.Xml.Linq.XDocument.Load(PlayerPrefs("Cube 1.Lid")).Descendants("Rx").Single().Value), 5);
 
         Player.Reset();
         Scenes.Register();

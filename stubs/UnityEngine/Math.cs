@@ -207,26 +207,29 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// In [0, 360), decomposed in the same Z-X-Y order as Euler.
+        /// In [0, 360), decomposed in the same Z-X-Y order as Euler (in double precision).
         /// </summary>
         public Vector3 eulerAngles
         {
             get
             {
-                Matrix4x4 m = Matrix4x4.Rotate(normalized);
-                float lSinX = Mathf.Clamp(-m.m12, -1f, 1f);
-                float lX = Mathf.Asin(lSinX), lY, lZ;
-                if (Mathf.Abs(lSinX) < 0.99999f)
+                double lNorm = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+                double qx = x / lNorm, qy = y / lNorm, qz = z / lNorm, qw = w / lNorm;
+                double m00 = 1 - 2 * (qy * qy + qz * qz), m02 = 2 * (qx * qz + qw * qy), m10 = 2 * (qx * qy + qw * qz);
+                double m11 = 1 - 2 * (qx * qx + qz * qz), m12 = 2 * (qy * qz - qw * qx), m20 = 2 * (qx * qz - qw * qy), m22 = 1 - 2 * (qx * qx + qy * qy);
+                double lCosX = Math.Sqrt(m02 * m02 + m22 * m22);
+                double lX = Math.Atan2(-m12, lCosX), lY, lZ;
+                if (lCosX > 1e-6)
                 {
-                    lY = Mathf.Atan2(m.m02, m.m22);
-                    lZ = Mathf.Atan2(m.m10, m.m11);
+                    lY = Math.Atan2(m02, m22);
+                    lZ = Math.Atan2(m10, m11);
                 }
                 else
                 {
-                    lY = Mathf.Atan2(-m.m20, m.m00);
-                    lZ = 0f;
+                    lY = Math.Atan2(-m20, m00);
+                    lZ = 0;
                 }
-                return new Vector3(Wrap(lX * Mathf.Rad2Deg), Wrap(lY * Mathf.Rad2Deg), Wrap(lZ * Mathf.Rad2Deg));
+                return new Vector3(Wrap((float)(lX * 180 / Math.PI)), Wrap((float)(lY * 180 / Math.PI)), Wrap((float)(lZ * 180 / Math.PI)));
             }
             set { this = Euler(value); }
         }
