@@ -48,6 +48,11 @@ public static class Program
         int lFramesToWait = 0;
         Player.Run(() =>
         {
+            if (UnityEngine.Time.frameCount == 1 && Scenes.AfterFirstFrame != null)
+            {
+                Scenes.AfterFirstFrame();
+                Scenes.AfterFirstFrame = null;
+            }
             if (lFramesToWait-- > 0 || !lLines.TryDequeue(out string lLine))
             {
                 return;

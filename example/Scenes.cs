@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using QuareRix.Base.Scripts;
 using QuareRix.Base.Scripts.MetaMotion;
+using QuareRix.PVS;
+using UnityEngine.PostProcessing;
 using UnityEngine;
 using UnityEngine.Video;
 using UnityEngine.StandIn;
@@ -21,6 +23,11 @@ public static class Scenes
     public static int SensorPort = Setting("EXAMPLE_SENSOR_PORT", 5555);
     public static int CraftPadPort = Setting("EXAMPLE_CRAFTPAD_PORT", 8001);
 
+    /// <summary>
+    /// What the host does once the scene has run its first frame (the editor-side caller's part).
+    /// </summary>
+    public static System.Action AfterFirstFrame;
+
     private static int Setting(string _name, int _default)
     {
         return int.TryParse(System.Environment.GetEnvironmentVariable(_name), out int lValue) ? lValue : _default;
@@ -32,6 +39,10 @@ public static class Scenes
         Player.RegisterScene("product", Product);
         Player.RegisterScene("showroom", Showroom);
         Player.RegisterScene("readers", Readers);
+        Player.RegisterScene("pvs", Pvs);
+        Player.RegisterScene("bottle product", BottleProduct);
+        Player.RegisterScene("empty product", () => new GameObject("Nothing"));
+        Player.RegisterScene("views", Views);
         Player.RegisterScene("dice", Dice);
         Player.RegisterScene("wall", () => Wall(false));
         Player.RegisterScene("wall replay", () => Wall(true));
@@ -352,6 +363,78 @@ public static class Scenes
         lClient.m_useReplayMode = _replay;
         lClient.m_saveImages = _replay;
         lClient.m_scaleStep = 0.25f;
+    }
+
+    /// <summary>
+    /// The snapshot server (HttpServer, port 8081 or PVS_PORT): /getConfig, /snap?product=bottle&amp;...
+    /// (the product scene "bottle product" is loaded additively), /pauseRender.
+    /// </summary>
+    public static void Pvs()
+    {
+        var lServer = new GameObject("Server").AddComponent<HttpServer>();
+        lServer.m_sceneByProductName.Add(new HttpServer.SnapshotScene { m_productName = "bottle", m_sceneName = "bottle product" });
+        lServer.m_sceneByProductName.Add(new HttpServer.SnapshotScene { m_productName = "empty", m_sceneName = "empty product" });
+    }
+
+    /// <summary>
+    /// A product whose parts "cap" and "body" have material states, and the SnapTaker with its
+    /// render and final cameras (post-processing profiles on both).
+    /// </summary>
+    public static void BottleProduct()
+    {
+        var lProduct = new GameObject("Bottle");
+        lProduct.AddComponent<PDMProduct>();
+        foreach (var (lName, lStates) in new[] { ("cap", new[] { "default", "red", "PartIcon_Grey", "PartIcon_Black" }), ("body", new[] { "default", "gold", "PartIcon_Grey" }) })
+        {
+            MeshRenderer lRenderer = Part(lProduct.transform, lName == "cap" ? "Cap" : "Body", "default");
+            lRenderer.gameObject.AddComponent<PDMPart>().m_name = lName;
+            var lDefinitions = lRenderer.gameObject.AddComponent<MaterialDefinitions>();
+            foreach (string lState in lStates)
+            {
+                lDefinitions.m_materials.Add(new MaterialDefinitions.NamedMaterial { m_name = lState, m_material = PartMaterial(lName + " " + lState, Color.white) });
+            }
+        }
+
+        var lRender = new GameObject("RenderCamera").AddComponent<Camera>();
+        lRender.targetTexture = new RenderTexture(2, 2, 24);
+        lRender.gameObject.AddComponent<CameraTargetAim>();
+        lRender.gameObject.AddComponent<PostProcessingBehaviour>().profile = new PostProcessingProfile();
+        var lFinal = new GameObject("FinalCamera").AddComponent<Camera>();
+        lFinal.clearFlags = CameraClearFlags.SolidColor;
+        lFinal.backgroundColor = new Color(0.2f, 0.4f, 0.6f, 1f);
+        lFinal.gameObject.AddComponent<PostProcessingBehaviour>().profile = new PostProcessingProfile();
+
+        var lSnapTaker = new GameObject("SnapTaker").AddComponent<SnapTaker>();
+        lSnapTaker.m_configurableObject = lProduct;
+        lSnapTaker.m_renderCamera = lRender;
+        lSnapTaker.m_finalCamera = lFinal;
+    }
+
+    /// <summary>
+    /// The animated-views baker: a 4 s clip turns the camera rig once around; the parser, enabled
+    /// after its Start as the editor would, writes ProjectSettings/PDMAnimatedViews_Turntable.json
+    /// and quits.
+    /// </summary>
+    public static void Views()
+    {
+        System.IO.Directory.CreateDirectory("ProjectSettings");
+        var lRig = new GameObject("Rig");
+        GameObject lCamera = Child(lRig.transform, "Camera");
+        lCamera.transform.localPosition = new Vector3(0, 0, -2);
+        lCamera.AddComponent<Camera>().fieldOfView = 40f;
+        var lProfile = new PostProcessingProfile();
+        lProfile.depthOfField.enabled = true;
+        lProfile.depthOfField.settings = new DepthOfFieldModel.Settings { focusDistance = 2f, aperture = 5.6f, focalLength = 50f, kernelSize = DepthOfFieldModel.KernelSize.Medium };
+        lCamera.AddComponent<PostProcessingBehaviour>().profile = lProfile;
+
+        var lClip = new AnimationClip { name = "Turn" };
+        lClip.SetCurve("", typeof(Transform), "localEulerAngles.y", AnimationCurve.Linear(0f, 0f, 4f, 360f));
+        var lParser = new GameObject("Parser").AddComponent<AnimationParser>();
+        lParser.m_cameraName = "Turntable";
+        lParser.m_animationClip = lClip;
+        lParser.m_target = lRig;
+        lParser.m_cameraTransform = lCamera.transform;
+        AfterFirstFrame = () => lParser.enabled = true;
     }
 
     /// <summary>
