@@ -8,7 +8,8 @@ using UnityEngine.StandIn;
 /// <summary>
 /// dotnet run --project example -- &lt;scene&gt; [arguments of the application]. Standard input is the
 /// keyboard: each line is typed in one frame ("{F8}" presses a key, "{Hold LeftControl}" and
-/// "{Release LeftControl}" hold one); ":dump" prints the screen, ":quit" quits; ":tag &lt;serial&gt; &lt;tag&gt; [protocol]",
+/// "{Release LeftControl}" hold one); ":dump" prints the screen, ":click &lt;control&gt;" clicks an
+/// IMGUI control, ":quit" quits; ":tag &lt;serial&gt; &lt;tag&gt; [protocol]",
 /// ":untag &lt;serial&gt;" and ":input &lt;serial&gt; &lt;index&gt; &lt;true|false&gt;" work the stand-in Phidgets devices
 /// that EXAMPLE_PHIDGETS plugs in.
 /// </summary>
@@ -65,6 +66,10 @@ public static class Program
             else if (lLine == ":quit")
             {
                 UnityEngine.Application.Quit();
+            }
+            else if (lLine.StartsWith(":click "))
+            {
+                Player.Click(lLine.Substring(7));
             }
             else if (lLine.StartsWith(":tag ") || lLine.StartsWith(":untag ") || lLine.StartsWith(":input "))
             {

@@ -43,6 +43,7 @@ public static class Scenes
         Player.RegisterScene("bottle product", BottleProduct);
         Player.RegisterScene("empty product", () => new GameObject("Nothing"));
         Player.RegisterScene("views", Views);
+        Player.RegisterScene("calibration", Calibration);
         Player.RegisterScene("dice", Dice);
         Player.RegisterScene("wall", () => Wall(false));
         Player.RegisterScene("wall replay", () => Wall(true));
@@ -435,6 +436,55 @@ public static class Scenes
         lParser.m_target = lRig;
         lParser.m_cameraTransform = lCamera.transform;
         AfterFirstFrame = () => lParser.enabled = true;
+    }
+
+    /// <summary>
+    /// Multi-projector calibration (start with -multidisplay -calibrationGUI): three displays, two
+    /// projector cameras with blend masks and tracking clients, the main camera, the scenes Lab and
+    /// Studio, hard masks, the display mapping (DISPLAY_&lt;i&gt;=&lt;camera&gt;) and the operator
+    /// panel; ":click &lt;control&gt;" works it (":dump" lists its controls).
+    /// </summary>
+    public static void Calibration()
+    {
+        Player.DisplayCount = 3;
+        var lCalibration = new GameObject("Calibration").AddComponent<CalibrationGUI>();
+        var lScenes = new GameObject("Scenes");
+        lCalibration.m_sceneContainer = lScenes;
+        foreach (string lName in new[] { "Lab", "Studio" })
+        {
+            GameObject lRoot = Child(lScenes.transform, lName);
+            lRoot.AddComponent<SceneContentManager>().m_defaultGameObject = Shape(lRoot.transform, "Bottle", 1f);
+            Shape(lRoot.transform, "Stand", 2f);
+        }
+        lCalibration.m_reflectionProbe = new GameObject("Probe").AddComponent<ReflectionProbe>();
+
+        var lWhite = new Material(Shader.Find("Hidden/White")) { name = "White" };
+        lWhite.SetFloat("_Gain", 1f);
+        lWhite.SetFloat("_Threshold", 0.2f);
+        var lCameras = new List<Camera>();
+        foreach (string lName in new[] { "MainCamera", "Projector1", "Projector2" })
+        {
+            var lCamera = new GameObject(lName).AddComponent<Camera>();
+            lCamera.gameObject.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+            if (lName == "MainCamera")
+            {
+                lCamera.tag = "MainCamera";
+            }
+            else
+            {
+                var lBlend = lCamera.gameObject.AddComponent<BlendMaskGenerator>();
+                lBlend.m_whiteMaterial = lWhite;
+                lBlend.m_blendEffectShader = Shader.Find("Hidden/BlendEffect");
+            }
+            lCameras.Add(lCamera);
+        }
+
+        var lMasks = new GameObject("Masks").AddComponent<HardMasksController>();
+        lMasks.m_rightMask = Child(lMasks.transform, "Right").transform;
+        lMasks.m_leftMask = Child(lMasks.transform, "Left").transform;
+        new GameObject("Displays").AddComponent<ActivateMultiDisplay>().m_cameras = lCameras;
+        Child(new GameObject("Operator").AddComponent<SceneDisabler>().transform, "Help");
+        new GameObject("Frames").AddComponent<TargetFPS>().m_targetFrameRate = 30;
     }
 
     /// <summary>

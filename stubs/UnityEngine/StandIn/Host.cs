@@ -79,6 +79,8 @@ namespace UnityEngine.StandIn
         public static string Dump()
         {
             var lBuilder = new StringBuilder();
+            lBuilder.AppendLine(string.Format(CultureInfo.InvariantCulture, "frame {0} time {1:0.###} s, target frame rate {2}, screen {3}x{4}{5}",
+                Time.frameCount, Time.time, Application.targetFrameRate, Screen.width, Screen.height, Screen.fullScreen ? " full screen" : ""));
             foreach (SceneData lScene in LoadedScenes.Concat(new[] { DontDestroyOnLoadScene }))
             {
                 GameObject[] lRoots = new Scene(lScene).GetRootGameObjects();

@@ -752,6 +752,7 @@ namespace UnityEngine.StandIn
                 SendToAll("LateUpdate", b => b.m_started && b.isActiveAndEnabled);
                 ProcessDestroys();
                 Render();
+                DrawGui();
                 RunCoroutines(k_phaseEndOfFrame);
                 ProcessDestroys();
                 s_phase = k_phaseFixed;
@@ -768,6 +769,8 @@ namespace UnityEngine.StandIn
         static partial void Render();
 
         static partial void UpdateVideos();
+
+        static partial void DrawGui();
 
         /// <summary>
         /// Runs frames (paced by Application.targetFrameRate, else 60 per second) until
