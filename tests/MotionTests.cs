@@ -99,9 +99,10 @@ public class MotionTests : StandInTest
         Player.Start("dice");
         Assert.True(Player.StepUntil(() => lConnected.IsSet));
         Turn(90, Vector3.right);
-        Type("1");
         Assert.True(lMessages.TryTake(out string lFirst, 5000));
-        Assert.True(lMessages.TryTake(out string lSecond, 5000));
+        Type("1");
+        string lSecond = null;
+        Assert.True(Player.StepUntil(() => lMessages.TryTake(out lSecond)));
         Assert.Equal(new[] { "DiceTag:front", "OnTag:front" }, new[] { lFirst, lSecond });
         lServer.Close();
     }
