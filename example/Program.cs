@@ -9,7 +9,8 @@ using UnityEngine.StandIn;
 /// dotnet run --project example -- &lt;scene&gt; [arguments of the application]. Standard input is the
 /// keyboard: each line is typed in one frame ("{F8}" presses a key, "{Hold LeftControl}" and
 /// "{Release LeftControl}" hold one); ":dump" prints the screen, ":click &lt;control&gt;" clicks an
-/// IMGUI control, ":quit" quits; ":tag &lt;serial&gt; &lt;tag&gt; [protocol]",
+/// IMGUI control, ":point &lt;object&gt;" moves the pointer onto an object (":point" off it),
+/// ":quit" quits; ":tag &lt;serial&gt; &lt;tag&gt; [protocol]",
 /// ":untag &lt;serial&gt;" and ":input &lt;serial&gt; &lt;index&gt; &lt;true|false&gt;" work the stand-in Phidgets devices
 /// that EXAMPLE_PHIDGETS plugs in.
 /// </summary>
@@ -70,6 +71,10 @@ public static class Program
             else if (lLine.StartsWith(":click "))
             {
                 Player.Click(lLine.Substring(7));
+            }
+            else if (lLine.StartsWith(":point"))
+            {
+                Player.PointAt(lLine.Length > 7 ? UnityEngine.GameObject.Find(lLine.Substring(7)) : null);
             }
             else if (lLine.StartsWith(":tag ") || lLine.StartsWith(":untag ") || lLine.StartsWith(":input "))
             {

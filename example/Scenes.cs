@@ -3,6 +3,8 @@ using System.Linq;
 using QuareRix.Base.Scripts;
 using QuareRix.Base.Scripts.MetaMotion;
 using QuareRix.PVS;
+using QuareRix.Test.Scripts;
+using UnityEngine.EventSystems;
 using UnityEngine.PostProcessing;
 using UnityEngine;
 using UnityEngine.Video;
@@ -44,6 +46,9 @@ public static class Scenes
         Player.RegisterScene("empty product", () => new GameObject("Nothing"));
         Player.RegisterScene("views", Views);
         Player.RegisterScene("calibration", Calibration);
+        Player.RegisterScene("show", Show);
+        Player.RegisterScene("webcam", WebCam);
+        Player.RegisterScene("demo", Demo);
         Player.RegisterScene("dice", Dice);
         Player.RegisterScene("wall", () => Wall(false));
         Player.RegisterScene("wall replay", () => Wall(true));
@@ -59,7 +64,8 @@ public static class Scenes
     /// <summary>
     /// Keys, HTTP commands (port 8080, base URL "app"), a projector camera posed by the tracking
     /// server (127.0.0.1:1717), an RFID reader (or its TCP stand-in on port 23451; the screen goes
-    /// black 2 s after a tag is lost) and the object manager: 'n' steps through a
+    /// black 2 s after a tag is lost), the timelapse test (-test [timeScale]) and the object
+    /// manager: 'n' steps through a
     /// cube (tag "cube", plate 1; its lid is calibrated apart after Ctrl+F8), a sphere (tag
     /// "sphere", plate 2) and the bottle of the additive scene "product" (tag "bottle", plate 3).
     /// </summary>
@@ -75,6 +81,7 @@ public static class Scenes
         lProjector.AddComponent<Camera>();
         lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
 
+        new GameObject("Timelapse").AddComponent<TimelapseTest>();
         var lReader = new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
         lReader.m_enableBlackScreen = true;
         lReader.m_blackScreenDelay = 2f;
@@ -289,7 +296,7 @@ public static class Scenes
     public static void UnityScenes()
     {
         var lManager = new GameObject("Manager");
-        Object.DontDestroyOnLoad(lManager);
+        lManager.AddComponent<Rotorz.Games.DontDestroyOnLoad>();
         lManager.AddComponent<EventManagerObject>();
         lManager.AddComponent<KeyInputTrigger>();
         lManager.AddComponent<PhidgetsRFIDManagerTrigger>();
@@ -485,6 +492,70 @@ public static class Scenes
         new GameObject("Displays").AddComponent<ActivateMultiDisplay>().m_cameras = lCameras;
         Child(new GameObject("Operator").AddComponent<SceneDisabler>().transform, "Help");
         new GameObject("Frames").AddComponent<TargetFPS>().m_targetFrameRate = 30;
+    }
+
+    /// <summary>
+    /// The video show (VideoPlayerShaderMorphHandler): two screens play 4 s loops; at frame 30 both
+    /// pause while the dancer plays "Wave" (1 s; its animation event calls AnimationEnd), at frame
+    /// 60 they pause for a 500 ms countdown; each state shows the next of the objects A and B.
+    /// </summary>
+    public static void Show()
+    {
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        var lDancer = new GameObject("Dancer");
+        var lAnimator = lDancer.AddComponent<Animator>();
+        lDancer.AddComponent<AnimationEndTrigger>();
+        var lWave = new AnimationClip { name = "Wave" };
+        lWave.SetCurve("", typeof(Transform), "localEulerAngles.z", new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.5f, 30f), new Keyframe(1f, 0f)));
+        lWave.AddEvent(new AnimationEvent { time = 1f, functionName = "AnimationEnd" });
+        Player.SetAnimatorState(lAnimator, "Wave", lWave);
+
+        var lShow = new GameObject("Show");
+        foreach (string lName in new[] { "Screen1", "Screen2" })
+        {
+            MeshRenderer lScreen = Part(lShow.transform, lName, "Black");
+            var lPlayer = lScreen.gameObject.AddComponent<VideoPlayer>();
+            lPlayer.clip = Player.CreateVideoClip(lName + " loop", 120, 30);
+            lPlayer.isLooping = true;
+            lPlayer.targetMaterialRenderer = lScreen;
+        }
+        var lHandler = lShow.AddComponent<VideoPlayerShaderMorphHandler>();
+        lHandler.m_objects = new[] { Child(lShow.transform, "A"), Child(lShow.transform, "B") };
+        lHandler.m_videoFrameStates = new[]
+        {
+            new VideoPlayerShaderMorphHandler.VideoFrameStateInfo { m_frameNumber = 30, m_pause = true, m_animatorGameObject = lDancer, m_animationName = "Wave", m_changeObject = true },
+            new VideoPlayerShaderMorphHandler.VideoFrameStateInfo { m_frameNumber = 60, m_pause = true, m_duration = 500, m_changeObject = true },
+        };
+    }
+
+    /// <summary>
+    /// A live webcam (PlayWebCamLiveVideo, after 0.5 s) on the screen's texture, cropped as
+    /// WebCaptureSettings.xml says for the device (WebCamSettingsManagerAction, re-read when the file
+    /// changes); Ctrl+c switches between the cameras "Front Camera" and "Back Camera".
+    /// </summary>
+    public static void WebCam()
+    {
+        Player.WebCamDevices = new[] { "Front Camera", "Back Camera" };
+        new GameObject("EventManager").AddComponent<EventManagerObject>();
+        new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
+        MeshRenderer lScreen = Part(new GameObject("Wall").transform, "Screen", "Black");
+        var lLive = lScreen.gameObject.AddComponent<PlayWebCamLiveVideo>();
+        lLive.m_textureName = "_MainTex";
+        lLive.m_delayBeforePlayback = 0.5f;
+        new GameObject("WebCams").AddComponent<WebCamSettingsManagerAction>().m_liveVideoTextures = new[] { lLive };
+    }
+
+    /// <summary>
+    /// The demo loader: V plays ../video.mp4 and I shows image.jpg on the screen's material; the
+    /// pointer (":point Panel", ":point") enters and leaves the UI panel (MouseInputUIBlocker).
+    /// </summary>
+    public static void Demo()
+    {
+        MeshRenderer lScreen = Part(new GameObject("Wall").transform, "Screen", "Black");
+        new GameObject("Loader").AddComponent<DemoVideoLoader>().m_videoMaterial = lScreen.sharedMaterial;
+        new GameObject("Panel").AddComponent<MouseInputUIBlocker>();
+        new GameObject("Showcase").AddComponent<DemoBehaviour>();
+        new GameObject("Editor").AddComponent<EditorFullscreenBehaviour>();
     }
 
     /// <summary>

@@ -24,11 +24,12 @@ public class VideoPlayerShaderMorphHandler : AMonoBehaviourAction
 	private VideoPlayer								m_masterVideoPlayer;
 	private AnimationEndActionImpl					m_action									= new AnimationEndActionImpl();
     /// <summary>
-    /// Named handles are shared across processes, and being static, across all instances in this
-    /// one. AutoReset means each Set releases only one wait.
+    /// Each use opens the named handle, shared across processes and all instances. AutoReset means
+    /// each Set releases only one wait. Named handles exist on Windows only, so they are opened
+    /// only when the handshake runs.
     /// </summary>
-    private static EventWaitHandle                  m_slaveWaitHandle                           = new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Slave");
-    private static EventWaitHandle                  m_masterWaitHandle                          = new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Master");
+    private static EventWaitHandle                  m_slaveWaitHandle                           => new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Slave");
+    private static EventWaitHandle                  m_masterWaitHandle                          => new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Master");
 
     [XmlArray("states")]
     public VideoFrameStateInfo[] 					m_videoFrameStates;

@@ -190,6 +190,7 @@ public class WebCamSettingsManagerAction : AMonoBehaviourAction
                     m_allDevicesSettings = obj as XmlAllDevicesSettings;
                 }
                 m_settingsFileLastWriteTimeStored = lWriteTime;
+                m_currentDeviceSettings = m_allDevicesSettings?.Settings?.FirstOrDefault(s => s.DeviceName == m_currentDeviceSettings.DeviceName) ?? m_currentDeviceSettings;
 
                 foreach (var lLiveVideoTexture in m_liveVideoTextures)
                 {

@@ -205,6 +205,8 @@ namespace UnityEngine.StandIn
         static partial void ResetDevices()
         {
             DisplayCount = 1;
+            WebCamDevices = new string[0];
+            s_pointed = null;
             GUILayout.s_pending.Clear();
             GUILayout.s_lastFrame.Clear();
             RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f, 1f);

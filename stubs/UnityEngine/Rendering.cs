@@ -115,7 +115,7 @@ namespace UnityEngine
             return new Color(lSums[0] / lCount, lSums[1] / lCount, lSums[2] / lCount, lSums[3] / lCount);
         }
 
-        internal string Describe()
+        internal virtual string Describe()
         {
             return string.Format("{0} {1}x{2} average {3}", string.IsNullOrEmpty(name) ? GetType().Name : name, m_width, m_height, Average());
         }

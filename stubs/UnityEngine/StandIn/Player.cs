@@ -749,6 +749,7 @@ namespace UnityEngine.StandIn
                 SendToAll("Update", b => b.m_started && b.isActiveAndEnabled);
                 UpdateVideos();
                 RunCoroutines(k_phaseUpdate);
+                UpdateAnimators();
                 SendToAll("LateUpdate", b => b.m_started && b.isActiveAndEnabled);
                 ProcessDestroys();
                 Render();
@@ -769,6 +770,8 @@ namespace UnityEngine.StandIn
         static partial void Render();
 
         static partial void UpdateVideos();
+
+        static partial void UpdateAnimators();
 
         static partial void DrawGui();
 

@@ -66,11 +66,11 @@ namespace QuareRix.Base.Scripts.Common
         }
 
         /// <summary>
-        /// "/Root/Child/Object"
+        /// "/Root/Child/Object"; empty for no object.
         /// </summary>
         public static string GetGameObjectFullPath(GameObject _object)
         {
-            return "/" + GetGameObjectPath(_object, null);
+            return _object == null ? string.Empty : "/" + GetGameObjectPath(_object, null);
         }
 
         /// <summary>
