@@ -145,7 +145,7 @@ public class RfidTests : StandInTest
         Assert.Empty(Tags(2));
         Settle(20);
         Assert.Equal(new[] { "Swatch_gent_c_01" }, Tags(2));
-        Assert.True(Player.StepUntil(() => Tags(0).Length > 0));
+        Assert.True(Player.StepUntil(() => { Hardware.Flush(); return Tags(0).Length > 0; }));
         Settle(2);
         Assert.Equal("Swatch_gent_df_01§Swatch_gent_c_01", Tags(0).Last());
         Assert.True(GameObject.Find("Objects/Pair").activeSelf);

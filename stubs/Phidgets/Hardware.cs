@@ -32,7 +32,14 @@ namespace Phidgets.StandIn
             {
                 foreach (Action lEvent in s_events.GetConsumingEnumerable())
                 {
-                    lEvent();
+                    try
+                    {
+                        lEvent();
+                    }
+                    catch (Exception lException)
+                    {
+                        Console.Error.WriteLine("Exception in a Phidgets event handler: " + lException);
+                    }
                 }
             }) { IsBackground = true, Name = "Phidgets events" }.Start();
         }

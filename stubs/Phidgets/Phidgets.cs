@@ -102,9 +102,11 @@ namespace Phidgets
                 }
                 lock (Hardware.s_lock)
                 {
-                    if (m_antenna != value && m_device.m_tag != null)
+                    string lTag = m_device.m_tag;
+                    RFIDTagProtocol lProtocol = m_device.m_protocol;
+                    if (m_antenna != value && lTag != null)
                     {
-                        Hardware.Post(value ? (Action)(() => RaiseTag(m_device.m_tag, m_device.m_protocol)) : () => RaiseTagLost(m_device.m_tag, m_device.m_protocol));
+                        Hardware.Post(value ? (Action)(() => RaiseTag(lTag, lProtocol)) : () => RaiseTagLost(lTag, lProtocol));
                     }
                     m_antenna = value;
                 }
