@@ -105,10 +105,14 @@ public class RfidTests : StandInTest
         int lPort = FreePort();
         var lExample = new ExampleProcess("installation --rfid-tag sphere", ("RFID_SOCKET_PORT", lPort.ToString()),
             ("EXAMPLE_HTTP_PORT", FreePort().ToString()), ("EXAMPLE_TRACKING_PORT", FreePort().ToString()));
-        System.Threading.Thread.Sleep(2000);
         foreach (string lMessage in new[] { "RFID.RFIDTagProtocol.PHIDGETS:NewTag:cube", "EM4100:NewTag:bottle", "bad message" })
         {
-            using (var lClient = new TcpClient("127.0.0.1", lPort))
+            TcpClient lClient = null;
+            Assert.True(System.Threading.SpinWait.SpinUntil(() =>
+            {
+                try { lClient = new TcpClient("127.0.0.1", lPort); return true; } catch (SocketException) { System.Threading.Thread.Sleep(100); return false; }
+            }, 20000));
+            using (lClient)
             {
                 lClient.GetStream().Write(Encoding.UTF8.GetBytes(lMessage));
             }
@@ -224,6 +228,6 @@ public class RfidTests : StandInTest
 
     private static bool SpinWaitFile(string _file, int _lines)
     {
-        return System.Threading.SpinWait.SpinUntil(() => File.Exists(_file) && File.ReadAllLines(_file).Length >= _lines, 5000);
+        return System.Threading.SpinWait.SpinUntil(() => File.Exists(_file) && File.ReadAllLines(_file).Length >= _lines, 15000);
     }
 }
