@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
-using System.Threading;
 using QuareRix.Base.Scripts.Common;
 using UnityEngine;
 
@@ -62,35 +61,7 @@ namespace QuareRix.PVS
         private void OnEnable()
         {
             InitializeServerPort();
-            try
-            {
-                m_listener = new HttpListener();
-                m_listener.Prefixes.Add(string.Format("http://*:{0}/", m_port));
-                m_listener.Start();
-            }
-            catch (Exception lException)
-            {
-                Debug.LogErrorFormat("HTTP server could not listen on port {0}: {1}", m_port, lException.Message);
-                m_listener = null;
-                return;
-            }
-
-            HttpListener lListener = m_listener;
-            new Thread(() =>
-            {
-                while (lListener.IsListening)
-                {
-                    try
-                    {
-                        m_requests.Enqueue(lListener.GetContext());
-                    }
-                    catch (Exception)
-                    {
-                        break;
-                    }
-                }
-            }) { IsBackground = true, Name = "HTTP server" }.Start();
-            Debug.LogFormat("HTTP server on port {0}", m_port);
+            m_listener = HttpListenerThread.Start(m_port, "HTTP server", m_requests.Enqueue);
         }
 
         private void OnDisable()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
-using System.Threading;
 using QuareRix.Base.Scripts.Common;
 using UnityEngine;
 
@@ -66,22 +65,7 @@ namespace QuareRix.Base.Scripts
 
 		private void StartListener()
 		{
-			try
-			{
-				m_listener = new HttpListener();
-				m_listener.Prefixes.Add(string.Format("http://*:{0}/", m_port));
-				m_listener.Start();
-			}
-			catch (Exception _e)
-			{
-				Debug.LogErrorFormat("HTTP command listener could not listen on port {0}: {1}", m_port, _e.Message);
-				m_listener = null;
-				return;
-			}
-
-			HttpListener _listener = m_listener;
-			new Thread(() => Listen(_listener)) { IsBackground = true, Name = "HTTP command listener" }.Start();
-			Debug.LogFormat("HTTP command listener on port {0}", m_port);
+			m_listener = HttpListenerThread.Start(m_port, "HTTP command listener", Respond);
 		}
 
 		private void StopListener()
@@ -93,35 +77,25 @@ namespace QuareRix.Base.Scripts
 			}
 		}
 
-		private void Listen(HttpListener _listener)
+		/// <summary>
+		/// On the listener thread: queues the command and writes the response body.
+		/// </summary>
+		private void Respond(HttpListenerContext _context)
 		{
-			while (_listener.IsListening)
+			try
 			{
-				HttpListenerContext _context;
-				try
-				{
-					_context = _listener.GetContext();
-				}
-				catch (Exception)
-				{
-					break;
-				}
+				string _rawUrl = _context.Request.RawUrl;
+				m_commands.Enqueue(_rawUrl.Replace('/', ':'));
 
-				try
-				{
-					string _rawUrl = _context.Request.RawUrl;
-					m_commands.Enqueue(_rawUrl.Replace('/', ':'));
-
-					byte[] _body = Encoding.UTF8.GetBytes(GetResponseString(_rawUrl) ?? string.Empty);
-					_context.Response.ContentType = "text/plain; charset=utf-8";
-					_context.Response.ContentLength64 = _body.Length;
-					_context.Response.OutputStream.Write(_body, 0, _body.Length);
-					_context.Response.Close();
-				}
-				catch (Exception _e)
-				{
-					Debug.LogErrorFormat("HTTP command listener: {0}", _e.Message);
-				}
+				byte[] _body = Encoding.UTF8.GetBytes(GetResponseString(_rawUrl) ?? string.Empty);
+				_context.Response.ContentType = "text/plain; charset=utf-8";
+				_context.Response.ContentLength64 = _body.Length;
+				_context.Response.OutputStream.Write(_body, 0, _body.Length);
+				_context.Response.Close();
+			}
+			catch (Exception _e)
+			{
+				Debug.LogErrorFormat("HTTP command listener: {0}", _e.Message);
 			}
 		}
 	}
