@@ -24,12 +24,14 @@ public class VideoPlayerShaderMorphHandler : AMonoBehaviourAction
 	private VideoPlayer								m_masterVideoPlayer;
 	private AnimationEndActionImpl					m_action									= new AnimationEndActionImpl();
     /// <summary>
-    /// Each use opens the named handle, shared across processes and all instances. AutoReset means
-    /// each Set releases only one wait. Named handles exist on Windows only, so they are opened
-    /// only when the handshake runs.
+    /// Named handles are shared across processes, and being static, across all instances in this
+    /// one. AutoReset means each Set releases only one wait. Named handles exist on Windows only,
+    /// so they are opened on first use, when the handshake runs.
     /// </summary>
-    private static EventWaitHandle                  m_slaveWaitHandle                           => new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Slave");
-    private static EventWaitHandle                  m_masterWaitHandle                          => new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Master");
+    private static EventWaitHandle                  m_slaveWaitHandleOpened;
+    private static EventWaitHandle                  m_masterWaitHandleOpened;
+    private static EventWaitHandle                  m_slaveWaitHandle                           => m_slaveWaitHandleOpened ??= new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Slave");
+    private static EventWaitHandle                  m_masterWaitHandle                          => m_masterWaitHandleOpened ??= new EventWaitHandle(false, EventResetMode.AutoReset, "QuareRix.Ixrovel_Football.Master");
 
     [XmlArray("states")]
     public VideoFrameStateInfo[] 					m_videoFrameStates;

@@ -338,11 +338,6 @@ namespace UnityEngine
             return new Vector4(this[0, _index], this[1, _index], this[2, _index], this[3, _index]);
         }
 
-        public Vector4 GetRow(int _index)
-        {
-            return new Vector4(this[_index, 0], this[_index, 1], this[_index, 2], this[_index, 3]);
-        }
-
         public void SetColumn(int _index, Vector4 _column)
         {
             for (int i = 0; i < 4; i++)
@@ -410,19 +405,6 @@ namespace UnityEngine
                 m00 * _v.x + m01 * _v.y + m02 * _v.z,
                 m10 * _v.x + m11 * _v.y + m12 * _v.z,
                 m20 * _v.x + m21 * _v.y + m22 * _v.z);
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 lResult = new Matrix4x4();
-                for (int i = 0; i < 16; i++)
-                {
-                    lResult[i / 4, i % 4] = this[i % 4, i / 4];
-                }
-                return lResult;
-            }
         }
 
         /// <summary>
@@ -561,7 +543,6 @@ namespace UnityEngine
         public static float Ceil(float _f) { return (float)Math.Ceiling(_f); }
         public static float Round(float _f) { return (float)Math.Round(_f); }
         public static int FloorToInt(float _f) { return (int)Math.Floor(_f); }
-        public static int RoundToInt(float _f) { return (int)Math.Round(_f); }
         public static float Max(float _a, float _b) { return _a > _b ? _a : _b; }
         public static int Max(int _a, int _b) { return _a > _b ? _a : _b; }
         public static float Min(float _a, float _b) { return _a < _b ? _a : _b; }

@@ -31,11 +31,6 @@ namespace UnityEngine
             set { m_name = value; }
         }
 
-        public int GetInstanceID()
-        {
-            return m_instanceId;
-        }
-
         private static bool IsNull(Object _object)
         {
             return ReferenceEquals(_object, null) || _object.m_destroyed;
@@ -370,16 +365,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine _routine)
         {
             Player.StopCoroutine(this, _routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            Player.StopCoroutine(this, null);
-        }
-
-        public static void print(object _message)
-        {
-            Debug.Log(_message);
         }
     }
 

@@ -326,7 +326,6 @@ namespace UnityEngine
         public void SetFloat(string _name, float _value) { m_properties[_name] = _value; }
         public float GetFloat(string _name) { return Get<float>(_name); }
         public void SetInt(string _name, int _value) { m_properties[_name] = (float)_value; }
-        public int GetInt(string _name) { return (int)Get<float>(_name); }
         public void SetColor(string _name, Color _value) { m_properties[_name] = _value; }
         public Color GetColor(string _name) { return Get<Color>(_name); }
         public void SetTexture(string _name, Texture _value) { m_properties[_name] = _value; }
@@ -356,12 +355,6 @@ namespace UnityEngine
         {
             get { return m_materials.Length > 0 ? m_materials[0] : null; }
             set { m_materials = new[] { value }; m_instanced = false; }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])m_materials.Clone(); }
-            set { m_materials = (Material[])value.Clone(); m_instanced = false; }
         }
 
         /// <summary>

@@ -46,14 +46,12 @@ namespace UnityEngine
         internal static readonly Queue<Frame> s_queue = new Queue<Frame>();
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_pressedOnly = new HashSet<KeyCode>();
 
         public static string inputString { get; private set; } = string.Empty;
 
         public static bool GetKey(KeyCode _key) { return s_held.Contains(_key); }
         public static bool GetKeyDown(KeyCode _key) { return s_down.Contains(_key); }
-        public static bool GetKeyUp(KeyCode _key) { return s_up.Contains(_key); }
 
         /// <summary>
         /// The key that a typed character presses, as on a keyboard.
@@ -69,12 +67,7 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             s_down.Clear();
-            s_up.Clear();
-            foreach (KeyCode lKey in s_pressedOnly)
-            {
-                s_held.Remove(lKey);
-                s_up.Add(lKey);
-            }
+            s_held.ExceptWith(s_pressedOnly);
             s_pressedOnly.Clear();
             inputString = string.Empty;
             if (s_queue.Count == 0)
@@ -82,11 +75,7 @@ namespace UnityEngine
                 return;
             }
             Frame lFrame = s_queue.Dequeue();
-            foreach (KeyCode lKey in lFrame.m_release)
-            {
-                s_held.Remove(lKey);
-                s_up.Add(lKey);
-            }
+            s_held.ExceptWith(lFrame.m_release);
             foreach (KeyCode lKey in lFrame.m_hold.Where(s_held.Add))
             {
                 s_down.Add(lKey);
@@ -107,7 +96,6 @@ namespace UnityEngine
             s_queue.Clear();
             s_held.Clear();
             s_down.Clear();
-            s_up.Clear();
             s_pressedOnly.Clear();
             inputString = string.Empty;
         }
@@ -160,7 +148,6 @@ namespace UnityEngine
 
         public static string streamingAssetsPath { get { return dataPath + "/StreamingAssets"; } }
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
         public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit()

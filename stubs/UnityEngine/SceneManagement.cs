@@ -9,7 +9,6 @@ namespace UnityEngine.SceneManagement
     {
         public int m_handle;
         public string m_name;
-        public int m_buildIndex;
         public bool m_loaded;
         public bool m_unloaded;
     }
@@ -30,7 +29,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name { get { return m_data?.m_name; } }
-        public int buildIndex { get { return m_data == null ? -1 : m_data.m_buildIndex; } }
         public int handle { get { return m_data == null ? 0 : m_data.m_handle; } }
         public bool isLoaded { get { return IsValid() && m_data.m_loaded; } }
 

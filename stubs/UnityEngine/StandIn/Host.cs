@@ -26,11 +26,6 @@ namespace UnityEngine.StandIn
             Enqueue().m_chars = _text;
         }
 
-        public static void Press(KeyCode _key)
-        {
-            Enqueue().m_press.Add(_key);
-        }
-
         public static void Hold(KeyCode _key)
         {
             Enqueue().m_hold.Add(_key);

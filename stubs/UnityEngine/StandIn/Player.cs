@@ -35,7 +35,7 @@ namespace UnityEngine.StandIn
 
         internal static readonly List<SceneData> LoadedScenes = new List<SceneData>();
         internal static SceneData ActiveScene;
-        internal static SceneData DontDestroyOnLoadScene = new SceneData { m_name = "DontDestroyOnLoad", m_loaded = true, m_buildIndex = -1 };
+        internal static SceneData DontDestroyOnLoadScene = new SceneData { m_name = "DontDestroyOnLoad", m_loaded = true };
 
         /// <summary>
         /// Set by Application.Quit(); Run stops after the frame.
@@ -667,7 +667,7 @@ namespace UnityEngine.StandIn
                 LoadedScenes.Clear();
                 ActiveScene = null;
             }
-            var lScene = new SceneData { m_handle = ++s_nextSceneHandle, m_name = _name, m_buildIndex = lIndex };
+            var lScene = new SceneData { m_handle = ++s_nextSceneHandle, m_name = _name };
             LoadedScenes.Add(lScene);
             ActiveScene = ActiveScene ?? lScene;
             s_buildingScene = lScene;
@@ -849,7 +849,7 @@ namespace UnityEngine.StandIn
             s_builders.Clear();
             LoadedScenes.Clear();
             ActiveScene = null;
-            DontDestroyOnLoadScene = new SceneData { m_name = "DontDestroyOnLoad", m_loaded = true, m_buildIndex = -1 };
+            DontDestroyOnLoadScene = new SceneData { m_name = "DontDestroyOnLoad", m_loaded = true };
             lock (s_assets)
             {
                 s_assets.Clear();
