@@ -30,13 +30,11 @@ namespace UnityEngine
         {
             deviceName = string.IsNullOrEmpty(_deviceName) ? s_devices.FirstOrDefault() ?? string.Empty : _deviceName;
             name = "webcam " + deviceName;
-            requestedFPS = _fps;
             Resize(_width > 0 ? _width : 640, _height > 0 ? _height : 480);
         }
 
         public static WebCamDevice[] devices { get { return s_devices.Select(n => new WebCamDevice { name = n }).ToArray(); } }
         public string deviceName { get; private set; }
-        public float requestedFPS { get; private set; }
         public bool isPlaying { get; private set; }
 
         public void Play()

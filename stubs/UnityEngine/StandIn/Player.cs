@@ -521,7 +521,7 @@ namespace UnityEngine.StandIn
 
         internal static void StopCoroutine(MonoBehaviour _owner, object _routine)
         {
-            StopCoroutines(c => c.m_owner == _owner && (_routine == null || c == _routine || c.m_routine == _routine));
+            StopCoroutines(c => c.m_owner == _owner && (c == _routine || c.m_routine == _routine));
         }
 
         private static void StopCoroutines(Func<Coroutine, bool> _filter)
@@ -612,7 +612,7 @@ namespace UnityEngine.StandIn
         // ---------------------------------------------------------------- scenes
 
         /// <summary>
-        /// Registers the code that builds a scene; the build index is the registration order.
+        /// Registers the code that builds a scene.
         /// </summary>
         public static void RegisterScene(string _name, System.Action _build)
         {
@@ -729,7 +729,6 @@ namespace UnityEngine.StandIn
                 float lDelta = FrameTime ?? (Time.frameCount == 0 ? 0.02f : (float)Math.Min(lNow - s_lastFrameTime, 0.3333));
                 s_lastFrameTime = lNow;
                 Time.frameCount++;
-                Time.unscaledDeltaTime = lDelta;
                 Time.deltaTime = lDelta * Time.timeScale;
                 Time.time += Time.deltaTime;
                 s_unscaledTime += lDelta;
