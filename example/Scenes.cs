@@ -247,7 +247,8 @@ public static class Scenes
 
     /// <summary>
     /// The older object manager (SceneManagerTriggerAction): tags "cube" and "sphere" (from the RFID
-    /// socket, or keys) or 'n' pick the object; x/X.. u/U.. a/A.. nudge it and save PlayerPrefs.xml.
+    /// socket, or keys), plates 1 and 2 (from the tracking server, as in Installation) or 'n' pick
+    /// the object; x/X.. u/U.. a/A.. nudge it and save PlayerPrefs.xml.
     /// objects.xml, when present, replaces the list.
     /// </summary>
     public static void Legacy()
@@ -255,6 +256,9 @@ public static class Scenes
         new GameObject("EventManager").AddComponent<EventManagerObject>();
         new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
         new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
+        var lProjector = new GameObject("Projector");
+        lProjector.AddComponent<Camera>();
+        lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
         var lManager = new GameObject("Objects").AddComponent<SceneManagerTriggerAction>();
         lManager.m_objectsFilename = "objects.xml";
         lManager.m_objectByTag = new[]

@@ -74,7 +74,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 			mr.material = new Material(mr.material);
 		}
 		// Removes "/name" from the full path, so the entries are the ancestor names only.
-		var gameObjectPath = Helpers.GetGameObjectFullPath(gameObject).Replace("/"+name,string.Empty).Split('/');
+		var gameObjectPath = Helpers.GetGameObjectFullPath(gameObject).Replace("/"+name,string.Empty).TrimStart('/').Split('/');
 
 		// Adds each trailing run of ancestor names, from the last two up to all but the first. For
 		// ancestors A/B/C this adds "B/C", and the line after the loop adds "/A/B/C".

@@ -83,7 +83,9 @@ public class CalibrationTests : StandInTest
         StartAndShowCube();
 
         Assert.False(File.Exists("PlayerPrefs.xml"));
-        Assert.Contains("<Tx>4</Tx>", File.ReadAllText(PlayerPrefs("Cube")));
+        Assert.False(File.Exists(PlayerPrefs("Cube")));
+        Assert.Contains("<Tx>4</Tx>", File.ReadAllText(PlayerPrefs("Cube 1")));
+        Assert.Equal(new Vector3(4f, 0f, 0f), Cube.localPosition);
         Assert.Contains("<Ty>5</Ty>", File.ReadAllText(PlayerPrefs("Sphere")));
 
         Type("n");
@@ -92,5 +94,10 @@ public class CalibrationTests : StandInTest
         Assert.True(File.Exists(PlayerPrefs("Sphere 2")));
         Assert.Equal(new Vector3(0f, 0f, 2f), lSphere.localPosition);
         Assert.Equal(Vector3.one, lSphere.localScale);
+
+        Player.Reset();
+        Scenes.Register();
+        StartAndShowCube();
+        Assert.Equal(new Vector3(4f, 0f, 0f), Cube.localPosition);
     }
 }

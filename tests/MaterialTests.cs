@@ -60,14 +60,21 @@ public class MaterialTests : StandInTest
     }
 
     [Fact]
-    public void UnknownMeshParentOrMaterialChangesNothing()
+    public void UnknownMeshParentOrMaterialChangesNothingAndAFullParentPathReachesANestedProduct()
     {
+        GameObject lNested = Scenes.Child(Scenes.Child(new GameObject("Shop").transform, "Hall").transform, "Product");
+        lNested.AddComponent<ChangeMaterialAction>();
+        lNested.AddComponent<MaterialDefinitions>().m_materials.Add(new MaterialDefinitions.NamedMaterial { m_name = "Gold", m_material = Scenes.PartMaterial("Gold", Color.white) });
+        MeshRenderer lNestedCap = Scenes.Part(lNested.transform, "Cap", "Silver");
+        Frames(1);
         m_materials.SetMaterial("", "Lid", "Gold");
         m_materials.SetMaterial("Elsewhere", "Cap", "Gold");
         m_materials.SetMaterial("", "Cap", "Platinum");
+        m_materials.SetMaterial("/Shop/Hall", "Cap", "Gold");
         Frames(30);
         Assert.Equal("Silver (Instance)", Part("Cap").sharedMaterial.name);
         Assert.Null(Copy("Cap"));
+        Assert.Equal("Gold", lNestedCap.sharedMaterial.name);
     }
 
     [Fact]

@@ -99,7 +99,8 @@ public class ShowAndDeviceTests : StandInTest
         lExample.Output();
         Assert.True(File.Exists("Test/Timelapse/00-Cube/Projector-000.png"));
         Assert.True(File.Exists("Test/Timelapse/01-Sphere/Projector-000.png"));
-        Assert.Equal(2, Directory.GetDirectories("Test/Timelapse").Length);
+        Assert.True(File.Exists("Test/Timelapse/02-Bottle/Projector-000.png"));
+        Assert.Equal(3, Directory.GetDirectories("Test/Timelapse").Length);
         string lPage = File.ReadAllText("Test/Timelapse/Compare.html");
         Assert.StartsWith("<html><body/>", lPage);
         Assert.Contains("<img src=\"../../Test/Timelapse/00-Cube/Projector-000.png\" width=\"48%\"/>&nbsp;<img src=\"../../Reference/Test/Timelapse/00-Cube/Projector-000.png\"", lPage);

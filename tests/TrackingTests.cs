@@ -47,11 +47,14 @@ public class TrackingTests : StandInTest
         Frames(1);
     }
 
-    [Fact]
-    public void PlateNumbersPickTheObjectWhenTheyChange()
+    [Theory]
+    [InlineData("installation")]
+    [InlineData("legacy")]
+    public void PlateNumbersPickTheObjectWhenTheyChange(string _scene)
     {
         var lPlates = new Recorder(typeof(IPlateChangedTriggerData));
-        StartInstallation();
+        Player.Start(_scene);
+        Frames(1);
         Send("<trackableNumber>2</trackableNumber>");
         Send("<trackableNumber>2</trackableNumber>");
         Assert.True(GameObject.Find("Objects/Sphere").activeSelf);

@@ -50,6 +50,7 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_lastFrame = s_controls;
+            s_pending.Clear();
         }
 
         /// <summary>
@@ -171,7 +172,8 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>
-        /// Clicks a button or toggle in the next frame's IMGUI, by name (see GUILayout).
+        /// Clicks a button or toggle in the next frame's IMGUI, by name (see GUILayout); a click
+        /// that no control of that frame takes is dropped.
         /// </summary>
         public static void Click(string _name)
         {

@@ -380,6 +380,12 @@ namespace QuareRix.Base.Scripts
                 System.IO.File.Delete(brileTroPlayerPrefsFilename);
                 loadedBrileTroPrefs = true;
             }
+            // The legacy PlayerPrefs.xml was split into "<object name>.xml" files.
+            string migratedPlayerPrefsFilename = Path.Combine(FileManager.Instance.PlayerPrefsDirectory, String.Format(k_playerPrefsFileName, this.gameObject.name));
+            if (!System.IO.File.Exists(PlayerPrefsFileName) && System.IO.File.Exists(migratedPlayerPrefsFilename))
+            {
+                System.IO.File.Move(migratedPlayerPrefsFilename, PlayerPrefsFileName);
+            }
             XmlSerializer s = new XmlSerializer(typeof(XmlPlayerPrefs));
             if (System.IO.File.Exists(this.PlayerPrefsFileName))
             {

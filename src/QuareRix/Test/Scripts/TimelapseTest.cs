@@ -116,7 +116,7 @@ namespace QuareRix.Test.Scripts
 			{
 				float _currentDate = Time.time;
 				
-				if (_currentDate - m_lastObjectChange > k_objectChangeInterval)
+				if (m_objectChangePending || _currentDate - m_lastObjectChange > k_objectChangeInterval)
 				{
 					m_lastObjectChange = _currentDate;
 
@@ -127,7 +127,18 @@ namespace QuareRix.Test.Scripts
 
 					if (m_sceneManager != null)
 					{
-						m_internalTrigger.TriggerNextObject();
+						if (!m_objectChangePending)
+						{
+							m_objectChangeFrom = m_sceneManager.ActiveObject;
+							m_internalTrigger.TriggerNextObject();
+						}
+						// A switch to an entry with a scene ends frames later, once that scene is
+						// loaded; until then the previous object is still the active one.
+						m_objectChangePending = m_sceneManager.ActiveObject == m_objectChangeFrom;
+						if (m_objectChangePending)
+						{
+							return;
+						}
 
 						string _objName = string.Empty;
 						// The run ends when an object repeats (the cycle has wrapped) or the count
@@ -188,6 +199,8 @@ namespace QuareRix.Test.Scripts
 		public int m_objCount;
 		const float k_objectChangeInterval = 120.0f;
 		private float m_lastObjectChange = 0.0f;
+		private bool m_objectChangePending = false;
+		private ObjectManagerBaseTriggerAction.TagObject m_objectChangeFrom = null;
 
 		const float k_screenshotInterval = 1.0f;
 		private float m_lastScreenShotDate = float.MaxValue;
