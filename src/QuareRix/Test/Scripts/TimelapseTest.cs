@@ -133,8 +133,10 @@ namespace QuareRix.Test.Scripts
 							m_internalTrigger.TriggerNextObject();
 						}
 						// A switch to an entry with a scene ends frames later, once that scene is
-						// loaded; until then the previous object is still the active one.
-						m_objectChangePending = m_sceneManager.ActiveObject == m_objectChangeFrom;
+						// loaded; until then the previous object is still the active one. A single
+						// entry's switch to itself ends at once.
+						m_objectChangePending = m_sceneManager.ActiveObject == m_objectChangeFrom
+							&& (m_objectChangeFrom == null || m_sceneManager.m_objectByTag.Length > 1);
 						if (m_objectChangePending)
 						{
 							return;
