@@ -77,9 +77,7 @@ public static class Scenes
         lHttp.m_baseURL = "app";
         lHttp.m_port = HttpPort;
 
-        var lProjector = new GameObject("Projector");
-        lProjector.AddComponent<Camera>();
-        lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+        TrackedCamera("Projector");
 
         new GameObject("Timelapse").AddComponent<TimelapseTest>();
         var lReader = new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
@@ -256,9 +254,7 @@ public static class Scenes
         new GameObject("EventManager").AddComponent<EventManagerObject>();
         new GameObject("Keyboard").AddComponent<KeyInputTrigger>();
         new GameObject("RFID").AddComponent<PhidgetsRFIDManagerTrigger>();
-        var lProjector = new GameObject("Projector");
-        lProjector.AddComponent<Camera>();
-        lProjector.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+        TrackedCamera("Projector");
         var lManager = new GameObject("Objects").AddComponent<SceneManagerTriggerAction>();
         lManager.m_objectsFilename = "objects.xml";
         lManager.m_objectByTag = new[]
@@ -475,8 +471,7 @@ public static class Scenes
         var lCameras = new List<Camera>();
         foreach (string lName in new[] { "MainCamera", "Projector1", "Projector2" })
         {
-            var lCamera = new GameObject(lName).AddComponent<Camera>();
-            lCamera.gameObject.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+            var lCamera = TrackedCamera(lName);
             if (lName == "MainCamera")
             {
                 lCamera.tag = "MainCamera";
@@ -580,6 +575,16 @@ public static class Scenes
         var lRenderer = lPart.AddComponent<MeshRenderer>();
         lRenderer.sharedMaterial = PartMaterial(_material, Color.white);
         return lRenderer;
+    }
+
+    /// <summary>
+    /// A camera posed by the tracking server (QuareRixClient on TrackingPort).
+    /// </summary>
+    public static Camera TrackedCamera(string _name)
+    {
+        var lCamera = new GameObject(_name).AddComponent<Camera>();
+        lCamera.gameObject.AddComponent<QuareRixClient>().m_connectionPort = TrackingPort;
+        return lCamera;
     }
 
     public static GameObject Child(Transform _parent, string _name)
