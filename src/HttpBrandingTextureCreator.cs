@@ -16,9 +16,12 @@ public class HttpBrandingTextureCreator : MonoBehaviour
 
     Dictionary<int, float> m_brandingTextureDisplayRemainingTimeSecondsByMeshId = new Dictionary<int, float>();
 
+    TcpListener m_server;
+
     void Start()
     {
         m_brandingTextureDisplayRemainingTimeSecondsByMeshId[0] = 0;
+        m_server = new TcpListener(IPAddress.Any, m_port);
 
         System.Threading.Thread lThread = new System.Threading.Thread(ListenerThreadStart);
         lThread.Start();
@@ -26,13 +29,13 @@ public class HttpBrandingTextureCreator : MonoBehaviour
 
     void ListenerThreadStart()
     {
-        TcpListener server = new TcpListener(IPAddress.Any, m_port);
+        TcpListener server = m_server;
         try
         {
             server.Start();
             int count = 0;
 
-            while (true)
+            while (m_server != null)
             {
                 try
                 {
@@ -102,7 +105,7 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                 if (m_brandingTextureDisplayRemainingTimeSecondsByMeshId[lMeshId] < 0)
                 {
                     Debug.LogFormat("Mesh: {0} - DISABLE", lMeshId);
-                    if (m_textureBrandingParts != null && m_textureBrandingParts[lMeshId] != null)
+                    if (m_textureBrandingParts != null && lMeshId >= 0 && lMeshId < m_textureBrandingParts.Length && m_textureBrandingParts[lMeshId] != null)
                     {
                         MeshRenderer l_meshRenderer = m_textureBrandingParts[lMeshId].GetComponent<MeshRenderer>();
                         var l_oldTexture = l_meshRenderer.material.GetTexture("_Branding_texture");
@@ -132,11 +135,11 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                         string[] lSplit = lActualButReadString.Split(new string[] { ":" }, System.StringSplitOptions.None);
                         if (lSplit.Length == 2)
                         {
-                            lParametersByName.Add(lSplit[0], lSplit[1]);
+                            lParametersByName[lSplit[0]] = lSplit[1];
                         }
                         else
                         {
-                            lParametersByName.Add(lActualButReadString, string.Empty);
+                            lParametersByName[lActualButReadString] = string.Empty;
                         }
 
                         if (lActualButReadString == "End:SP")
@@ -178,7 +181,7 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                     Texture2D lTexture = new Texture2D(1, 1);
                     lTexture.LoadImage(textureBytes);
 
-                    if (lMeshIdDecoded == 0 && m_textureBrandingParts.Length > lMeshIdDecoded && m_textureBrandingParts != null && m_textureBrandingParts[lMeshIdDecoded] != null)
+                    if (lMeshIdDecoded >= 0 && m_textureBrandingParts.Length > lMeshIdDecoded && m_textureBrandingParts != null && m_textureBrandingParts[lMeshIdDecoded] != null)
                     {
                         MeshRenderer l_meshRenderer = m_textureBrandingParts[lMeshIdDecoded].GetComponent<MeshRenderer>();
                         var l_oldTexture = l_meshRenderer.material.GetTexture("_Branding_texture");
@@ -186,7 +189,23 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                         Destroy(l_oldTexture);
                     }
                 }
+                else
+                {
+                    m_textureData.Dispose();
+                    m_textureData = null;
+                }
             }
+        }
+    }
+
+    void OnDestroy()
+    {
+        // Stopping the listener ends the accept it waits in, and with it the listener thread.
+        TcpListener lServer = m_server;
+        m_server = null;
+        if (lServer != null)
+        {
+            lServer.Stop();
         }
     }
 }

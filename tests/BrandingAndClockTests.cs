@@ -43,6 +43,12 @@ public class BrandingAndClockTests : StandInTest
         Assert.Equal(Color.red, ((Texture2D)Branding()).GetPixel(1, 1));
         Frames(40);
         Assert.Null(Branding());
+
+        UnityEngine.Object.Destroy(GameObject.Find("Branding"));
+        Frames(1);
+        var lListener = new TcpListener(System.Net.IPAddress.Any, Scenes.BrandingPort);
+        lListener.Start();
+        lListener.Stop();
     }
 
     [Fact]

@@ -44,6 +44,10 @@ public class HttpCommandTests : StandInTest
 
         Assert.Equal(new[] { "Relative Rotation Y 2.5 Cube 1", "Reset None None 0 " },
             lShifts.Of<IShiftXEventTriggerData>().Select(s => s.Action + " " + s.Type + " " + s.Axis + " " + s.Value + " " + s.Tag));
+
+        UseCommaCulture();
+        Assert.True(new URLQueryData("shiftx", "value=2.5").TryGetParameterValue("value", out float lValue));
+        Assert.Equal(2.5f, lValue);
     }
 
     [Fact]

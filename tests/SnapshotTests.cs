@@ -71,6 +71,8 @@ public class SnapshotTests : StandInTest
         (lStatus, lBody) = Snap("product=empty&width=10&height=10&format=jpg&partsconfig=" + k_parts);
         Assert.Equal(HttpStatusCode.InternalServerError, lStatus);
         Assert.Equal(new[] { "pvs", "empty product" }, Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name));
+        Assert.Equal(HttpStatusCode.OK, Snap("product=bottle&width=10&height=10&format=png&partsconfig=" + k_parts).Item1);
+        Assert.Equal(new[] { "pvs", "bottle product" }, Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -47,6 +48,7 @@ public abstract class StandInTest : IDisposable
 
     public virtual void Dispose()
     {
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Player.Reset();
         Phidgets.StandIn.Hardware.Reset();
         Player.FrameTime = null;
@@ -58,6 +60,16 @@ public abstract class StandInTest : IDisposable
         catch (IOException)
         {
         }
+    }
+
+    /// <summary>
+    /// Makes the comma the decimal separator of this thread's culture, as on many players' machines.
+    /// </summary>
+    protected static void UseCommaCulture()
+    {
+        var lCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        lCulture.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = lCulture;
     }
 
     protected static int FreePort()

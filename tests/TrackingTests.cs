@@ -66,6 +66,8 @@ public class TrackingTests : StandInTest
     [Fact]
     public void TranslationWithShiftsAndFlipPlaceTheCameraAsTheFormulasGive()
     {
+        // The server's numbers have a dot, whatever the separator of this machine's culture.
+        UseCommaCulture();
         StartInstallation();
         var lClient = Find<QuareRixClient>("Projector");
         lClient.m_positionShift = new Vector3(10, 0, 0);
@@ -154,7 +156,30 @@ public class TrackingTests : StandInTest
         m_client.GetStream().Write(lBytes, 0, lBytes.Length);
         Assert.True(SpinWait.SpinUntil(() => lConnection.getNextPose(out lPose, true), 5000));
         Assert.Equal("<opencv_storage>2</opencv_storage>", lPose);
+
+        // A pose that arrives in two reads is kept until its end comes.
+        m_client.GetStream().Write(Encoding.UTF8.GetBytes("<opencv_storage>3"));
+        Thread.Sleep(100);
+        Assert.False(lConnection.getNextPose(out lPose));
+        m_client.GetStream().Write(Encoding.UTF8.GetBytes("4</opencv_storage>"));
+        Assert.True(SpinWait.SpinUntil(() => lConnection.getNextPose(out lPose), 5000));
+        Assert.Equal("<opencv_storage>34</opencv_storage>", lPose);
         lConnection.closeSocket();
+    }
+
+    [Fact]
+    public void AConnectionThatFailedReadsNothingAndIsMadeLater()
+    {
+        int lPort = FreePort();
+        var lConnection = new TCPConnection { m_connectionHost = "127.0.0.1", m_connectionPort = lPort };
+        lConnection.setupSocket();
+        Assert.False(lConnection.getNextPose(out string lPose));
+        var lServer = new TcpListener(IPAddress.Loopback, lPort);
+        lServer.Start();
+        lConnection.maintainConnection();
+        Assert.True(lConnection.IsSocketReady);
+        lConnection.closeSocket();
+        lServer.Stop();
     }
 
     [Fact]

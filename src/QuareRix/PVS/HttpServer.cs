@@ -125,9 +125,13 @@ namespace QuareRix.PVS
                     // first unload current scene if needed
                     if (lIsInitialized)
                     {
-                        // Frees the snap taker's memory before its scene is unloaded.
+                        // Frees the snap taker's memory, if the scene has one, before its scene is
+                        // unloaded.
                         SnapTaker lSnapTaker = Resources.FindObjectsOfTypeAll<SnapTaker>().FirstOrDefault();
-                        lSnapTaker.FreeMemory();
+                        if (lSnapTaker != null)
+                        {
+                            lSnapTaker.FreeMemory();
+                        }
                         AsyncOperation lSceneUnload = SceneManager.UnloadSceneAsync(lCurrentProductScene);
                         while (!lSceneUnload.isDone) yield return null;
 

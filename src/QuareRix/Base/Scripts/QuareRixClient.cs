@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using QuareRix.Base.Scripts.Common;
@@ -129,8 +130,8 @@ namespace QuareRix.Base.Scripts
                 }
                 catch (XmlException xmlEx)
                 {
-                    Debug.LogWarningFormat("Error parsing XML data: \n" + data);
-                    Debug.LogWarningFormat("Error description: " + xmlEx);
+                    Debug.LogWarningFormat("Error parsing XML data: \n{0}", data);
+                    Debug.LogWarningFormat("Error description: {0}", xmlEx);
                     return;
                 }
 
@@ -174,7 +175,7 @@ namespace QuareRix.Base.Scripts
                                         // 1, and so on; j = 6 lands at [1, 2]. Fewer than 16
                                         // numbers leave the remaining cells from the previous
                                         // message, and extra numbers are ignored.
-                                        m_modelviewMatrix[j / 4, j % 4] = float.Parse(nums[j]);
+                                        m_modelviewMatrix[j / 4, j % 4] = float.Parse(nums[j], CultureInfo.InvariantCulture);
                                     }
                                 }
                             }
@@ -194,7 +195,7 @@ namespace QuareRix.Base.Scripts
                                         StringSplitOptions.RemoveEmptyEntries);
                                     for (int j = 0; j < nums.Length && j < 16; j++)
                                     {
-                                        m_modelviewMatrixForUnity[j / 4, j % 4] = float.Parse(nums[j]);
+                                        m_modelviewMatrixForUnity[j / 4, j % 4] = float.Parse(nums[j], CultureInfo.InvariantCulture);
                                     }
                                 }
                             }
@@ -210,7 +211,7 @@ namespace QuareRix.Base.Scripts
                                         StringSplitOptions.RemoveEmptyEntries);
                                     for (int j = 0; j < nums.Length && j < 16; j++)
                                     {
-                                        m_projectionMatrix[j / 4, j % 4] = float.Parse(nums[j]);
+                                        m_projectionMatrix[j / 4, j % 4] = float.Parse(nums[j], CultureInfo.InvariantCulture);
                                     }
                                 }
                             }

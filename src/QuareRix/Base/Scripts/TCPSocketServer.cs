@@ -73,7 +73,7 @@ public class TCPSocketServer
 
 	private void ListenerThreadStart()
 	{
-		TcpListener s_listener = new TcpListener(IPAddress.Any, this.Port);
+		TcpListener s_listener = new TcpListener(IPAddress.Loopback, this.Port);
 		try
 		{
 			s_listener.Start();
@@ -95,11 +95,15 @@ public class TCPSocketServer
 							ms.Write(bytes, 0, read);
 						}
 
-                        lock(this.m_lock)
+                        // The terminate message that Stop sends is not data.
+                        if(this.Running)
                         {
-                            if(this.m_data != null)
-                            UnityEngine.Debug.LogError("TextureData Must be NULL");
-                            this.m_data = ms;
+                            lock(this.m_lock)
+                            {
+                                if(this.m_data != null)
+                                UnityEngine.Debug.LogError("TextureData Must be NULL");
+                                this.m_data = ms;
+                            }
                         }
 					}
 
@@ -112,9 +116,9 @@ public class TCPSocketServer
 			}
 
 		}
-		catch
+		catch(Exception e)
 		{
-			/* Could get the socket close exception... */
+			UnityEngine.Debug.LogErrorFormat("Socket server on port {0} stopped: {1}", this.Port, e.Message);
 		}
 		finally
 		{

@@ -82,22 +82,22 @@ namespace QuareRix.Base.Scripts.Common
         /// </summary>
         public bool readSocket()
         {
-            // Throws if setupSocket never succeeded, because m_stream is still null.
-            if (m_stream.DataAvailable)
+            // Nothing is read until setupSocket has succeeded.
+            if (m_socketReady && m_stream.DataAvailable)
             {
                 // Get the buffer size for our stream, create an array with that size
                 int bufferSize = m_socket.SendBufferSize;
-                // The buffer size is taken from the send buffer setting. The whole buffer is
-                // decoded, not just the bytes actually read, so a short read also appends trailing
-                // NUL characters.
+                // The buffer size is taken from the send buffer setting. Only the bytes actually
+                // read are decoded.
                 byte[] bytes = new byte[bufferSize];
 
                 // Read the buffersize worth of data (or less) into bytes, which will
                 // serve as an output
-                if (m_stream.Read(bytes, 0, bytes.Length) >= 0)
+                int read = m_stream.Read(bytes, 0, bytes.Length);
+                if (read >= 0)
                 {
                     // Append the recieved bytes to our recievedData string
-                    m_receivedData += Encoding.UTF8.GetString(bytes);
+                    m_receivedData += Encoding.UTF8.GetString(bytes, 0, read);
                     return true;
                 }
                 Debug.Log("No data received by socket");
@@ -143,8 +143,8 @@ namespace QuareRix.Base.Scripts.Common
                 return true;
             }
 
-            // No valid pose found
-            m_receivedData = "";
+            // No valid pose found: a started but unfinished pose is kept for the next read
+            m_receivedData = _startIndex != -1 ? m_receivedData.Substring(_startIndex) : "";
             readSocket();
             return false;
         }
@@ -168,9 +168,9 @@ namespace QuareRix.Base.Scripts.Common
         /// </summary>
         public void maintainConnection()
         {
-            // Rebuilds the connection only when the stream can no longer read. The old client is
-            // not closed first.
-            if (!m_stream.CanRead)
+            // Rebuilds the connection when it was never made or the stream can no longer read. The
+            // old client is not closed first.
+            if (m_stream == null || !m_stream.CanRead)
             {
                 setupSocket();
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -72,7 +73,7 @@ namespace QuareRix.Base.Scripts.Common
             _value = 0;
             string _stringValue;
             if (m_parameters.TryGetValue(_parameterName, out _stringValue)
-                && float.TryParse(_stringValue, out _value))
+                && float.TryParse(_stringValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _value))
             {
                 _result = true;
             }
@@ -85,7 +86,7 @@ namespace QuareRix.Base.Scripts.Common
             _value = 0;
             string _stringValue;
             if (m_parameters.TryGetValue(_parameterName, out _stringValue)
-                && double.TryParse(_stringValue, out _value))
+                && double.TryParse(_stringValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _value))
             {
                 _result = true;
             }

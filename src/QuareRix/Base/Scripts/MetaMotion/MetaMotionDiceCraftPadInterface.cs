@@ -74,8 +74,8 @@ namespace QuareRix.Base.Scripts.MetaMotion
                 var lFacesParsed = (JSONArray)JSON.Parse(lReader.ReadToEnd());
                 for (int i = 0; i < lFacesParsed.Count; ++i)
                 {
-                    // Add throws if a face appears twice in the file.
-                    m_faceTagCorrespondences.Add(lFacesParsed[i]["face"].Value, lFacesParsed[i]["tag"].Value);
+                    // A face that appears twice in the file takes its last tag.
+                    m_faceTagCorrespondences[lFacesParsed[i]["face"].Value] = lFacesParsed[i]["tag"].Value;
                 }
             }
 

@@ -128,7 +128,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
 				}
 				else
 				{
-					currentScale -= m_scaleStep;
+					currentScale = Mathf.Max(currentScale - m_scaleStep, 0f);
 					m_object.transform.localScale = new Vector3(currentScale, currentScale, currentScale);
 				}
 			}
