@@ -283,10 +283,14 @@ public class CalibrationGUI : MonoBehaviour
 
         // The text field round-trips through k_floatPrecisionFormat on every drawn frame, so the
         // stored value is rounded to four decimals while the panel is shown. For example, 0.00005
-        // comes back as 0.0001. Text that fails to parse, such as an empty field, leaves newValue
-        // at 0. Formatting and parsing both use the current culture, so "1,32" reads back
-        // correctly where that is the separator.
-        float.TryParse(GUILayout.TextField(string.Format(k_floatPrecisionFormat, newValue)), out newValue);
+        // comes back as 0.0001. Text that fails to parse, such as an empty field, keeps the value.
+        // Formatting and parsing both use the current culture, so "1,32" reads back correctly
+        // where that is the separator.
+        float parsedValue;
+        if (float.TryParse(GUILayout.TextField(string.Format(k_floatPrecisionFormat, newValue)), out parsedValue))
+        {
+            newValue = parsedValue;
+        }
 
         // Because of the else-if, a frame applies at most one step. The step is added after the
         // typed text has been parsed.
@@ -550,8 +554,12 @@ public class CalibrationGUI : MonoBehaviour
         {
             foreach (var bmg in m_blendMaskGenerator)
             {
-                // Mask files are keyed by scene name, so each scene keeps its own set.
-                bmg.m_screenshotName = CurrentScene.Scene.name;
+                // Mask files are keyed by scene name, so each scene keeps its own set; before any
+                // scene is picked the generator's own name is used.
+                if (CurrentScene != null && CurrentScene.Scene != null)
+                {
+                    bmg.m_screenshotName = CurrentScene.Scene.name;
+                }
                 bmg.SaveCurrentBlendMask();
             }
         }
@@ -560,7 +568,10 @@ public class CalibrationGUI : MonoBehaviour
         {
             foreach (var bmg in m_blendMaskGenerator)
             {
-                bmg.m_screenshotName = CurrentScene.Scene.name;
+                if (CurrentScene != null && CurrentScene.Scene != null)
+                {
+                    bmg.m_screenshotName = CurrentScene.Scene.name;
+                }
                 bmg.LoadBlendMask();
             }
         }
@@ -693,6 +704,8 @@ public class CalibrationGUI : MonoBehaviour
                 if (!sceneIsOn)
                 {
                     LoadScene(script.name);
+                    GUILayout.EndHorizontal();
+                    GUILayout.EndVertical();
                     return; // early out, so GUI controls are not affected when changing scenes
                 }
             }

@@ -38,7 +38,8 @@ public class DemoVideoLoader : MonoBehaviour
 			}
 
 			lVideoPlayer.audioOutputMode = VideoAudioOutputMode.AudioSource;
-			for (ushort i = 0; i < lVideoPlayer.audioTrackCount; ++i)
+			// A URL's tracks are only counted once it is prepared, so the controlled tracks are routed.
+			for (ushort i = 0; i < lVideoPlayer.controlledAudioTrackCount; ++i)
 			{
 				lVideoPlayer.EnableAudioTrack(i, true);
 				lVideoPlayer.SetTargetAudioSource(i, lAudioSource);
@@ -63,7 +64,8 @@ public class DemoVideoLoader : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Removes only the VideoPlayer; the AudioSource stays and is reused by the next load.
+	/// Removes only the VideoPlayer, at once so that the next load adds a new one; the AudioSource
+	/// stays and is reused by the next load.
 	/// </summary>
 	private void DestroyCurrentPlayer()
 	{
@@ -74,7 +76,7 @@ public class DemoVideoLoader : MonoBehaviour
 			{
 				lVideoPlayer.Stop();
 			}
-			Destroy(lVideoPlayer);
+			DestroyImmediate(lVideoPlayer);
 		}
 	}
 

@@ -90,11 +90,12 @@ public class CalibrationPanelTests : StandInTest
     public void BlendMasksAreComputedSavedAndLoadedFromFile()
     {
         var lExample = Start("-multidisplay -calibrationGUI");
-        foreach (string lLine in new[] { ":click Lab", ":click Compute Blend Masks", ":click Save Blend Masks" })
+        foreach (string lLine in new[] { ":click Compute Blend Masks", ":click Save Blend Masks", ":click Lab", ":click Compute Blend Masks", ":click Save Blend Masks" })
         {
             lExample.Input(lLine);
         }
         lExample.Output();
+        Assert.True(File.Exists("BlendMask -  - Projector2.png"));
         var lMask = new UnityEngine.Texture2D(1, 1);
         Assert.True(lMask.LoadImage(File.ReadAllBytes("BlendMask - Lab - Projector2.png")));
         Assert.Equal((1280, 720), (lMask.width, lMask.height));

@@ -107,6 +107,13 @@ public class ShowAndDeviceTests : StandInTest
         var lImage = new Texture2D(1, 1);
         Assert.True(lImage.LoadImage(File.ReadAllBytes("Test/Timelapse/00-Cube/Projector-000.png")));
         Assert.Equal(1280, lImage.width);
+
+        // A flag after -test leaves the default time scale, so time runs and images follow.
+        Directory.Delete("Test", true);
+        lExample = new ExampleProcess("installation -test --ignore-modelview", ("EXAMPLE_HTTP_PORT", FreePort().ToString()),
+            ("EXAMPLE_TRACKING_PORT", FreePort().ToString()), ("RFID_SOCKET_PORT", FreePort().ToString()));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists("Test/Timelapse/00-Cube/Projector-002.png"), 20000));
+        lExample.Output();
     }
 
     [Fact]
@@ -121,6 +128,8 @@ public class ShowAndDeviceTests : StandInTest
         Player.Start("demo");
         Type("v");
         Assert.Equal("video.mp4 frame", Screen.mainTexture.name);
+        Assert.True(Find<VideoPlayer>("Loader").isPlaying);
+        Type("v");
         Assert.True(Find<VideoPlayer>("Loader").isPlaying);
         Type("i");
         Assert.True(Player.StepUntil(() => Screen.mainTexture.name == "image.jpg"));
@@ -145,6 +154,7 @@ public class ShowAndDeviceTests : StandInTest
         var lRead = (ShaderMorphHandler.XmlSerializableShaderMorph)lSerializer.Deserialize(new StringReader(lXml.ToString()));
         Assert.Same(lChild, lRead.States[0].m_gameObject);
         Assert.Equal("Child", ((Assets.Scripts.ShaderMorph.IValentineElement)lRead.States[0]).Name);
+        Assert.Equal("Root", ((Assets.Scripts.ShaderMorph.IValentineElement)new ShaderMorphHandler.StateInfo { m_gameObject = GameObject.Find("Root") }).Name);
 
         SceneManager.LoadScene("Scene A");
         Frames(1);

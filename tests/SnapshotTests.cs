@@ -143,5 +143,9 @@ public class SnapshotTests : StandInTest
         Assert.Equal(90f, (float)lViews[30]["Ry"], 3);
         Assert.Equal(-2f, (float)lViews[30]["Tx"], 3);
         Assert.Equal("Medium", (string)lViews[0]["postprocessingProfile"]["dof"]["kernelSize"]);
+
+        // Where the program goes on after Quit, the next pass writes its own views only.
+        Frames(125);
+        Assert.Equal(121, Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText("ProjectSettings/PDMAnimatedViews_Turntable.json")).Count);
     }
 }

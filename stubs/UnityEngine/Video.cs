@@ -69,7 +69,7 @@ namespace UnityEngine.Video
         public bool isLooping { get; set; }
         public bool sendFrameReadyEvents { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
-        public ushort audioTrackCount { get { return (ushort)(isPrepared ? 1 : 0); } }
+        public ushort controlledAudioTrackCount { get; } = 1;
         public string targetMaterialProperty { get; set; } = "_MainTex";
         public Renderer targetMaterialRenderer { get; set; }
         public RenderTexture targetTexture { get; set; }

@@ -135,6 +135,7 @@ namespace QuareRix.PVS
 
                     //Just in case the application isn't closed by Quit
                     m_currentTime = 0;
+                    m_storedCameras = new JArray();
                 }
             }
         }

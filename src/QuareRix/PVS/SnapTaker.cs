@@ -206,7 +206,7 @@ namespace QuareRix.PVS
                         foreach (MeshRenderer lMeshRenderer in lMeshRenderers)
                         {
                             Material lMatToDestroy = lMeshRenderer.sharedMaterial;
-                            if (lMatToDestroy.name.EndsWith(k_generatedAssetsExt))
+                            if (lMatToDestroy != null && lMatToDestroy.name.EndsWith(k_generatedAssetsExt))
                             {
                                 Destroy(lMatToDestroy);
                                 lMatToDestroy = null;

@@ -161,9 +161,9 @@ namespace QuareRix.ShaderMorph
                 {
                     if (m_gameObject == null)
                         return string.Empty;
-                    // Name is the path relative to the object's parent, so the object is expected
-                    // to have a parent.
-                    return Helpers.GetGameObjectPath(m_gameObject, m_gameObject.transform.parent.gameObject);
+                    // Name is the path relative to the object's parent; a top-level object gives
+                    // its own name.
+                    return Helpers.GetGameObjectPath(m_gameObject, m_gameObject.transform.parent != null ? m_gameObject.transform.parent.gameObject : null);
                 } }
             [XmlIgnore]
             public GameObject m_gameObject;

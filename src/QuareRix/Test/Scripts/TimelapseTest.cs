@@ -38,7 +38,7 @@ namespace QuareRix.Test.Scripts
 		private void Start()
 		{
 			// "-test" optionally followed by a time scale; if the next argument does not parse,
-			// TryParse leaves timeScale at 0, which freezes scaled time.
+			// the time scale stays 2.
 			string[] _args = Environment.GetCommandLineArgs();
 			if (_args.Contains("-test"))
 			{
@@ -50,7 +50,11 @@ namespace QuareRix.Test.Scripts
 						m_isEnabled = true;
 						if (i + 1 < _args.Count())
 						{
-							float.TryParse(_args[i + 1], out timeScale);
+							float parsedTimeScale;
+							if (float.TryParse(_args[i + 1], out parsedTimeScale))
+							{
+								timeScale = parsedTimeScale;
+							}
 						}
 
 						// Command-line runs are not capped by the editor object limit.
@@ -188,7 +192,7 @@ namespace QuareRix.Test.Scripts
 							{
 								// Left image is relative to the page in Test/Timelapse; right
 								// image is the same relative path under the reference tree.
-								_outputFile.WriteLine($"<img src=\"../../{_filename}\" width=\"48%\"/>&nbsp;<img src=\"{m_htmlReferencePath}/{_filename}\" width=\"48%\"<BR>");
+								_outputFile.WriteLine($"<img src=\"../../{_filename}\" width=\"48%\"/>&nbsp;<img src=\"{m_htmlReferencePath}/{_filename}\" width=\"48%\"/><BR>");
 							}
 						}
 					}
