@@ -66,9 +66,8 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 		var childMeshRenderers = GetComponentsInChildren<MeshRenderer>();
 		foreach (var mr in childMeshRenderers)
 		{
-			// Dictionary.Add throws on a duplicate name, so two child renderers with the same name
-			// stop Start at this point.
-			m_meshRenderersByName.Add(mr.name,mr);
+			// Of two child renderers with the same name, the last one is the one named.
+			m_meshRenderersByName[mr.name] = mr;
 
 			//important to create new materials for each meshRenderer. You can't use the material of one instance on another object.
 			mr.material = new Material(mr.material);
@@ -148,7 +147,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 		{
 			// An empty parent matches any renderer with this mesh name; otherwise the immediate
 			// parent name or one of the stored ancestor paths has to match.
-			if (string.IsNullOrEmpty(_parent) || mr.transform.parent.name == _parent || m_possibleParentPathes.Contains(_parent))
+			if (string.IsNullOrEmpty(_parent) || (mr.transform.parent != null && mr.transform.parent.name == _parent) || m_possibleParentPathes.Contains(_parent))
 			{
 				if (m_materialDefinitions.Count > 0)
 				{			
@@ -221,13 +220,17 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 										{
 											case "color":
 												Color col;
-												_materialParameters.TryGetParameterValue(paramName, out col);
-												newMaterial.m_material.SetColor (paramProperty, col);
+												if (_materialParameters.TryGetParameterValue(paramName, out col))
+												{
+													newMaterial.m_material.SetColor (paramProperty, col);
+												}
 												break;
 											case "float":
 												float value;
-												_materialParameters.TryGetParameterValue(paramName, out value);
-												newMaterial.m_material.SetFloat(paramProperty, value);
+												if (_materialParameters.TryGetParameterValue(paramName, out value))
+												{
+													newMaterial.m_material.SetFloat(paramProperty, value);
+												}
 												break;
 										}
 									}

@@ -128,9 +128,9 @@ public class UnitySceneManagerAction : AMonoBehaviourAction
             XmlNodeList x = xmlDoc.SelectNodes("scene/scene");
             foreach (XmlNode node in x)
             {
-                string sceneName = node.SelectSingleNode("scene").InnerText;
-                string tag = node.SelectSingleNode("tag").InnerText;
-                string plateString = node.SelectSingleNode("plate").InnerText;
+                string sceneName = node.SelectSingleNode("scene")?.InnerText;
+                string tag = node.SelectSingleNode("tag")?.InnerText;
+                string plateString = node.SelectSingleNode("plate")?.InnerText;
 
                 int plate = int.MinValue;
                 if (!string.IsNullOrEmpty(plateString))

@@ -81,7 +81,7 @@ public class LegacyManagerTests : StandInTest
     public void TheObjectsFileReplacesTheList()
     {
         File.WriteAllText("objects.xml", "<scene><object><object>Sphere</object><tag>ball</tag><plate>7</plate></object>" +
-            "<object><object>Missing</object><tag>x</tag><plate></plate></object></scene>");
+            "<object><object>Missing</object><tag>x</tag><plate></plate></object><object><object>Missing</object></object></scene>");
         Player.Start("legacy");
         Frames(1);
         Tag("ball");
@@ -96,8 +96,11 @@ public class LegacyManagerTests : StandInTest
     {
         Player.Start("legacy");
         Frames(1);
+        var lManager = Find<SceneManagerTriggerAction>("Objects");
+        lManager.m_objectByTag = lManager.m_objectByTag.Append(new SceneManagerTriggerAction.TagObject { m_tag = "bottle", m_sceneName = "product", m_objectPath = "Product/Bottle" }).ToArray();
         Type("n");
         Type("x");
+        Assert.True(File.Exists("PlayerPrefs.xml"));
         Assert.False(File.Exists("PlayerPrefs.factory.xml"));
         Type("{LeftControl}");
         Type("y");
@@ -124,6 +127,8 @@ public class LegacyManagerTests : StandInTest
         Frames(1);
         Type("n");
         Transform lCube = GameObject.Find("Objects/Cube").transform;
+        Shift(ShiftXAction.Relative, ShiftXType.Translation, ShiftXAxis.X, 0f);
+        Assert.Equal(Vector3.one, lCube.localScale);
         Shift(ShiftXAction.Store);
         Shift(ShiftXAction.Store);
         Shift(ShiftXAction.Relative, ShiftXType.Translation, ShiftXAxis.X, 0.5f);

@@ -43,6 +43,13 @@ public class MaterialTests : StandInTest
         Frames(22);
         Assert.Null(Copy("Cap"));
         Assert.Equal("Gold", Part("Cap").sharedMaterial.name);
+
+        // A change that comes while the last one still blends starts its own blend from the start.
+        m_materials.SetMaterial("", "Cap", "Silver");
+        Frames(18);
+        m_materials.SetMaterial("", "Cap", "Black");
+        Frames(2);
+        Assert.InRange(Copy("Cap").sharedMaterial.GetFloat("_AlphaValue"), 0.01f, 0.3f);
         Assert.Equal(1f, Part("Cap").sharedMaterial.GetFloat("_AlphaValue"));
         Assert.NotSame(Find<MaterialDefinitions>("Product").m_materialByName["Gold"].m_material, Part("Cap").sharedMaterial);
     }
@@ -65,6 +72,7 @@ public class MaterialTests : StandInTest
         GameObject lNested = Scenes.Child(Scenes.Child(new GameObject("Shop").transform, "Hall").transform, "Product");
         lNested.AddComponent<ChangeMaterialAction>();
         lNested.AddComponent<MaterialDefinitions>().m_materials.Add(new MaterialDefinitions.NamedMaterial { m_name = "Gold", m_material = Scenes.PartMaterial("Gold", Color.white) });
+        Scenes.Part(Scenes.Child(lNested.transform, "Lid").transform, "Cap", "Silver");
         MeshRenderer lNestedCap = Scenes.Part(lNested.transform, "Cap", "Silver");
         Frames(1);
         m_materials.SetMaterial("", "Lid", "Gold");
@@ -101,6 +109,11 @@ public class MaterialTests : StandInTest
         Frames(16);
         Assert.Equal(Vector3.zero, Part("Cap").transform.localPosition);
         Assert.Equal("Black", Part("Cap").sharedMaterial.name);
+
+        // Move parameters that are not given keep their defaults: the new mesh comes from -0.1 on x.
+        m_materials.SetMaterial("", "Body", "Black", new URLQueryData("", "transition-type=move"));
+        Frames(3);
+        Assert.InRange(Copy("Body").transform.localPosition.x, -0.1f, -0.01f);
     }
 
     [Fact]
@@ -152,6 +165,13 @@ public class MaterialTests : StandInTest
         Assert.True(lInternal.isPlaying);
         Assert.Same(Part("Body"), lScreen.targetMaterialRenderer);
         Assert.Same(lInternal.texture, Part("Body").sharedMaterial.GetTexture("_DetailTex"));
+
+        m_materials.SetMaterial("", "Cap", "show", null, new List<VideoTextureInfo>
+        {
+            new VideoTextureInfo { Mode = VideoTextureInfo.VideoPlayerMode.eInternal, m_videoClip = Player.CreateVideoClip("Loop", 60, 30), m_targetMaterialProperty = "_DetailTex" },
+        });
+        Frames(30);
+        Assert.True(Find<VideoPlayer>("Product/Cap").isPlaying);
     }
 
     [Fact]

@@ -63,6 +63,50 @@ public class ObjectManagerTests : StandInTest
     }
 
     [Fact]
+    public void SwitchesRunInTurnAndEntriesOfOneSceneFindTheirObjectsAgain()
+    {
+        Player.RegisterScene("pair", () =>
+        {
+            Transform lProduct = new GameObject("Product").transform;
+            Scenes.Child(lProduct, "Bottle");
+            Scenes.Child(lProduct, "Box");
+        });
+        Player.RegisterScene("pair manager", () =>
+        {
+            var lManager = new GameObject("Objects").AddComponent<ObjectManagerTriggerAction>();
+            lManager.m_objectByTag = new[]
+            {
+                new ObjectManagerBaseTriggerAction.TagObject { m_tag = "cube", m_object = Scenes.Child(lManager.transform, "Cube") },
+                new ObjectManagerBaseTriggerAction.TagObject { m_tag = "bottle", m_sceneName = "pair", m_objectPath = "Product/Bottle" },
+                new ObjectManagerBaseTriggerAction.TagObject { m_tag = "box", m_sceneName = "pair", m_objectPath = "Product/Box" },
+                new ObjectManagerBaseTriggerAction.TagObject { m_tag = "lost", m_sceneName = "pair", m_objectPath = "Product/Lost" },
+            };
+        });
+        var lChanges = new Recorder(typeof(IObjectChangedTriggerData));
+        var lTrigger = new RFIDTagChangedTrigger();
+        EventManager.Instance.RegisterTrigger(lTrigger);
+        Player.Start("pair manager");
+        Frames(1);
+
+        lTrigger.TriggerRFIDTagChanged("box");
+        lTrigger.TriggerRFIDTagChanged("cube");
+        Frames(6);
+        Assert.Equal("Cube", Shown());
+        Assert.Equal(1, SceneManager.sceneCount);
+
+        lTrigger.TriggerRFIDTagChanged("bottle");
+        Frames(3);
+        lTrigger.TriggerRFIDTagChanged("box");
+        Frames(1);
+        lTrigger.TriggerRFIDTagChanged("bottle");
+        Frames(1);
+        Assert.Equal("Product,Product/Bottle", Shown());
+        lTrigger.TriggerRFIDTagChanged("lost");
+        Frames(1);
+        Assert.Equal(new[] { "", "Box", "Cube", "Bottle", "Box", "Bottle", "" }, lChanges.Of<IObjectChangedTriggerData>().Select(c => c.ObjectName));
+    }
+
+    [Fact]
     public void SeveralReadersJoinTheirTagsAndUnknownDevicesAreIgnored()
     {
         Player.RegisterScene("two readers", () =>

@@ -44,6 +44,11 @@ public class WrapTests : StandInTest
         Assert.Equal(new Vector3(3, 3, 0), MeshOf("Objects/Product/Body").vertices[2]);
         Assert.Equal("A§B_W01", Find<SubmeshPositionManagerAction>("Objects/Product").m_shiftXTag);
         Assert.Equal(new[] { 0, 2, 1, 0, 3, 2 }, MeshOf("Objects/Product/Body").triangles);
+
+        File.WriteAllText("Wraps/A_W03.wrap", "{\"geometry\": \"A_W01.obj\", \"groupmap\": {\"Cap\": \"Body\"}}");
+        m_tags.TriggerRFIDTagChanged("A§B_W03");
+        Frames(2);
+        Assert.Equal(new Vector3(3, 3, 0), MeshOf("Objects/Product/Cap").vertices[2]);
     }
 
     [Fact]

@@ -178,6 +178,7 @@ namespace QuareRix.Base.Scripts
 
             Mode = LerpMode.Transition;
             m_duration = _duration;
+            m_firstStepTime = -1.0f;
             MeshRendererCopy = GameObject.Instantiate(MeshRenderer, MeshRenderer.transform.parent);
 
             List<Transform> lTransformList = new List<Transform>();
@@ -238,6 +239,7 @@ namespace QuareRix.Base.Scripts
 
             Mode = _mode;
             m_duration = _duration;
+            m_firstStepTime = -1.0f;
 
             LerpTransition.Initialize(MeshRenderer, MeshRendererCopy);
         }
@@ -291,8 +293,9 @@ namespace QuareRix.Base.Scripts
                         else
                         {
                             // The handler unsubscribes itself after the first completion, so a
-                            // later prepare does not call Play twice.
+                            // later prepare does not call Play twice. A show never prepared them.
                             lVideoPlayerInfo.VideoPlayer.prepareCompleted += OnPrepareCompleted;
+                            lVideoPlayerInfo.VideoPlayer.Prepare();
                         }
                     }
                 }

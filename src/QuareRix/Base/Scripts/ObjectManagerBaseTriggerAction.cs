@@ -58,6 +58,11 @@ namespace QuareRix.Base.Scripts
         /// </summary>
         private bool m_triggerObjectChangeOnLateUpdate;
 
+        /// <summary>
+        /// Set while a switch waits for a scene, so that the next switch waits for it in turn.
+        /// </summary>
+        private bool m_switchInProgress;
+
         private GameObject[] m_currentObjectSceneRoot = new GameObject[0];
 
         private delegate void TagChangedDelegate(string _tag, int _deviceId, EmitterDeviceType _deviceType);
@@ -206,6 +211,13 @@ namespace QuareRix.Base.Scripts
 
             Debug.LogFormat("SetActiveObject: {0}", _object == null ? null : _object.m_tag);
 
+            // Switches asked for while another one waits for a scene run after it, in order.
+            while (m_switchInProgress)
+            {
+                yield return null;
+            }
+            m_switchInProgress = true;
+
 
             // A null request, or one for the scene already loaded, keeps the current scene.
             if (m_currentObjectScene.IsValid() && _object != null && _object.m_sceneName != m_currentObjectScene.name)
@@ -293,7 +305,9 @@ namespace QuareRix.Base.Scripts
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(_object.m_objectPath))
+                    // An object already found in this scene is kept, since the search below does not
+                    // find it once an earlier switch has hidden it.
+                    if (!string.IsNullOrEmpty(_object.m_objectPath) && _object.m_object == null)
                     {
                         // The search is rooted at this GameObject's name, so it only finds objects
                         // under a root object with that name.
@@ -311,9 +325,15 @@ namespace QuareRix.Base.Scripts
                     }
                 }
 
+                // Nothing below waits, so the next switch may go on whatever the hook does.
+                m_switchInProgress = false;
+
                 // Hook for subclasses, called after the object is resolved but before it is
-                // activated.
-                VirtualObjectBeforeActivated(_object);
+                // activated; an entry whose object was not found has nothing to prepare.
+                if (_object.m_object != null)
+                {
+                    VirtualObjectBeforeActivated(_object);
+                }
 
                 if (_object.m_object != null)
                 {
@@ -325,6 +345,7 @@ namespace QuareRix.Base.Scripts
             // follows.
             m_activeObject = _object;
             m_triggerObjectChangeOnLateUpdate = true;
+            m_switchInProgress = false;
         }
 
         void LateUpdate()
@@ -334,8 +355,8 @@ namespace QuareRix.Base.Scripts
                 m_triggerObjectChangeOnLateUpdate = false;
                 if (m_activeObject != null)
                 {
-                    // An active entry whose object could not be resolved makes this throw.
-                    m_internalTrigger.TriggerObjectChanged(m_activeObject.m_object.name);
+                    // An active entry whose object could not be resolved announces an empty name.
+                    m_internalTrigger.TriggerObjectChanged(m_activeObject.m_object != null ? m_activeObject.m_object.name : string.Empty);
                 }
                 else
                 {

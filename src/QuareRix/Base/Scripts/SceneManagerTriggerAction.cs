@@ -552,7 +552,7 @@ namespace QuareRix.Base.Scripts
                 // With no active object, an empty name is sent.
                 if (m_activeObject != null)
                 {
-                    m_internalTrigger.TriggerObjectChanged(m_activeObject.m_object.name);
+                    m_internalTrigger.TriggerObjectChanged(m_activeObject.m_object != null ? m_activeObject.m_object.name : string.Empty);
                 }
                 else
                 {
@@ -754,7 +754,7 @@ namespace QuareRix.Base.Scripts
                         m_shiftXPos = new SPObject()
                         {
                             ObjectName = lCurrentObject.m_object.name,
-                            Sx = 1, Sy = 1, Sz = 1, // Scale 
+                            Sx = 0, Sy = 0, Sz = 0, // Scale offset, added to the stored scale
                         };
                     }
 
@@ -1094,8 +1094,10 @@ namespace QuareRix.Base.Scripts
             XmlPlayerPrefs lXMLPlayerPrefs = new XmlPlayerPrefs();
             lXMLPlayerPrefs.Objects = new List<SPObject>();
             // Entries are grouped by object name and only the first of each group is kept. Several
-            // tags that share one object therefore produce a single XML record.
+            // tags that share one object therefore produce a single XML record. An entry with
+            // neither an object nor a stored record has nothing to write.
             var lDistinctObjects = m_objectByTag
+                .Where(x => x.m_object != null || x.m_spObject != null)
                 .GroupBy(x => x.m_object == null ? x.m_spObject.ObjectName : x.m_object.name)
                 .Select(x => x.First());
             foreach (var lObject in lDistinctObjects)
@@ -1171,9 +1173,9 @@ namespace QuareRix.Base.Scripts
 				
 				foreach (XmlNode node in sceneNode)
 				{
-					string lObjectName = node.SelectSingleNode("object").InnerText;
-					string lTag = node.SelectSingleNode("tag").InnerText;
-					string lPlateValue = node.SelectSingleNode("plate").InnerText;
+					string lObjectName = node.SelectSingleNode("object")?.InnerText;
+					string lTag = node.SelectSingleNode("tag")?.InnerText;
+					string lPlateValue = node.SelectSingleNode("plate")?.InnerText;
 					// XML entries can only refer, by name, to objects already assigned in the
 					// inspector list. Names that are not found are logged and dropped.
 					TagObject lTagObject = m_objectByTag.FirstOrDefault(t => t.m_object != null && t.m_object.name == lObjectName);

@@ -188,13 +188,13 @@ namespace QuareRix.Base.Scripts
             switch(_keyCode)
             {
                 case KeyCode.F7:
-                    if(Input.GetKey(KeyCode.LeftControl) && this.m_shiftXTag == this.m_possibleTags[this.m_currentshiftXTagIdx])
+                    if(Input.GetKey(KeyCode.LeftControl) && this.m_possibleTags.Count > this.m_currentshiftXTagIdx && this.m_shiftXTag == this.m_possibleTags[this.m_currentshiftXTagIdx])
                     {
                         this.m_finerShiftX = !this.m_finerShiftX;
                     }
                     break;
                 case KeyCode.F8:
-                    if(Input.GetKey(KeyCode.LeftControl))
+                    if(Input.GetKey(KeyCode.LeftControl) && this.m_possibleTags.Count > 0)
                     {
                         this.m_currentshiftXTagIdx = (this.m_currentshiftXTagIdx + 1) % this.m_possibleTags.Count;
 

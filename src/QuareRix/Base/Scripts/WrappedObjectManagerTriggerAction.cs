@@ -70,11 +70,15 @@ namespace QuareRix.Base.Scripts
                     // The second argument is passed as a scale of 0.01 for the geometry read from
                     // the obj file.
                     var lWrapReader = new Common.ObjFileGeometryReader(lWrapFilePath, 0.01f);
-                    // Each child mesh is matched to an obj group by its GameObject name; the group
-                    // map returned with the descriptor is not consulted here.
+                    // Each child mesh is matched to an obj group by its GameObject name, or by the
+                    // group that the descriptor's group map names for it.
                     foreach (var mesh in _object.m_object.GetComponentsInChildren<MeshFilter>(true))
                     {
-                        var lMeshGroupName = mesh.name;
+                        string lMeshGroupName;
+                        if (!_groupMap.TryGetValue(mesh.name, out lMeshGroupName))
+                        {
+                            lMeshGroupName = mesh.name;
+                        }
                         lWrapReader.UpdateMeshWithGroup(mesh.mesh, lMeshGroupName);
                     }
                 }

@@ -106,7 +106,7 @@ namespace QuareRix.Base.Scripts.Transitions
 
 
             lVideoPlayer.sendFrameReadyEvents = true;
-            // Every transition subscribes, but only the owning one unsubscribes in Cleanup.
+            // Every transition subscribes, and unsubscribes in Cleanup.
             lVideoPlayer.frameReady += this.OnVideoPlayerFrameReady;
         }
 
@@ -142,9 +142,13 @@ namespace QuareRix.Base.Scripts.Transitions
 
         public override void Cleanup()
         {
-            if (this.m_videoPlayer != null && this.m_isVideoPlayerMaster)
+            if (this.m_videoPlayer != null)
             {
                 this.m_videoPlayer.frameReady -= this.OnVideoPlayerFrameReady;
+            }
+
+            if (this.m_videoPlayer != null && this.m_isVideoPlayerMaster)
+            {
                 Object.Destroy(this.m_videoPlayer);
                 this.m_videoPlayer = null;
             }

@@ -23,10 +23,12 @@ namespace QuareRix.Base.Scripts.Transitions
         {
             if (_parameters != null)
             {
-                _parameters.TryGetParameterValue("transition-move-init-x", out m_initX);
-                _parameters.TryGetParameterValue("transition-move-init-y", out m_initY);
-                _parameters.TryGetParameterValue("transition-move-init-z", out m_initZ);
-                _parameters.TryGetParameterValue("transition-move-overlap", out m_overlap);
+                // A parameter that is not given keeps its default.
+                float lValue;
+                if (_parameters.TryGetParameterValue("transition-move-init-x", out lValue)) m_initX = lValue;
+                if (_parameters.TryGetParameterValue("transition-move-init-y", out lValue)) m_initY = lValue;
+                if (_parameters.TryGetParameterValue("transition-move-init-z", out lValue)) m_initZ = lValue;
+                if (_parameters.TryGetParameterValue("transition-move-overlap", out lValue)) m_overlap = lValue;
             }
         }
 
