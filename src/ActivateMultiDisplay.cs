@@ -6,11 +6,11 @@ using UnityEngine;
 
 public class ActivateMultiDisplay : MonoBehaviour
 {
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongA")] static extern int SetWindowLong(int hwnd, int nIndex, long dwNewLong);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongA")] static extern int SetWindowLong(int hwnd, int nIndex, int dwNewLong);
     [DllImport("user32.dll", EntryPoint = "ShowWindowAsync")] static extern bool ShowWindowAsync(int hWnd, int nCmdShow);
     [DllImport("user32.dll", EntryPoint = "SetLayeredWindowAttributes")] static extern int SetLayeredWindowAttributes(int hwnd, int crKey, byte bAlpha, int dwFlags);
     [DllImport("user32.dll", EntryPoint = "GetActiveWindow")] static extern int GetActiveWindow();
-    [DllImport("user32.dll", EntryPoint = "GetWindowLong")] static extern long GetWindowLong(int hwnd, int nIndex);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLong")] static extern int GetWindowLong(int hwnd, int nIndex);
     [DllImport("user32.dll", EntryPoint = "SetWindowPos")] static extern int SetWindowPos(int hwnd, int hwndInsertAfter, int x, int y, int cx, int cy, int uFlags);
 
     private const string k_displayEnvVar = "DISPLAY_{0}";
@@ -84,15 +84,15 @@ public class ActivateMultiDisplay : MonoBehaviour
         int WS_SYSMENU = 0x00080000;
         windowStyle &= ~(WS_CAPTION | WS_HSCROLL | WS_VSCROLL | WS_SYSMENU);
 
-        windowStyle &= 0x01000000/*WS_MAXIMIZE*/;
+        windowStyle |= 0x01000000/*WS_MAXIMIZE*/;
 
-        SetWindowLong(hwnd, -16/*GWL_STYLE*/, windowStyle);
+        SetWindowLong(hwnd, -16/*GWL_STYLE*/, (int)windowStyle);
 
         //make window layered and click-through
         long GWL_EXSTYLE = -20;
         long WS_EX_LAYERED = 0x00080000;
         long WS_EX_TRANSPARENT = 0x00000020;
-        SetWindowLong(hwnd, (int)GWL_EXSTYLE, WS_EX_LAYERED | WS_EX_TRANSPARENT);
+        SetWindowLong(hwnd, (int)GWL_EXSTYLE, (int)(WS_EX_LAYERED | WS_EX_TRANSPARENT));
 
         //make window transparent
         SetLayeredWindowAttributes(hwnd, 0, _alpha, 0x00000002);

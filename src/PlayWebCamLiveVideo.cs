@@ -158,6 +158,7 @@ public class PlayWebCamLiveVideo : MonoBehaviour
             if (wt != null)
             {
                 wt.Stop();
+                Destroy(wt);
             }
         }
     }
@@ -199,6 +200,7 @@ public class PlayWebCamLiveVideo : MonoBehaviour
             if (wt != null)
             {
                 wt.Stop();
+                Destroy(wt);
             }
 
         }

@@ -165,6 +165,20 @@ public class RfidTests : StandInTest
     }
 
     [Fact]
+    public void AReaderThatComesBackIsInitializedAgain()
+    {
+        StartReaders();
+        Assert.True(Player.StepUntil(() => { Hardware.Flush(); return Find<MultipleRFIDSingleDeviceTrigger>("Readers/Reader0").IsActive; }));
+        Hardware.Detach(1001);
+        Settle(25);
+        Hardware.Attach("RFID", 1001);
+        Settle(5);
+        Hardware.PutTag(1000, "Swatch_gent_df_01");
+        Settle(45);
+        Assert.Equal(new[] { "Swatch_gent_df_01" }, Tags(1));
+    }
+
+    [Fact]
     public void DuplicateTagsGoToTheReaderThatCannotBeWrong()
     {
         File.WriteAllText("RFIDDevices.json", "[{\"m_deviceId\":1,\"m_serialNumber\":1010,\"m_canBeWrong\":true},{\"m_deviceId\":2,\"m_serialNumber\":1001}]");

@@ -199,6 +199,8 @@ namespace QuareRix.Base.Scripts
                     {
                         try
                         {
+                            // A reader opened by an earlier initialization is closed first.
+                            m_devices[i].m_RFIDDevice.Close();
                             m_devices[i].m_RFIDDevice.Initialize(m_devices[i].m_serialNumber, m_devices[i].m_deviceId);
                             if (i > 0)
                             {
@@ -228,7 +230,9 @@ namespace QuareRix.Base.Scripts
         {
             string s = string.Format("Device {0}; Serial No {1}; Version {2}", e.Device.Name, e.Device.SerialNumber, e.Device.Version);
             Debug.LogError("RFID Device Detached: " + s);
-            // Allows Update to call Initialize again once enough readers are present.
+            // Stops the switching and lets Update call Initialize again once enough readers are
+            // present.
+            m_initializationSucceeded = false;
             m_triedToInitialize = false;
         }
 

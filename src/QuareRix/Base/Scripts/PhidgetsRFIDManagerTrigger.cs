@@ -179,6 +179,10 @@ namespace QuareRix.Base.Scripts
                     m_socketServer.OnDataAvailable += OnSocketServerDataAvailable;
                     m_socketServer.Start();
                 }
+                else
+                {
+                    Debug.LogErrorFormat("Could not open the RFID reader: {0}", ex.Description);
+                }
             }
         }
 
@@ -337,10 +341,12 @@ namespace QuareRix.Base.Scripts
                                 }
                                 if (!string.IsNullOrEmpty(m_keySimCurrentTag))
                                 {
-                                    // Queued without the lock, like the enqueue below. The
-                                    // previous simulated tag is lost first, so the new tag is seen
-                                    // as a change.
-                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, m_keySimCurrentTag, m_deviceId));
+                                    // The previous simulated tag is lost first, so the new tag is
+                                    // seen as a change.
+                                    lock (m_phidgetsEventsLock)
+                                    {
+                                        m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, m_keySimCurrentTag, m_deviceId));
+                                    }
                                 }
                                 m_keySimCurrentTag = text;
                                 newState = PhidgetEvent.EventType.NewTag;
@@ -352,7 +358,10 @@ namespace QuareRix.Base.Scripts
                         {
                             break;
                         }
-                        m_phidgetsEvents.Enqueue(new PhidgetEvent(newState, text, m_deviceId));
+                        lock (m_phidgetsEventsLock)
+                        {
+                            m_phidgetsEvents.Enqueue(new PhidgetEvent(newState, text, m_deviceId));
+                        }
                         break;
                     }
                 }

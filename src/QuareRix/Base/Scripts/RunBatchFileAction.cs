@@ -42,7 +42,7 @@ namespace QuareRix.Base.Scripts
             // exactly, case included.
             if(_tag == m_objectTag && !string.IsNullOrEmpty(m_batchFileName))
             {
-                Process.Start(m_batchFileName);
+                Process.Start(m_batchFileName)?.Dispose();
             }
         }
 
@@ -52,7 +52,7 @@ namespace QuareRix.Base.Scripts
             // instances.
             if(_key == m_key && !string.IsNullOrEmpty(m_batchFileName))
             {
-                Process.Start(m_batchFileName);
+                Process.Start(m_batchFileName)?.Dispose();
             }
         }
     }
