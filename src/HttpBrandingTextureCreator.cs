@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System;
 
@@ -168,7 +169,7 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                 {
                     string lDurationString;
                     float lDecodedDuration;
-                    if (lParametersByName.TryGetValue("duration", out lDurationString) && float.TryParse(lDurationString, out lDecodedDuration))
+                    if (lParametersByName.TryGetValue("duration", out lDurationString) && float.TryParse(lDurationString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out lDecodedDuration))
                         m_brandingTextureDisplayRemainingTimeSecondsByMeshId[lMeshIdDecoded] = lDecodedDuration;
 
                     int byteCount = (int)(m_textureData.Seek(0, SeekOrigin.End) - lCharIndex);

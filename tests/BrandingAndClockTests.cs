@@ -35,6 +35,7 @@ public class BrandingAndClockTests : StandInTest
     [Fact]
     public void BrandingImageShowsOnTheLabelForItsDuration()
     {
+        UseCommaCulture();
         Player.Start("showroom");
         Frames(2);
         SendBranding("meshid:0;duration:0.5;End:SP;");
