@@ -77,7 +77,7 @@ public class ActivateMultiDisplay : MonoBehaviour
         int height = Screen.height;
 
         //remove window border styles
-        long windowStyle = GetWindowLong(hwnd, -16/*GWL_STYLE*/);
+        int windowStyle = GetWindowLong(hwnd, -16/*GWL_STYLE*/);
         int WS_CAPTION = 0x00C00000;
         int WS_HSCROLL = 0x00100000;
         int WS_VSCROLL = 0x00200000;
@@ -86,13 +86,13 @@ public class ActivateMultiDisplay : MonoBehaviour
 
         windowStyle |= 0x01000000/*WS_MAXIMIZE*/;
 
-        SetWindowLong(hwnd, -16/*GWL_STYLE*/, (int)windowStyle);
+        SetWindowLong(hwnd, -16/*GWL_STYLE*/, windowStyle);
 
         //make window layered and click-through
-        long GWL_EXSTYLE = -20;
-        long WS_EX_LAYERED = 0x00080000;
-        long WS_EX_TRANSPARENT = 0x00000020;
-        SetWindowLong(hwnd, (int)GWL_EXSTYLE, (int)(WS_EX_LAYERED | WS_EX_TRANSPARENT));
+        int GWL_EXSTYLE = -20;
+        int WS_EX_LAYERED = 0x00080000;
+        int WS_EX_TRANSPARENT = 0x00000020;
+        SetWindowLong(hwnd, GWL_EXSTYLE, WS_EX_LAYERED | WS_EX_TRANSPARENT);
 
         //make window transparent
         SetLayeredWindowAttributes(hwnd, 0, _alpha, 0x00000002);

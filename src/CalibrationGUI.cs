@@ -271,7 +271,7 @@ public class CalibrationGUI : MonoBehaviour
     /// </summary>
     private float valueModifier(string _section, string _name, float _value, float _step, bool _load)
     {
-        GUILayoutOption _layoutWidth = GUILayout.ExpandWidth(false);
+        GUILayoutOption layoutWidth = GUILayout.ExpandWidth(false);
 
         float newValue = _value;
         if (_load == true)
@@ -279,7 +279,7 @@ public class CalibrationGUI : MonoBehaviour
             return newValue;
         }
 
-        GUILayout.Label(string.Format("{0}:", _name), _layoutWidth);
+        GUILayout.Label(string.Format("{0}:", _name), layoutWidth);
 
         // The text field round-trips through k_floatPrecisionFormat on every drawn frame, so the
         // stored value is rounded to four decimals while the panel is shown. For example, 0.00005
@@ -294,11 +294,11 @@ public class CalibrationGUI : MonoBehaviour
 
         // Because of the else-if, a frame applies at most one step. The step is added after the
         // typed text has been parsed.
-        if (GUILayout.Button("-", _layoutWidth))
+        if (GUILayout.Button("-", layoutWidth))
         {
             newValue -= _step;
         }
-        else if (GUILayout.Button("+", _layoutWidth))
+        else if (GUILayout.Button("+", layoutWidth))
         {
             newValue += _step;
         }
@@ -380,7 +380,7 @@ public class CalibrationGUI : MonoBehaviour
                 }
                 else
                 {
-                    Debug.LogError(string.Format("Could not load scene settings: current scene is null"));
+                    Debug.LogError("Could not load scene settings: current scene is null");
                 }
                 loadSettings = true;
             }
@@ -582,29 +582,29 @@ public class CalibrationGUI : MonoBehaviour
         if (CurrentScene != null && CurrentScene.Scene != null)
         {
             // we have to identify the bottle 
-            Transform _bottle = CurrentScene.Scene.transform;
+            Transform bottle = CurrentScene.Scene.transform;
 
             GUILayout.Label("---- Bottle Shift ----");
             GUILayout.BeginVertical();
 
             GUILayout.BeginHorizontal();
-            float x = valueModifier("---- Bottle Shift ----", "X", _bottle.position.x, m_translationStep, loadSettings);
-            float y = valueModifier("---- Bottle Shift ----", "Y", _bottle.position.y, m_translationStep, loadSettings);
-            float z = valueModifier("---- Bottle Shift ----", "Z", _bottle.position.z, m_translationStep, loadSettings);
+            float x = valueModifier("---- Bottle Shift ----", "X", bottle.position.x, m_translationStep, loadSettings);
+            float y = valueModifier("---- Bottle Shift ----", "Y", bottle.position.y, m_translationStep, loadSettings);
+            float z = valueModifier("---- Bottle Shift ----", "Z", bottle.position.z, m_translationStep, loadSettings);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
             // Euler angles are read back from the quaternion and rebuilt every frame. Unity may
             // return them normalised, for example -10 shows as 350, which is the same rotation.
-            float bR = valueModifier("---- Bottle Shift ----", "R", _bottle.eulerAngles.x, m_rotationStep, loadSettings);
-            float bG = valueModifier("---- Bottle Shift ----", "G", _bottle.eulerAngles.y, m_rotationStep, loadSettings);
-            float bB = valueModifier("---- Bottle Shift ----", "B", _bottle.eulerAngles.z, m_rotationStep, loadSettings);
+            float bR = valueModifier("---- Bottle Shift ----", "R", bottle.eulerAngles.x, m_rotationStep, loadSettings);
+            float bG = valueModifier("---- Bottle Shift ----", "G", bottle.eulerAngles.y, m_rotationStep, loadSettings);
+            float bB = valueModifier("---- Bottle Shift ----", "B", bottle.eulerAngles.z, m_rotationStep, loadSettings);
             GUILayout.EndHorizontal();
 
             GUILayout.EndVertical();
 
-            _bottle.position = new Vector3(x, y, z);
-            _bottle.rotation = Quaternion.Euler(bR, bG, bB);
+            bottle.position = new Vector3(x, y, z);
+            bottle.rotation = Quaternion.Euler(bR, bG, bB);
 
 
             GUILayout.Label("---- Main Camera ----");
@@ -616,43 +616,43 @@ public class CalibrationGUI : MonoBehaviour
             if (mainCam != null)
             {
 
-                Transform _mainCamera = mainCam.transform;
+                Transform mainCamera = mainCam.transform;
 
                 GUILayout.BeginVertical();
 
                 GUILayout.BeginHorizontal();
-                float mX = valueModifier("---- Main Camera ----", "X", _mainCamera.position.x, m_translationStep, loadSettings);
-                float mY = valueModifier("---- Main Camera ----", "Y", _mainCamera.position.y, m_translationStep, loadSettings);
-                float mZ = valueModifier("---- Main Camera ----", "Z", _mainCamera.position.z, m_translationStep, loadSettings);
+                float mX = valueModifier("---- Main Camera ----", "X", mainCamera.position.x, m_translationStep, loadSettings);
+                float mY = valueModifier("---- Main Camera ----", "Y", mainCamera.position.y, m_translationStep, loadSettings);
+                float mZ = valueModifier("---- Main Camera ----", "Z", mainCamera.position.z, m_translationStep, loadSettings);
                 GUILayout.EndHorizontal();
 
                 GUILayout.EndVertical();
 
-                _mainCamera.position = new Vector3(mX, mY, mZ);
+                mainCamera.position = new Vector3(mX, mY, mZ);
             }
 
 
             if (m_hardMasksController != null)
             {
 
-                Transform _rMask = m_hardMasksController.m_rightMask;
-                Transform _lMask = m_hardMasksController.m_leftMask;
+                Transform rightMask = m_hardMasksController.m_rightMask;
+                Transform leftMask = m_hardMasksController.m_leftMask;
 
                 GUILayout.Label("---- Camera Masks ----");
 
                 GUILayout.BeginVertical();
 
                 GUILayout.BeginHorizontal();
-                float rM = valueModifier("---- Camera Masks ----", "R X", _rMask.position.x, m_translationStep, loadSettings);
-                float lM = valueModifier("---- Camera Masks ----", "L X", _lMask.position.x, m_translationStep, loadSettings);
+                float rM = valueModifier("---- Camera Masks ----", "R X", rightMask.position.x, m_translationStep, loadSettings);
+                float lM = valueModifier("---- Camera Masks ----", "L X", leftMask.position.x, m_translationStep, loadSettings);
                 GUILayout.EndHorizontal();
 
 
                 GUILayout.EndVertical();
 
                 // Only x is edited. y and z are kept.
-                _rMask.position = new Vector3(rM, _rMask.position.y, _rMask.position.z);
-                _lMask.position = new Vector3(lM, _lMask.position.y, _lMask.position.z);
+                rightMask.position = new Vector3(rM, rightMask.position.y, rightMask.position.z);
+                leftMask.position = new Vector3(lM, leftMask.position.y, leftMask.position.z);
 
             }
 
@@ -661,10 +661,10 @@ public class CalibrationGUI : MonoBehaviour
 
             for (int i = 0; i < CurrentScene.Scene.transform.childCount; ++i)
             {
-                Transform _co = CurrentScene.Scene.transform.GetChild(i);
+                Transform child = CurrentScene.Scene.transform.GetChild(i);
                 // Lets the operator toggle each child of the scene individually. These states are
                 // not saved to the settings file.
-                _co.gameObject.SetActive(GUILayout.Toggle(_co.gameObject.activeSelf, _co.gameObject.name));
+                child.gameObject.SetActive(GUILayout.Toggle(child.gameObject.activeSelf, child.gameObject.name));
             }
 
             GUILayout.EndHorizontal();
@@ -764,9 +764,9 @@ public class CalibrationGUI : MonoBehaviour
         {
             // If "-settings" appears more than once, the last value wins. A trailing "-settings"
             // with no value is ignored.
-            for (int i = 0; i < args.Count(); ++i)
+            for (int i = 0; i < args.Length; ++i)
             {
-                if (args[i] == "-settings" && i + 1 < args.Count())
+                if (args[i] == "-settings" && i + 1 < args.Length)
                 {
                     m_settingsFilenameSuffix = args[i + 1];
                 }
@@ -918,13 +918,13 @@ public class CalibrationGUI : MonoBehaviour
         }
         else
         {
-            Debug.LogError(string.Format("Could not load settings: Current file name is null!!"));
+            Debug.LogError("Could not load settings: Current file name is null!!");
             return;
         }
 
         if (CurrentScene == null || CurrentScene.Scene == null)
         {
-            Debug.LogError(string.Format("Could not load settings: Current scene is null!!"));
+            Debug.LogError("Could not load settings: Current scene is null!!");
             return;
         }
         // Guards against a settings file renamed or copied from another scene.
@@ -969,9 +969,8 @@ public class CalibrationGUI : MonoBehaviour
 
         if (CurrentScene != null && CurrentScene.Scene != null)
         {
-            var scene_component = CurrentScene.Scene;
-            scene_component.transform.position = new Vector3(scene.BottleShiftX, scene.BottleShiftY, scene.BottleShiftZ);
-            scene_component.transform.rotation = Quaternion.Euler(scene.BottleShiftR, scene.BottleShiftG, scene.BottleShiftB);
+            CurrentScene.Scene.transform.position = new Vector3(scene.BottleShiftX, scene.BottleShiftY, scene.BottleShiftZ);
+            CurrentScene.Scene.transform.rotation = Quaternion.Euler(scene.BottleShiftR, scene.BottleShiftG, scene.BottleShiftB);
 
             var mainCam = Camera.allCameras.FirstOrDefault(c => c.tag == "MainCamera");
             if (mainCam != null)
@@ -1033,11 +1032,11 @@ public class CalibrationGUI : MonoBehaviour
     void OnDestroy()
     {
 
-        string loadFileName = null;
+        string autoSaveFileName = null;
         if (CurrentScene != null && CurrentScene.Scene != null)
         {
-            loadFileName = CurrentScene.Scene.name + " Settings (Auto Save).xml";
-            saveCurrentSceneSettings(loadFileName);
+            autoSaveFileName = CurrentScene.Scene.name + " Settings (Auto Save).xml";
+            saveCurrentSceneSettings(autoSaveFileName);
         }
     }
 

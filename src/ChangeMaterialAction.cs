@@ -22,7 +22,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 	private Dictionary<MeshRenderer, MaterialLerp> m_materialLerpByMeshRenderer = new Dictionary<MeshRenderer, MaterialLerp>();
 	private Dictionary<string, MeshRenderer> m_meshRenderersByName = new Dictionary<string, MeshRenderer>();
 	private List<MaterialDefinitions> m_materialDefinitions = new List<MaterialDefinitions>();
-	private HashSet<string> m_possibleParentPathes = new HashSet<string>();
+	private HashSet<string> m_possibleParentPaths = new HashSet<string>();
 
 	protected override AAction Action
 	{
@@ -80,9 +80,9 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 		for (int i = 2; i < gameObjectPath.Length; i++)
 		{
 			var path = string.Join("/", gameObjectPath, gameObjectPath.Length - i, i);
-			m_possibleParentPathes.Add(path);
+			m_possibleParentPaths.Add(path);
 		}
-		m_possibleParentPathes.Add("/" + string.Join("/",gameObjectPath));
+		m_possibleParentPaths.Add("/" + string.Join("/",gameObjectPath));
 	}
 
 	/// <summary>
@@ -147,7 +147,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 		{
 			// An empty parent matches any renderer with this mesh name; otherwise the immediate
 			// parent name or one of the stored ancestor paths has to match.
-			if (string.IsNullOrEmpty(_parent) || (mr.transform.parent != null && mr.transform.parent.name == _parent) || m_possibleParentPathes.Contains(_parent))
+			if (string.IsNullOrEmpty(_parent) || (mr.transform.parent != null && mr.transform.parent.name == _parent) || m_possibleParentPaths.Contains(_parent))
 			{
 				if (m_materialDefinitions.Count > 0)
 				{			
@@ -181,7 +181,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 
 					if (m_showDebugLogs)
 					{
-						UnityEngine.Debug.LogFormat("SetMaterial( {0}, {1}, {2}[{3}]) - {4}", _parent, _meshName, _materialName, (newMaterial!=null && newMaterial.m_material!=null)?newMaterial.m_material.name:"not found", mr.name);
+						Debug.LogFormat("SetMaterial( {0}, {1}, {2}[{3}]) - {4}", _parent, _meshName, _materialName, (newMaterial!=null && newMaterial.m_material!=null)?newMaterial.m_material.name:"not found", mr.name);
 					}
 
 					//initialize lerper
@@ -201,14 +201,14 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 						///adopt shader parameters if available
 						if (_materialParameters != null)
 						{
-							foreach (var paramName in _materialParameters.ParameterNames.ToList<string>())
+							foreach (var paramName in _materialParameters.ParameterNames.ToList())
 							{
 								//type.parameter
 								var split = paramName.Split('.');
 								// Only "type.property" names are applied, for example
 								// "float._Glossiness"; any other name, or a type other than color
 								// or float, is ignored.
-								if (split.Count<string>() == 2)
+								if (split.Length == 2)
 								{
 									var type = split[0];
 									var paramProperty = split[1];
@@ -249,7 +249,7 @@ public class ChangeMaterialAction : AMonoBehaviourAction
 
 	private void OnMaterialChanged(IMaterialChangeTriggerData _data)
 	{
-		var newMat = SetMaterial(_data.ParentName, _data.MeshName, _data.NewMaterial, _data.Query,_data.VideoTextureInfos);
+		SetMaterial(_data.ParentName, _data.MeshName, _data.NewMaterial, _data.Query,_data.VideoTextureInfos);
 	}
 
 	private void OnColorChanged(string _parent, string _meshName, Color _newColor)

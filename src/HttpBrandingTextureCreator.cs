@@ -40,7 +40,7 @@ public class HttpBrandingTextureCreator : MonoBehaviour
             {
                 try
                 {
-                    Debug.Log(string.Format("[TexCreator] Waiting for a connection... "));
+                    Debug.Log("[TexCreator] Waiting for a connection... ");
 
                     TcpClient client = server.AcceptTcpClient();
                     count++;
@@ -108,10 +108,10 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                     Debug.LogFormat("Mesh: {0} - DISABLE", lMeshId);
                     if (m_textureBrandingParts != null && lMeshId >= 0 && lMeshId < m_textureBrandingParts.Length && m_textureBrandingParts[lMeshId] != null)
                     {
-                        MeshRenderer l_meshRenderer = m_textureBrandingParts[lMeshId].GetComponent<MeshRenderer>();
-                        var l_oldTexture = l_meshRenderer.material.GetTexture("_Branding_texture");
-                        l_meshRenderer.material.SetTexture("_Branding_texture", null);
-                        Destroy(l_oldTexture);
+                        MeshRenderer lMeshRenderer = m_textureBrandingParts[lMeshId].GetComponent<MeshRenderer>();
+                        var lOldTexture = lMeshRenderer.material.GetTexture("_Branding_texture");
+                        lMeshRenderer.material.SetTexture("_Branding_texture", null);
+                        Destroy(lOldTexture);
                     }
 
                 }
@@ -124,37 +124,37 @@ public class HttpBrandingTextureCreator : MonoBehaviour
             {
                 m_textureData.Seek(0, SeekOrigin.Begin);
                 Dictionary<string, string> lParametersByName = new Dictionary<string, string>();
-                string lActualButReadString = string.Empty;
+                string lParameterString = string.Empty;
                 int lCharacter;
                 int lCharIndex = 0;
                 // parse meshid:<int>;duration:<float>;End:SP;<PNG contents>
                 while (lCharIndex < 256)
                 {
                     lCharacter = m_textureData.ReadByte();
-                    if (lCharacter == (int)';')
+                    if (lCharacter == ';')
                     {
-                        string[] lSplit = lActualButReadString.Split(new string[] { ":" }, System.StringSplitOptions.None);
+                        string[] lSplit = lParameterString.Split(new string[] { ":" }, StringSplitOptions.None);
                         if (lSplit.Length == 2)
                         {
                             lParametersByName[lSplit[0]] = lSplit[1];
                         }
                         else
                         {
-                            lParametersByName[lActualButReadString] = string.Empty;
+                            lParametersByName[lParameterString] = string.Empty;
                         }
 
-                        if (lActualButReadString == "End:SP")
+                        if (lParameterString == "End:SP")
                         {
                             lCharIndex++;
                             break;
                         }
                         else
                         {
-                            lActualButReadString = string.Empty;
+                            lParameterString = string.Empty;
                         }
                     }
                     else
-                        lActualButReadString += ((char)lCharacter).ToString();
+                        lParameterString += (char)lCharacter;
                     lCharIndex++;
                 }
 
@@ -175,7 +175,7 @@ public class HttpBrandingTextureCreator : MonoBehaviour
                     int byteCount = (int)(m_textureData.Seek(0, SeekOrigin.End) - lCharIndex);
 
                     byte[] textureBytes = new byte[byteCount];
-                    System.Array.Copy(m_textureData.ToArray(), lCharIndex, textureBytes, 0, byteCount);
+                    Array.Copy(m_textureData.ToArray(), lCharIndex, textureBytes, 0, byteCount);
                     m_textureData.Dispose();
                     m_textureData = null;
 
@@ -184,10 +184,10 @@ public class HttpBrandingTextureCreator : MonoBehaviour
 
                     if (lMeshIdDecoded >= 0 && m_textureBrandingParts.Length > lMeshIdDecoded && m_textureBrandingParts != null && m_textureBrandingParts[lMeshIdDecoded] != null)
                     {
-                        MeshRenderer l_meshRenderer = m_textureBrandingParts[lMeshIdDecoded].GetComponent<MeshRenderer>();
-                        var l_oldTexture = l_meshRenderer.material.GetTexture("_Branding_texture");
-                        l_meshRenderer.material.SetTexture("_Branding_texture", lTexture);
-                        Destroy(l_oldTexture);
+                        MeshRenderer lMeshRenderer = m_textureBrandingParts[lMeshIdDecoded].GetComponent<MeshRenderer>();
+                        var lOldTexture = lMeshRenderer.material.GetTexture("_Branding_texture");
+                        lMeshRenderer.material.SetTexture("_Branding_texture", lTexture);
+                        Destroy(lOldTexture);
                     }
                 }
                 else

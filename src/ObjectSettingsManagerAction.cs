@@ -129,22 +129,6 @@ public class ObjectSettingsManagerAction : AMonoBehaviourAction
             case 'D':
                 scaleZ = -0.001f;
                 break;
-            case 'C':
-                break;
-            case '[':
-                break;
-            case '\\':
-                break;
-            case ']':
-                break;
-            case '^':
-                break;
-            case '_':
-                break;
-            case '`':
-                break;
-            case 'c':
-                break;
         }
 
         // Ctrl+F8 toggles a lock that stops key adjustments; OnEnable clears the lock.
@@ -194,8 +178,8 @@ public class ObjectSettingsManagerAction : AMonoBehaviourAction
         XmlSerializer prefSerializer = new XmlSerializer(typeof(XmlPlayerPrefs));
         if (File.Exists(fileName))
         {
-            using (StreamReader pRdr = new StreamReader(fileName, Encoding.UTF8))
-            using (XmlReader xmlReader = XmlReader.Create(pRdr, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+            using (StreamReader reader = new StreamReader(fileName, Encoding.UTF8))
+            using (XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
             {
                 items = prefSerializer.Deserialize(xmlReader) as XmlPlayerPrefs;
             }
@@ -298,9 +282,9 @@ public class ObjectSettingsManagerAction : AMonoBehaviourAction
 
         XmlSerializer prefSerializer = new XmlSerializer(typeof(XmlPlayerPrefs));
 
-        using (FileStream vWrtr = new FileStream(fileName, FileMode.Create))
+        using (FileStream writer = new FileStream(fileName, FileMode.Create))
         {
-            prefSerializer.Serialize(vWrtr, dataObject);
+            prefSerializer.Serialize(writer, dataObject);
         }
     }
     

@@ -125,9 +125,7 @@ public class PlayWebCamLiveVideo : MonoBehaviour
     private void OnEnable()
     {
 		m_startTime = Time.time;
-        WebCamTexture wt = null;
-
-        wt = CreateWebCamTexture(m_currentDeviceSettings);
+        WebCamTexture wt = CreateWebCamTexture(m_currentDeviceSettings);
         
         if (wt != null)
         {
@@ -181,9 +179,7 @@ public class PlayWebCamLiveVideo : MonoBehaviour
                 wasPlaying = wt.isPlaying;
             }
 
-            WebCamTexture newWT = null;
-
-            newWT = CreateWebCamTexture(m_currentDeviceSettings);
+            WebCamTexture newWT = CreateWebCamTexture(m_currentDeviceSettings);
 
             Material m = GetComponent<MeshRenderer>().material;
             if (m.HasProperty(m_textureName))

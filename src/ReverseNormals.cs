@@ -8,7 +8,7 @@ public class ReverseNormals : MonoBehaviour
 {
 	void Start()
 	{
-		MeshFilter filter = GetComponent(typeof(MeshFilter)) as MeshFilter;
+		MeshFilter filter = GetComponent<MeshFilter>();
 		if (filter != null)
 		{
 			// filter.mesh gives this renderer its own copy, so the shared mesh asset is not

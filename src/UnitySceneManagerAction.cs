@@ -78,7 +78,7 @@ public class UnitySceneManagerAction : AMonoBehaviourAction
     TagScene GetNext(string _sceneName)
     {
         TagScene lNextScene = null;
-        if (m_sceneByTag.Count() > 0)
+        if (m_sceneByTag.Length > 0)
         {
             if (_sceneName == null || _sceneName == "EmptyScene")
             {
@@ -86,11 +86,11 @@ public class UnitySceneManagerAction : AMonoBehaviourAction
             }
             else
             {
-                for (int i = 0; i < m_sceneByTag.Count(); i++)
+                for (int i = 0; i < m_sceneByTag.Length; i++)
                 {
                     if (m_sceneByTag[i].m_sceneName == _sceneName)
                     {
-                        lNextScene = m_sceneByTag[(i+1) % m_sceneByTag.Count()];
+                        lNextScene = m_sceneByTag[(i+1) % m_sceneByTag.Length];
                         break;
                     }
                 }
@@ -125,8 +125,8 @@ public class UnitySceneManagerAction : AMonoBehaviourAction
         {
             List<TagScene> lTagScenes = new List<TagScene>();
 
-            XmlNodeList x = xmlDoc.SelectNodes("scene/scene");
-            foreach (XmlNode node in x)
+            XmlNodeList lSceneNodes = xmlDoc.SelectNodes("scene/scene");
+            foreach (XmlNode node in lSceneNodes)
             {
                 string sceneName = node.SelectSingleNode("scene")?.InnerText;
                 string tag = node.SelectSingleNode("tag")?.InnerText;

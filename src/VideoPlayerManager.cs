@@ -7,7 +7,7 @@ public class VideoPlayerManager : AMonoBehaviourAction
     AggregateAction m_action = new AggregateAction(new KeyInputAction());
     protected override AAction Action { get { return m_action; } }
 
-    bool g_isPlaying = true;
+    bool m_isPlaying = true;
 
     void OnEnable()
     {
@@ -26,7 +26,7 @@ public class VideoPlayerManager : AMonoBehaviourAction
             var lArrayOfVideoPlayers = GameObject.FindObjectsOfType<UnityEngine.Video.VideoPlayer>();
             foreach (var lVideoPlayer in lArrayOfVideoPlayers)
             {
-                if (g_isPlaying)
+                if (m_isPlaying)
                 {
                     lVideoPlayer.Pause();
                 }
@@ -36,7 +36,7 @@ public class VideoPlayerManager : AMonoBehaviourAction
                 }
             }
 
-            g_isPlaying = !g_isPlaying;
+            m_isPlaying = !m_isPlaying;
         }
     }
 }

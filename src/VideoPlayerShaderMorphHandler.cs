@@ -132,13 +132,13 @@ public class VideoPlayerShaderMorphHandler : AMonoBehaviourAction
 					else
 					{
 						var lPath = value.Split('/');
-						if (lPath.Count() <= 2)
+						if (lPath.Length <= 2)
 						{
 							m_animatorGameObject = Resources.FindObjectsOfTypeAll(typeof(GameObject)).FirstOrDefault((o) =>
 							{
 								// Takes the first object whose name, and direct parent's name if
 								// given, match, so duplicates resolve to whichever is found first.
-								return o is GameObject && o.name == lPath[lPath.Count() - 1] && (lPath.Count() == 1 || (((o as GameObject).transform != null) && ((o as GameObject).transform.parent != null) && ((o as GameObject).transform.parent.name == lPath[lPath.Count() - 2])));
+								return o is GameObject lGameObject && o.name == lPath[lPath.Length - 1] && (lPath.Length == 1 || ((lGameObject.transform != null) && (lGameObject.transform.parent != null) && (lGameObject.transform.parent.name == lPath[lPath.Length - 2])));
 							}) as GameObject;
 						}
 					}

@@ -206,9 +206,9 @@ public class WebCamSettingsManagerAction : AMonoBehaviourAction
         {
             get
             {
-                List<Type> lSuportedTriggerDataTypes = new List<Type>();
-                lSuportedTriggerDataTypes.Add(typeof(IKeyInputTriggerData));
-                return lSuportedTriggerDataTypes;
+                List<Type> lSupportedTriggerDataTypes = new List<Type>();
+                lSupportedTriggerDataTypes.Add(typeof(IKeyInputTriggerData));
+                return lSupportedTriggerDataTypes;
             }
         }
 

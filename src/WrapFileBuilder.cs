@@ -26,7 +26,7 @@ public class WrapFileBuilder : MonoBehaviour
 		var lContentBuilder = new StringBuilder();
 		lContentBuilder.AppendFormat("# Wrap file for {0}", _gameObject.name);
 		lContentBuilder.AppendLine();
-		lContentBuilder.AppendFormat("#quarerix");
+		lContentBuilder.Append("#quarerix");
 		lContentBuilder.AppendLine();
 		
 		Debug.LogFormat("{0}", _gameObject.name);
@@ -38,7 +38,7 @@ public class WrapFileBuilder : MonoBehaviour
 		{
 			Debug.LogFormat("{0}: {1}", mesh.sharedMesh.name, mesh.sharedMesh.vertexCount);
 
-			lContentBuilder.AppendFormat("g default");
+			lContentBuilder.Append("g default");
 			lContentBuilder.AppendLine();
 
 			// Vertices
