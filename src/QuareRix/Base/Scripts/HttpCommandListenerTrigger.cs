@@ -97,7 +97,7 @@ namespace QuareRix.Base.Scripts
 			EventManagerObject[] _eventManagers = Resources.FindObjectsOfTypeAll<EventManagerObject>();
 
 			// Managers not yet awake are retried on later updates.
-			if (_eventManagers.Count() > 0)
+			if (_eventManagers.Length > 0)
 			{
 				foreach (EventManagerObject _eventManager in _eventManagers)
 				{
@@ -121,8 +121,6 @@ namespace QuareRix.Base.Scripts
 		/// </summary>
 		public override void AUpdate()
 		{
-			// Evenet Manager are not initialized in Start
-			// Need to initialize Emitters one frame later
 			if (m_eventManagersToRegister.Count > 0)
 			{
 				// Swapping the list lets unready managers be queued again without changing the

@@ -41,12 +41,12 @@ namespace QuareRix.Base.Scripts
             if (int.TryParse(lAltF3QuitsString, out lInt))
             {
                 // Examples: "1" or "-5" disables the quit, and "0" keeps it enabled.
-                m_altF3QuitEnabled = ( lInt != 0 ) ? false : true;
+                m_altF3QuitEnabled = lInt == 0;
             }
 
             if (int.TryParse(lEscQuitsString, out lInt))
             {
-                m_escQuitEnabled = ( lInt != 0 ) ? false : true;
+                m_escQuitEnabled = lInt == 0;
             }
 
             // The raw strings are logged as well, so an unparsable value shows up next to the
@@ -193,7 +193,7 @@ namespace QuareRix.Base.Scripts
                 public KeyInputTriggerData(char _key)
                 {
                     Key = _key;
-                    KeyCode = 0;
+                    KeyCode = KeyCode.None;
                 }
 
                 public KeyInputTriggerData(KeyCode _key)

@@ -80,7 +80,7 @@ namespace QuareRix.Base.Scripts
                 }
 
                 RenderHeads.Media.AVProVideo.MediaPlayer[] mpVids = MeshRenderer.GetComponents<RenderHeads.Media.AVProVideo.MediaPlayer>();
-                if (vids != null)
+                if (mpVids != null)
                 {
                     foreach (RenderHeads.Media.AVProVideo.MediaPlayer vid in mpVids)
                     {
@@ -90,12 +90,12 @@ namespace QuareRix.Base.Scripts
                 }
 
                 RenderHeads.Media.AVProVideo.ApplyToMesh[] mpAppliers = MeshRenderer.GetComponents<RenderHeads.Media.AVProVideo.ApplyToMesh>();
-                if (vids != null)
+                if (mpAppliers != null)
                 {
-                    foreach (RenderHeads.Media.AVProVideo.ApplyToMesh vid in mpAppliers)
+                    foreach (RenderHeads.Media.AVProVideo.ApplyToMesh applier in mpAppliers)
                     {
-                        vid.enabled = false;
-                        UnityEngine.Object.Destroy(vid);
+                        applier.enabled = false;
+                        UnityEngine.Object.Destroy(applier);
                     }
                 }
             }

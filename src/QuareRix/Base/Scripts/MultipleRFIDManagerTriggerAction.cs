@@ -152,7 +152,7 @@ namespace QuareRix.Base.Scripts
                 // active reader is turned off and the next one on, wrapping from the last back to
                 // index 0. With the default 20 and three readers, each reader listens for 20
                 // frames out of every 60.
-                m_frameCnt = ++m_frameCnt;
+                ++m_frameCnt;
                 if (m_frameCnt % m_switchRFIDAfterFrameNumber == 0)
                 {
                     m_frameCnt = 0;
@@ -453,8 +453,7 @@ namespace QuareRix.Base.Scripts
                 IObjectChangedTriggerData objectChangedData = _source as IObjectChangedTriggerData;
                 if (objectChangedData != null)
                 {
-                    // OnObjectChanged is raised when OnKeyInput has subscribers.
-                    if (OnKeyInput != null)
+                    if (OnObjectChanged != null)
                     {
                         OnObjectChanged(objectChangedData.ObjectName);
                     }

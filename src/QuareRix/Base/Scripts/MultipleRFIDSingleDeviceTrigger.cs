@@ -73,7 +73,7 @@ namespace QuareRix.Base.Scripts
                 // has been handled.
                 while(m_phidgetsEvents.Count > 0)
                 {
-                    OnPhidgetsEventOccured(m_phidgetsEvents.Dequeue());
+                    OnPhidgetsEventOccurred(m_phidgetsEvents.Dequeue());
                 }
             }
         }
@@ -129,7 +129,7 @@ namespace QuareRix.Base.Scripts
         }
 
 
-        private void OnPhidgetsEventOccured(string _phidgetsEvent)
+        private void OnPhidgetsEventOccurred(string _phidgetsEvent)
         {
             // Events have the form "Type:parameter"; the parameter is everything after the first
             // colon, so tags that contain colons stay whole.
@@ -146,11 +146,7 @@ namespace QuareRix.Base.Scripts
                     break;
                 case "TagLost":
                     var tags = m_noTagIds.ToArray();
-                    // Length is never negative, so this always indexes the first no-tag id.
-                    if (tags.Length >= 0)
-                    {
-                        m_internalTrigger.TriggerRFIDTagChanged(tags[0], m_deviceId);
-                    }
+                    m_internalTrigger.TriggerRFIDTagChanged(tags[0], m_deviceId);
                     break;
                 default:
                     Debug.LogWarning("Unknown Phidgets event: " + _phidgetsEvent);

@@ -44,8 +44,8 @@ namespace QuareRix.Base.Scripts
             public int m_plate;
         }
 
-        private SceneManagerActionImpl m_action = new SceneManagerActionImpl();
-        private SceneManagerTriggerImpl m_internalTrigger = new SceneManagerTriggerImpl();
+        private ObjectManagerActionImpl m_action = new ObjectManagerActionImpl();
+        private ObjectManagerTriggerImpl m_internalTrigger = new ObjectManagerTriggerImpl();
 
         public TagObject[] m_objectByTag;
         public string m_objectsFilename;
@@ -164,7 +164,7 @@ namespace QuareRix.Base.Scripts
         {
             TagObject ret = null;
 
-            if (Enumerable.Count(m_objectByTag) > 0)
+            if (m_objectByTag.Length > 0)
             {
                 if (_object == null)
                 {
@@ -172,11 +172,11 @@ namespace QuareRix.Base.Scripts
                 }
                 else
                 {
-                    for (var i = 0; i < Enumerable.Count(m_objectByTag); i++)
+                    for (var i = 0; i < m_objectByTag.Length; i++)
                     {
                         if (m_objectByTag[i] == _object)
                         {
-                            ret = m_objectByTag[(i + 1) % Enumerable.Count(m_objectByTag)];
+                            ret = m_objectByTag[(i + 1) % m_objectByTag.Length];
                             break;
                         }
                     }
@@ -416,13 +416,13 @@ namespace QuareRix.Base.Scripts
 
         protected virtual void OnTagChanged(string _tag, int _deviceId, EmitterDeviceType _deviceType)
         {
-            var lTagObject0 = GetObjectByTag(_tag, _deviceId, _deviceType);
+            var lTagObject = GetObjectByTag(_tag, _deviceId, _deviceType);
 
             // Reference comparison against the shared sentinel; a null result still switches,
             // hiding everything.
-            if (lTagObject0 != TagObject.ignoreTag)
+            if (lTagObject != TagObject.ignoreTag)
             {
-                StartCoroutine(SetActiveObject(lTagObject0));
+                StartCoroutine(SetActiveObject(lTagObject));
             }
 
         }
@@ -455,7 +455,7 @@ namespace QuareRix.Base.Scripts
             }
         }
 
-        private class SceneManagerActionImpl : AAction
+        private class ObjectManagerActionImpl : AAction
         {
             public event TagChangedDelegate OnTagChanged;
             public event PlateChangedDelegate OnPlateChanged;
@@ -500,7 +500,7 @@ namespace QuareRix.Base.Scripts
             }
         }
 
-        private class SceneManagerTriggerImpl : ATrigger
+        private class ObjectManagerTriggerImpl : ATrigger
         {
             public override IEnumerable<Type> EmittedTriggerDataTypes => new List<Type>()
             {

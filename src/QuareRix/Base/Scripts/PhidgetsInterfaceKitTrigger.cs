@@ -95,7 +95,7 @@ namespace QuareRix.Base.Scripts
             {
                 while (m_phidgetsInterfaceEvents.Count > 0)
                 {
-                    OnPhidgetsEventOccured(m_phidgetsInterfaceEvents.Dequeue());
+                    OnPhidgetsEventOccurred(m_phidgetsInterfaceEvents.Dequeue());
                 }
             }
         }
@@ -199,7 +199,7 @@ namespace QuareRix.Base.Scripts
             }
         }
 
-        void OnPhidgetsEventOccured(PhidgetDigiInOutEvent _phidgetsDigiInEvent)
+        void OnPhidgetsEventOccurred(PhidgetDigiInOutEvent _phidgetsDigiInEvent)
         {
             switch (_phidgetsDigiInEvent.m_event)
             {

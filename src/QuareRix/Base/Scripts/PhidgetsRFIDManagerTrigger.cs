@@ -1,4 +1,7 @@
 using Phidgets;
+using QuareRix.Base.Scripts.Common;
+using QuareRix.Base.Scripts.Common.Action;
+using QuareRix.Base.Scripts.Common.Triggers;
 using Phidgets.Events;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,11 +17,11 @@ namespace QuareRix.Base.Scripts
     /// Turns reader, socket and keyboard input into tag-changed and black-screen triggers; all
     /// sources go through one locked queue drained on the main thread.
     /// </summary>
-    public class PhidgetsRFIDManagerTrigger : QuareRix.Base.Scripts.Common.AMonoBehaviourTriggerAction
+    public class PhidgetsRFIDManagerTrigger : AMonoBehaviourTriggerAction
     {
-        private QuareRix.Base.Scripts.Common.Triggers.AggregateTrigger m_internalTrigger;
+        private AggregateTrigger m_internalTrigger;
 
-        private QuareRix.Base.Scripts.Common.Action.AggregateAction m_action;
+        private AggregateAction m_action;
 
         public float m_tagLostDelay;
 
@@ -62,9 +65,9 @@ namespace QuareRix.Base.Scripts
 
         private ObjectManagerTriggerAction m_objectManager;
 
-        protected override QuareRix.Base.Scripts.Common.ATrigger Trigger => m_internalTrigger;
+        protected override ATrigger Trigger => m_internalTrigger;
 
-        protected override QuareRix.Base.Scripts.Common.AAction Action => m_action;
+        protected override AAction Action => m_action;
 
         /// <summary>
         /// The handlers added here are removed in OnDisable, so enabling and disabling repeatedly
@@ -76,7 +79,7 @@ namespace QuareRix.Base.Scripts
             m_phidgetsRFIDReader.Error += OnRFIDError;
             m_phidgetsRFIDReader.Tag += OnNewTag;
             m_phidgetsRFIDReader.TagLost += OnTagLost;
-            m_action.GetAction<QuareRix.Base.Scripts.Common.Action.KeyInputAction>().OnKeyInput += OnKeyInput;
+            m_action.GetAction<KeyInputAction>().OnKeyInput += OnKeyInput;
         }
 
         private void OnDisable()
@@ -84,13 +87,13 @@ namespace QuareRix.Base.Scripts
             m_phidgetsRFIDReader.Error -= OnRFIDError;
             m_phidgetsRFIDReader.Tag -= OnNewTag;
             m_phidgetsRFIDReader.TagLost -= OnTagLost;
-            m_action.GetAction<QuareRix.Base.Scripts.Common.Action.KeyInputAction>().OnKeyInput -= OnKeyInput;
+            m_action.GetAction<KeyInputAction>().OnKeyInput -= OnKeyInput;
         }
 
         private void OnKeyInput(char _key, KeyCode _keyCode)
         {
             // "000000" is the no-tag id, so the overlay shows a readable message instead of it.
-            string text = ((!(m_actualTag == "000000")) ? m_actualTag : "No Actual Tag");
+            string tagText = m_actualTag != "000000" ? m_actualTag : "No Actual Tag";
             // Ctrl+F1 shows the current tag in red over the whole screen for 5 seconds, replacing
             // any overlay still visible.
             if (_keyCode == KeyCode.F1 && Input.GetKey(KeyCode.LeftControl))
@@ -99,27 +102,26 @@ namespace QuareRix.Base.Scripts
                 {
                     new GameObject("Canvas").AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
                 }
-                if ((bool)GameObject.Find("DisplayTextTag"))
+                if (GameObject.Find("DisplayTextTag"))
                 {
                     Object.Destroy(GameObject.Find("DisplayTextTag"));
                 }
-                GameObject gameObject = new GameObject("DisplayTextTag")
+                GameObject displayTextTag = new GameObject("DisplayTextTag")
                 {
                     transform = 
                     {
                         parent = GameObject.Find("Canvas").transform
                     }
                 };
-                Text text2 = gameObject.AddComponent<Text>();
-                gameObject.GetComponent<RectTransform>().sizeDelta = new Vector2(Screen.width, Screen.height);
-                text2.color = Color.red;
-                text2.alignment = TextAnchor.MiddleCenter;
-                text2.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
-                text2.fontSize = 80;
-                text2.transform.localPosition = new Vector3(0f, 0f, 0f);
-                text2.text = text;
-                // The 5 seconds here matches k_displayDuration.
-                Object.Destroy(gameObject, 5f);
+                Text displayText = displayTextTag.AddComponent<Text>();
+                displayTextTag.GetComponent<RectTransform>().sizeDelta = new Vector2(Screen.width, Screen.height);
+                displayText.color = Color.red;
+                displayText.alignment = TextAnchor.MiddleCenter;
+                displayText.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+                displayText.fontSize = 80;
+                displayText.transform.localPosition = new Vector3(0f, 0f, 0f);
+                displayText.text = tagText;
+                Object.Destroy(displayTextTag, k_displayDuration);
             }
         }
 
@@ -195,44 +197,41 @@ namespace QuareRix.Base.Scripts
         {
             using (StreamReader streamReader = new StreamReader(_memoryStream))
             {
-                string text = streamReader.ReadToEnd();
-                Debug.LogFormat("Read value from memory stream: {0}", text);
-                string[] array = text.Split(new char[1]
+                string message = streamReader.ReadToEnd();
+                Debug.LogFormat("Read value from memory stream: {0}", message);
+                string[] parts = message.Split(new[] { ':' }, 3);
+                if (parts.Length == 3)
                 {
-                    ':'
-                }, 3);
-                if (array.Length == 3)
-                {
-                    string text2 = array[0];
-                    string text3 = array[1];
-                    string text4 = array[2];
-                    switch (text3)
+                    string protocol = parts[0];
+                    string eventName = parts[1];
+                    string tag = parts[2];
+                    switch (eventName)
                     {
                         case "NewTag":
                             lock (m_phidgetsEventsLock)
                             {
                                 // Upper-cases tags from every protocol except PHIDGETS, matching
                                 // OnNewTag, so socket and hardware tags compare equal.
-                                if (text2 == "RFID.RFIDTagProtocol.PHIDGETS")
+                                if (protocol == "RFID.RFIDTagProtocol.PHIDGETS")
                                 {
-                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.NewTag, text4, m_deviceId));
+                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.NewTag, tag, m_deviceId));
                                 }
                                 else
                                 {
-                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.NewTag, text4.ToUpper(), m_deviceId));
+                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.NewTag, tag.ToUpper(), m_deviceId));
                                 }
                             }
                             break;
                         case "TagLost":
                             lock (m_phidgetsEventsLock)
                             {
-                                if (text2 == "RFID.RFIDTagProtocol.PHIDGETS")
+                                if (protocol == "RFID.RFIDTagProtocol.PHIDGETS")
                                 {
-                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, text4, m_deviceId));
+                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, tag, m_deviceId));
                                 }
                                 else
                                 {
-                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, text4.ToUpper(), m_deviceId));
+                                    m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, tag.ToUpper(), m_deviceId));
                                 }
                             }
                             break;
@@ -293,14 +292,14 @@ namespace QuareRix.Base.Scripts
             {
                 while (m_phidgetsEvents.Count > 0)
                 {
-                    OnPhidgetsEventOccured(m_phidgetsEvents.Dequeue());
+                    OnPhidgetsEventOccurred(m_phidgetsEvents.Dequeue());
                 }
             }
             if (m_socketServer != null)
             {
                 m_socketServer.Update();
             }
-            if ((bool)m_objectManager)
+            if (m_objectManager)
             {
                 // The key simulator only runs when an ObjectManagerTriggerAction exists. Key 1
                 // selects entry 0 and key 9 entry 8; with Left Alt held, 1 selects entry 10. Key 0
@@ -310,34 +309,34 @@ namespace QuareRix.Base.Scripts
                     if (Input.GetKeyDown(keyCode))
                     {
                         PhidgetEvent.EventType newState = PhidgetEvent.EventType.Error;
-                        string text = string.Empty;
+                        string simulatedTag = string.Empty;
                         if (keyCode == KeyCode.Alpha0 && !Input.GetKey(KeyCode.LeftAlt))
                         {
-                            text = m_keySimCurrentTag;
+                            simulatedTag = m_keySimCurrentTag;
                             m_keySimCurrentTag = string.Empty;
                             newState = PhidgetEvent.EventType.TagLost;
                         }
                         else
                         {
                             // Alt+0 gives -1+10 = 9, so it selects entry 9.
-                            int num = keyCode - KeyCode.Alpha1;
+                            int entryIndex = keyCode - KeyCode.Alpha1;
                             if (Input.GetKey(KeyCode.LeftAlt))
                             {
-                                num += 10;
+                                entryIndex += 10;
                             }
-                            if (num < m_objectManager.m_objectByTag.Length)
+                            if (entryIndex < m_objectManager.m_objectByTag.Length)
                             {
-                                text = m_objectManager.m_objectByTag[num].m_tag;
+                                simulatedTag = m_objectManager.m_objectByTag[entryIndex].m_tag;
                                 // Only the part before '§' is used, so merged multi-reader tags
                                 // simulate their first reader's tag.
-                                if (text.IndexOf('§') >= 0)
+                                if (simulatedTag.IndexOf('§') >= 0)
                                 {
-                                    text = text.Substring(0, text.IndexOf('§'));
+                                    simulatedTag = simulatedTag.Substring(0, simulatedTag.IndexOf('§'));
                                 }
                                 if (Input.GetKey(KeyCode.W))
                                 {
-                                    text += "_W01";
-                                    Debug.Log(text);
+                                    simulatedTag += "_W01";
+                                    Debug.Log(simulatedTag);
                                 }
                                 if (!string.IsNullOrEmpty(m_keySimCurrentTag))
                                 {
@@ -348,19 +347,19 @@ namespace QuareRix.Base.Scripts
                                         m_phidgetsEvents.Enqueue(new PhidgetEvent(PhidgetEvent.EventType.TagLost, m_keySimCurrentTag, m_deviceId));
                                     }
                                 }
-                                m_keySimCurrentTag = text;
+                                m_keySimCurrentTag = simulatedTag;
                                 newState = PhidgetEvent.EventType.NewTag;
                             }
                         }
                         // Key 0 with no simulated tag, or an index past the table, gives an empty
                         // text and queues nothing.
-                        if (string.IsNullOrEmpty(text))
+                        if (string.IsNullOrEmpty(simulatedTag))
                         {
                             break;
                         }
                         lock (m_phidgetsEventsLock)
                         {
-                            m_phidgetsEvents.Enqueue(new PhidgetEvent(newState, text, m_deviceId));
+                            m_phidgetsEvents.Enqueue(new PhidgetEvent(newState, simulatedTag, m_deviceId));
                         }
                         break;
                     }
@@ -386,7 +385,7 @@ namespace QuareRix.Base.Scripts
         {
             yield return new WaitForSeconds(_delay);
             SetBlackScreen(false);
-            m_internalTrigger.GetTrigger<QuareRix.Base.Scripts.Common.Triggers.RFIDTagChangedTrigger>().TriggerRFIDTagChanged(_tag, _deviceId);
+            m_internalTrigger.GetTrigger<RFIDTagChangedTrigger>().TriggerRFIDTagChanged(_tag, _deviceId);
             m_actualTag = _tag;
         }
 
@@ -398,14 +397,11 @@ namespace QuareRix.Base.Scripts
         {
             yield return new WaitForSeconds(_delay);
             SetBlackScreen(false);
-            string[] array = m_noTagIds.ToArray();
+            string[] noTagIds = m_noTagIds.ToArray();
             try
             {
-                if (array.Length >= 0)
-                {
-                    m_internalTrigger.GetTrigger<QuareRix.Base.Scripts.Common.Triggers.RFIDTagChangedTrigger>().TriggerRFIDTagChanged(array[0], _deviceId);
-                    m_actualTag = array[0];
-                }
+                m_internalTrigger.GetTrigger<RFIDTagChangedTrigger>().TriggerRFIDTagChanged(noTagIds[0], _deviceId);
+                m_actualTag = noTagIds[0];
             }
             catch (System.Exception)
             {
@@ -426,9 +422,9 @@ namespace QuareRix.Base.Scripts
         /// coming back, nothing is reported, so a brief dropout is invisible. For any other event
         /// the lost report is sent at once, synchronously, through one MoveNext.
         /// </summary>
-        private void OnPhidgetsEventOccured(PhidgetEvent _phidgetsEvent)
+        private void OnPhidgetsEventOccurred(PhidgetEvent _phidgetsEvent)
         {
-            bool flag = false;
+            bool lostReportSent = false;
             if (m_postTagLostCoroutine != null)
             {
                 StopCoroutine(m_postTagLostCoroutine);
@@ -446,7 +442,7 @@ namespace QuareRix.Base.Scripts
                 }
                 // Runs the whole coroutine here, so the lost report is sent before this event.
                 for (var lLost = PostTagLostEvent(0f, _phidgetsEvent.m_deviceId); lLost.MoveNext();) { }
-                flag = true;
+                lostReportSent = true;
             }
             switch (_phidgetsEvent.m_event)
             {
@@ -461,18 +457,18 @@ namespace QuareRix.Base.Scripts
                     StartCoroutine(m_postTagLostCoroutine);
                     break;
                 case PhidgetEvent.EventType.NewTag:
-                    if (flag)
+                    if (lostReportSent)
                     {
                         // After a forced lost report, the new tag is sent 0.01 s later so
                         // listeners get the two as separate changes.
                         m_postTagChangedCoroutine = PostTagChangedEvent(0.01f, _phidgetsEvent.m_tag, _phidgetsEvent.m_deviceId);
                         StartCoroutine(m_postTagChangedCoroutine);
-                        flag = false;
+                        lostReportSent = false;
                     }
                     else
                     {
                         SetBlackScreen(false);
-                        m_internalTrigger.GetTrigger<QuareRix.Base.Scripts.Common.Triggers.RFIDTagChangedTrigger>().TriggerRFIDTagChanged(_phidgetsEvent.m_tag, _phidgetsEvent.m_deviceId);
+                        m_internalTrigger.GetTrigger<RFIDTagChangedTrigger>().TriggerRFIDTagChanged(_phidgetsEvent.m_tag, _phidgetsEvent.m_deviceId);
                         m_actualTag = _phidgetsEvent.m_tag;
                     }
                     break;
@@ -491,37 +487,37 @@ namespace QuareRix.Base.Scripts
                 return;
             }
             QuareRixClient quareRixClient = Object.FindObjectsOfType<QuareRixClient>().FirstOrDefault();
-            if ((bool)quareRixClient)
+            if (quareRixClient)
             {
-                Camera componentInChildren = quareRixClient.gameObject.GetComponentInChildren<Camera>();
-                if ((bool)componentInChildren)
+                Camera clientCamera = quareRixClient.gameObject.GetComponentInChildren<Camera>();
+                if (clientCamera)
                 {
-                    componentInChildren.enabled = !_setEnabled;
-                    Camera componentInChildren2 = GetComponentInChildren<Camera>();
+                    clientCamera.enabled = !_setEnabled;
+                    Camera blackCamera = GetComponentInChildren<Camera>();
                     if (!_setEnabled)
                     {
-                        if ((bool)componentInChildren2)
+                        if (blackCamera)
                         {
-                            Object.Destroy(componentInChildren2);
+                            Object.Destroy(blackCamera);
                         }
                     }
-                    else if (!componentInChildren2)
+                    else if (!blackCamera)
                     {
-                        componentInChildren2 = base.gameObject.AddComponent<Camera>();
-                        componentInChildren2.clearFlags = CameraClearFlags.SolidColor;
-                        componentInChildren2.backgroundColor = Color.black;
-                        componentInChildren2.cullingMask = 0;
-                        componentInChildren2.enabled = true;
+                        blackCamera = gameObject.AddComponent<Camera>();
+                        blackCamera.clearFlags = CameraClearFlags.SolidColor;
+                        blackCamera.backgroundColor = Color.black;
+                        blackCamera.cullingMask = 0;
+                        blackCamera.enabled = true;
                     }
                 }
             }
-            m_internalTrigger.GetTrigger<QuareRix.Base.Scripts.Common.Triggers.RFIDBlackScreenTrigger>().TriggerBlackScreenStatusChanged(_setEnabled, (int)(m_tagLostDelay * 1000f));
+            m_internalTrigger.GetTrigger<RFIDBlackScreenTrigger>().TriggerBlackScreenStatusChanged(_setEnabled, (int)(m_tagLostDelay * 1000f));
         }
 
         public PhidgetsRFIDManagerTrigger()
     	{
-    		m_internalTrigger = new QuareRix.Base.Scripts.Common.Triggers.AggregateTrigger(new QuareRix.Base.Scripts.Common.Triggers.RFIDTagChangedTrigger(), new QuareRix.Base.Scripts.Common.Triggers.RFIDBlackScreenTrigger());
-    		m_action = new QuareRix.Base.Scripts.Common.Action.AggregateAction(new QuareRix.Base.Scripts.Common.Action.KeyInputAction());
+    		m_internalTrigger = new AggregateTrigger(new RFIDTagChangedTrigger(), new RFIDBlackScreenTrigger());
+    		m_action = new AggregateAction(new KeyInputAction());
     		m_tagLostDelay = 0.5f;
     		m_noTagIds = new HashSet<string>
     		{

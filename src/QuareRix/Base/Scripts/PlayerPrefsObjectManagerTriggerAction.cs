@@ -132,18 +132,18 @@ namespace QuareRix.Base.Scripts
     		{
     			using (StreamReader reader = new StreamReader(k_playerPrefsFileName, Encoding.UTF8))
     			{
-    				m_playerPrefs = (serializer.Deserialize(reader) as XmlPlayerPrefs);
+    				m_playerPrefs = serializer.Deserialize(reader) as XmlPlayerPrefs;
     			}
     			if (m_playerPrefs != null)
     			{
-    				foreach (SPObject @object in m_playerPrefs.Objects)
+    				foreach (SPObject lObject in m_playerPrefs.Objects)
     				{
     					XmlPlayerPrefs xmlPlayerPrefs = new XmlPlayerPrefs();
                         xmlPlayerPrefs.Objects = new List<SPObject>
                         {
-                            @object
+                            lObject
                         };
-    					using (StreamWriter writer = new StreamWriter(Path.Combine(FileManager.Instance.GetFullDirPath(FileManager.SpecialFolder.SettingsFolder, "PlayerPrefs"), string.Format("{0}.xml", @object.ObjectName)), false, Encoding.UTF8))
+    					using (StreamWriter writer = new StreamWriter(Path.Combine(FileManager.Instance.GetFullDirPath(FileManager.SpecialFolder.SettingsFolder, "PlayerPrefs"), string.Format("{0}.xml", lObject.ObjectName)), false, Encoding.UTF8))
     					{
     						serializer.Serialize(writer, xmlPlayerPrefs);
     					}
@@ -159,7 +159,7 @@ namespace QuareRix.Base.Scripts
     		// Only adds a SubmeshPositionManagerAction when the object has none, so an existing
     		// component keeps its shift tag.
     		SubmeshPositionManagerAction submeshPositionManagerAction = _object.m_object.gameObject.GetComponent<SubmeshPositionManagerAction>();
-    		if (!(submeshPositionManagerAction != null))
+    		if (submeshPositionManagerAction == null)
     		{
     			submeshPositionManagerAction = _object.m_object.gameObject.AddComponent<SubmeshPositionManagerAction>();
     			if (m_usePlates)

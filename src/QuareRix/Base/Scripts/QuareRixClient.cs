@@ -25,7 +25,7 @@ namespace QuareRix.Base.Scripts
         private Matrix4x4 m_projectionMatrix;
         private Matrix4x4 m_modelviewMatrix;
         private Matrix4x4 m_modelviewMatrixForUnity;
-        private char[] delimiters = { '\r', '\n', ' ' };
+        private char[] m_delimiters = { '\r', '\n', ' ' };
         private int m_plateNumber = -1;
         private int m_lastKnownPlate = -1;
 
@@ -51,7 +51,7 @@ namespace QuareRix.Base.Scripts
         public bool m_pseudoFlipVertical = false;
         Stopwatch m_setResolutionStopwatch;
         public bool m_ignoreModelView = false;
-        bool mUseModelviewForUnity = false;
+        bool m_useModelviewForUnity = false;
 
         protected override void AAwake()
         {
@@ -167,7 +167,7 @@ namespace QuareRix.Base.Scripts
                             {
                                 if (Node.ChildNodes[i].Name == "data")
                                 {
-                                    string[] nums = Node.ChildNodes[i].InnerText.Split(delimiters,
+                                    string[] nums = Node.ChildNodes[i].InnerText.Split(m_delimiters,
                                         StringSplitOptions.RemoveEmptyEntries);
                                     for (int j = 0; j < nums.Length && j < 16; j++)
                                     {
@@ -190,8 +190,8 @@ namespace QuareRix.Base.Scripts
                                     // Once set, this flag is never cleared, so later messages that
                                     // only carry modelviewMatrixLHR are still ignored in favour of
                                     // the last Unity matrix.
-                                    mUseModelviewForUnity = true;
-                                    string[] nums = Node.ChildNodes[i].InnerText.Split(delimiters,
+                                    m_useModelviewForUnity = true;
+                                    string[] nums = Node.ChildNodes[i].InnerText.Split(m_delimiters,
                                         StringSplitOptions.RemoveEmptyEntries);
                                     for (int j = 0; j < nums.Length && j < 16; j++)
                                     {
@@ -207,7 +207,7 @@ namespace QuareRix.Base.Scripts
                             {
                                 if (Node.ChildNodes[i].Name == "data")
                                 {
-                                    string[] nums = Node.ChildNodes[i].InnerText.Split(delimiters,
+                                    string[] nums = Node.ChildNodes[i].InnerText.Split(m_delimiters,
                                         StringSplitOptions.RemoveEmptyEntries);
                                     for (int j = 0; j < nums.Length && j < 16; j++)
                                     {
@@ -273,7 +273,7 @@ namespace QuareRix.Base.Scripts
                 Quaternion rot;
                 Vector3 pos;
                 // pre unity 5.6.5
-                if (mUseModelviewForUnity)
+                if (m_useModelviewForUnity)
                 {
                     rot = Quaternion.Euler(getYawPitchRollFromMatrix(m_modelviewMatrixForUnity));
                     pos = m_modelviewMatrixForUnity.GetColumn(3);

@@ -33,7 +33,7 @@ namespace QuareRix.Base.Scripts
 
     	private AggregateAction m_action;
 
-    	private Stopwatch m_emitDigiInOutStatusChangeStopwatch;
+    	private Stopwatch m_emitTagChangeStopwatch;
 
     	public float m_additionalDelay;
 
@@ -84,14 +84,14 @@ namespace QuareRix.Base.Scripts
     	/// </summary>
     	private void Update()
     	{
-    		if (m_emitDigiInOutStatusChangeStopwatch.ElapsedMilliseconds > m_additionalDelay * 1000f || m_forwardTagImmediately)
+    		if (m_emitTagChangeStopwatch.ElapsedMilliseconds > m_additionalDelay * 1000f || m_forwardTagImmediately)
     		{
-    			string[] array = m_RFIDStates.Select((RFIDDeviceState x) => x.m_currentTag).ToArray();
+    			string[] tags = m_RFIDStates.Select(x => x.m_currentTag).ToArray();
     			// The order follows m_RFIDReaders, for example "A§000000" for two readers.
-    			string text = string.Join("§", array);
-    			m_internalTrigger.GetTrigger<RFIDTagChangedTrigger>().TriggerRFIDTagChanged(text, 0, EmitterDeviceType.DeviceManager);
-    			UnityEngine.Debug.LogFormat("Emitted tag: {0}", text);
-    			m_emitDigiInOutStatusChangeStopwatch.Reset();
+    			string joinedTag = string.Join("§", tags);
+    			m_internalTrigger.GetTrigger<RFIDTagChangedTrigger>().TriggerRFIDTagChanged(joinedTag, 0, EmitterDeviceType.DeviceManager);
+    			UnityEngine.Debug.LogFormat("Emitted tag: {0}", joinedTag);
+    			m_emitTagChangeStopwatch.Reset();
     			m_forwardTagImmediately = false;
     		}
     	}
@@ -105,21 +105,21 @@ namespace QuareRix.Base.Scripts
     		}
     		if (m_RFIDReaders != null && m_RFIDReaders.Length != 0)
     		{
-    			bool flag = false;
+    			bool isKnownDevice = false;
     			for (int i = 0; i < m_RFIDReaders.Length; i++)
     			{
     				// Unknown device ids are ignored. Several readers may share one id and all of
     				// them get updated.
     				if (m_RFIDReaders[i].m_deviceId == _deviceId)
     				{
-    					flag = true;
+    					isKnownDevice = true;
     					if (i < m_RFIDStates.Length)
     					{
     						m_RFIDStates[i].m_currentTag = _tag;
     					}
     				}
     			}
-    			if (!flag)
+    			if (!isKnownDevice)
     			{
     				return;
     			}
@@ -130,15 +130,15 @@ namespace QuareRix.Base.Scripts
     				return;
     			}
     		}
-    		m_emitDigiInOutStatusChangeStopwatch.Reset();
-    		m_emitDigiInOutStatusChangeStopwatch.Start();
+    		m_emitTagChangeStopwatch.Reset();
+    		m_emitTagChangeStopwatch.Start();
     	}
 
     	public RFIDDevicesManagerTriggerAction()
     	{
     		m_internalTrigger = new AggregateTrigger(new RFIDTagChangedTrigger());
     		m_action = new AggregateAction(new RFIDTagChangedAction());
-    		m_emitDigiInOutStatusChangeStopwatch = new Stopwatch();
+    		m_emitTagChangeStopwatch = new Stopwatch();
     		m_additionalDelay = 0.5f;
             m_noTagIds = new System.Collections.Generic.HashSet<string>
             {

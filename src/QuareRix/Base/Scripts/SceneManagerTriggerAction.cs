@@ -331,10 +331,10 @@ namespace QuareRix.Base.Scripts
             {
                 if (lObject.m_object != null)
                 {
-                    var lNMH = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lNMH.deactivate();
+                        lHandler.deactivate();
                     }
                     else
                     {
@@ -353,7 +353,7 @@ namespace QuareRix.Base.Scripts
 
             // The order wraps around: null gives the first entry and the last entry gives the
             // first. An entry not in the array gives null.
-            if (m_objectByTag.Count() > 0)
+            if (m_objectByTag.Length > 0)
             {
                 if (_object == null)
                 {
@@ -361,11 +361,11 @@ namespace QuareRix.Base.Scripts
                 }
                 else
                 {
-                    for (int i = 0; i < m_objectByTag.Count(); i++)
+                    for (int i = 0; i < m_objectByTag.Length; i++)
                     {
                         if (m_objectByTag[i] == _object)
                         {
-                            lNextObject = m_objectByTag[(i + 1) % m_objectByTag.Count()];
+                            lNextObject = m_objectByTag[(i + 1) % m_objectByTag.Length];
                             break;
                         }
                     }
@@ -445,10 +445,10 @@ namespace QuareRix.Base.Scripts
                 }
                 else if (lTagObject.m_object != null)
                 {
-                    var lNMH = lTagObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = lTagObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lNMH.deactivate();
+                        lHandler.deactivate();
                     }
                     else
                     {
@@ -524,10 +524,10 @@ namespace QuareRix.Base.Scripts
 
                 if (_object.m_object != null)
                 {
-                    var lNMH = _object.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = _object.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lNMH.reactivate();
+                        lHandler.reactivate();
                     }
                     else
                     {
@@ -696,7 +696,7 @@ namespace QuareRix.Base.Scripts
             {
                 // Ctrl+F8 toggles ignoring of shifts, but only when no
                 // SubmeshPositionManagerAction exists in the scene.
-                if (UnityEngine.Input.GetKey(KeyCode.LeftControl) && FindObjectOfType<SubmeshPositionManagerAction>() == null)
+                if (Input.GetKey(KeyCode.LeftControl) && FindObjectOfType<SubmeshPositionManagerAction>() == null)
                 { 
                     m_ignoreShiftX = !m_ignoreShiftX;
                 }
@@ -983,10 +983,10 @@ namespace QuareRix.Base.Scripts
                 if (lObject.m_object != null)
                 {
                     bool lObjectActive = false;
-                    var lNMH = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lObjectActive = lNMH.isActivated();
+                        lObjectActive = lHandler.isActivated();
                     }
                     else
                     {
@@ -1020,10 +1020,10 @@ namespace QuareRix.Base.Scripts
                 if (lObject.m_object != null)
                 {
                     bool lObjectActive = false;
-                    var lNMH = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lObjectActive = lNMH.isActivated();
+                        lObjectActive = lHandler.isActivated();
                     }
                     else
                     {
@@ -1058,10 +1058,10 @@ namespace QuareRix.Base.Scripts
                 if (lObject.m_object != null)
                 {
                     bool lObjectActive = false;
-                    var lNMH = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
-                    if (lNMH != null)
+                    var lHandler = lObject.m_object.GetComponent<IIxrovelRensazoHandlerDoNotUseItForAnyOtherGameObjectDangerDeMort>();
+                    if (lHandler != null)
                     {
-                        lObjectActive = lNMH.isActivated();
+                        lObjectActive = lHandler.isActivated();
                     }
                     else
                     {
@@ -1169,9 +1169,9 @@ namespace QuareRix.Base.Scripts
 				List<TagObject> lObjectByTags = new List<TagObject>();
 				
 				// we should have only 1 scene
-				XmlNodeList sceneNode = xmlDoc.SelectNodes("scene/object");
+				XmlNodeList objectNodes = xmlDoc.SelectNodes("scene/object");
 				
-				foreach (XmlNode node in sceneNode)
+				foreach (XmlNode node in objectNodes)
 				{
 					string lObjectName = node.SelectSingleNode("object")?.InnerText;
 					string lTag = node.SelectSingleNode("tag")?.InnerText;

@@ -15,7 +15,7 @@ namespace QuareRix.Base.Scripts
     {
         private SubmeshPositionManagerActionImpl m_action = new SubmeshPositionManagerActionImpl();
         private delegate void KeyInputDelegate(char _key, KeyCode _keyCode);
-        private delegate void ShiftXEventTriggerData(ShiftXAction _action, ShiftXType _type, ShiftXAxis _axis, float _value, string _tag);
+        private delegate void ShiftXEventDelegate(ShiftXAction _action, ShiftXType _type, ShiftXAxis _axis, float _value, string _tag);
 
         private const float k_translationOffset = 0.0005f;
         private const float k_rotationOffset = 0.1f;
@@ -96,91 +96,82 @@ namespace QuareRix.Base.Scripts
                 strTag = this.m_possibleTags[this.m_currentshiftXTagIdx];
             }
 
-            bool bTestCase = false;
+            bool bShifted = false;
 
             switch(_key)
             {
                 case 'x':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.X, fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'X':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.X, -fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'y':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.Y, fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'Y':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.Y, -fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'z':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.Z, fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'Z':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Translation, ShiftXAxis.Z, -fOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'u':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.X, k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'U':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.X, -k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'v':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.Y, k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'V':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.Y, -k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'w':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.Z, k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'W':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Rotation, ShiftXAxis.Z, -k_rotationOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'a':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.X, k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'A':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.X, -k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'b':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.Y, k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'B':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.Y, -k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'd':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.Z, k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
                 case 'D':
                     this.OnShiftXEvent(ShiftXAction.Absolute, ShiftXType.Scale, ShiftXAxis.Z, -k_scaleOffset, strTag);
-                    bTestCase = true;
+                    bShifted = true;
                     break;
-                case 'C':
-                case '[':
-                case '\\':
-                case ']':
-                case '^':
-                case '_':
-                case '`':
-                case 'c':
-
                 default:
                     break;
             }
@@ -238,7 +229,7 @@ namespace QuareRix.Base.Scripts
                     break;
             }
 
-            if(bTestCase)
+            if(bShifted)
             {
                 this.OnShiftXEvent(ShiftXAction.Store, ShiftXType.None, ShiftXAxis.None, 0, strTag);
             }
@@ -246,7 +237,6 @@ namespace QuareRix.Base.Scripts
 
         private void OnShiftXEvent(ShiftXAction _action, ShiftXType _type, ShiftXAxis _axis, float _value, string _tag)
         {
-            GameObject gameObject = this.gameObject;
             if (IsRoot && string.IsNullOrEmpty(_tag) || (_tag == this.m_shiftXTag))
             {
                 if (gameObject != null)
@@ -374,20 +364,20 @@ namespace QuareRix.Base.Scripts
             bool loadedBrileTroPrefs = false;
             SubmeshPositionManagerAction spma = this.Parent;
             string brileTroPlayerPrefsFilename = String.Format("PlayerPrefs_{0}.xml", this.m_shiftXTag);
-            if (System.IO.File.Exists(brileTroPlayerPrefsFilename))
+            if (File.Exists(brileTroPlayerPrefsFilename))
             {
-                System.IO.File.Copy(brileTroPlayerPrefsFilename, PlayerPrefsFileName);
-                System.IO.File.Delete(brileTroPlayerPrefsFilename);
+                File.Copy(brileTroPlayerPrefsFilename, PlayerPrefsFileName);
+                File.Delete(brileTroPlayerPrefsFilename);
                 loadedBrileTroPrefs = true;
             }
             // The legacy PlayerPrefs.xml was split into "<object name>.xml" files.
             string migratedPlayerPrefsFilename = Path.Combine(FileManager.Instance.PlayerPrefsDirectory, String.Format(k_playerPrefsFileName, this.gameObject.name));
-            if (!System.IO.File.Exists(PlayerPrefsFileName) && System.IO.File.Exists(migratedPlayerPrefsFilename))
+            if (!File.Exists(PlayerPrefsFileName) && File.Exists(migratedPlayerPrefsFilename))
             {
-                System.IO.File.Move(migratedPlayerPrefsFilename, PlayerPrefsFileName);
+                File.Move(migratedPlayerPrefsFilename, PlayerPrefsFileName);
             }
             XmlSerializer s = new XmlSerializer(typeof(XmlPlayerPrefs));
-            if (System.IO.File.Exists(this.PlayerPrefsFileName))
+            if (File.Exists(this.PlayerPrefsFileName))
             {
                 using (StreamReader sr = new StreamReader(this.PlayerPrefsFileName, Encoding.UTF8))
                 {
@@ -411,7 +401,7 @@ namespace QuareRix.Base.Scripts
         {
             if (this.m_playerPrefs != null)
             {
-                SubmeshPositionManagerAction.SPObject sp = this.m_playerPrefs.Objects.FirstOrDefault(o => o.ObjectName == _object.name);
+                SPObject sp = this.m_playerPrefs.Objects.FirstOrDefault(o => o.ObjectName == _object.name);
                 if (sp != null)
                 {
                     Vector3 v3Pos = new Vector3();
@@ -505,7 +495,7 @@ namespace QuareRix.Base.Scripts
         private class SubmeshPositionManagerActionImpl : AAction
         {
             public event KeyInputDelegate OnKeyInput;
-            public event ShiftXEventTriggerData OnShiftXEvent;
+            public event ShiftXEventDelegate OnShiftXEvent;
 
             public override IEnumerable<Type> SupportedTriggerDataTypes
             {

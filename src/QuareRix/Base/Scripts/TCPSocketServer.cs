@@ -73,17 +73,17 @@ public class TCPSocketServer
 
 	private void ListenerThreadStart()
 	{
-		TcpListener s_listener = new TcpListener(IPAddress.Loopback, this.Port);
+		TcpListener listener = new TcpListener(IPAddress.Loopback, this.Port);
 		try
 		{
-			s_listener.Start();
+			listener.Start();
 
 			while(this.Running)
 			{
 				try
 				{
-					TcpClient s_client = s_listener.AcceptTcpClient();
-					using(NetworkStream ns = s_client.GetStream())
+					TcpClient client = listener.AcceptTcpClient();
+					using(NetworkStream ns = client.GetStream())
 					{
 						byte[] bytes = new byte[1024];
 
@@ -107,7 +107,7 @@ public class TCPSocketServer
                         }
 					}
 
-					s_client.Close();
+					client.Close();
 				}
 				catch
 				{
@@ -122,7 +122,7 @@ public class TCPSocketServer
 		}
 		finally
 		{
-			s_listener.Stop();
+			listener.Stop();
 		}
 
 		this.Running = false;

@@ -62,7 +62,7 @@ namespace QuareRix.Base.Scripts
             // current wrap suffix. IndexOf returns -1 when '§' is absent, and Substring then
             // throws.
             string lBaseTagToUse = _object.m_tag.Substring(0, _object.m_tag.IndexOf('§')) + m_latestTagWrap;
-            if (GetWrapObjFile(lBaseTagToUse, out string lWrapFilePath, out Dictionary<string, string> _groupMap))
+            if (GetWrapObjFile(lBaseTagToUse, out string lWrapFilePath, out Dictionary<string, string> lGroupMap))
             {
                 if (File.Exists(lWrapFilePath))
                 {
@@ -75,7 +75,7 @@ namespace QuareRix.Base.Scripts
                     foreach (var mesh in _object.m_object.GetComponentsInChildren<MeshFilter>(true))
                     {
                         string lMeshGroupName;
-                        if (!_groupMap.TryGetValue(mesh.name, out lMeshGroupName))
+                        if (!lGroupMap.TryGetValue(mesh.name, out lMeshGroupName))
                         {
                             lMeshGroupName = mesh.name;
                         }
@@ -95,16 +95,16 @@ namespace QuareRix.Base.Scripts
             _wrapFilePath = string.Empty;
             _groupMap = new Dictionary<string, string>();
             // Check if there is a wrap file that corresponds with this tag.
-            string lWrapFilesPath = Path.Combine("Wraps", _tag + ".wrap");
-            if (File.Exists(lWrapFilesPath))
+            string lWrapDescriptorPath = Path.Combine("Wraps", _tag + ".wrap");
+            if (File.Exists(lWrapDescriptorPath))
             {
                 // Valid tag, set the wrap.
-                var lWrapDescriptorObject = SimpleJSON.JSON.Parse(File.ReadAllText(lWrapFilesPath)).AsObject;
+                var lWrapDescriptorObject = SimpleJSON.JSON.Parse(File.ReadAllText(lWrapDescriptorPath)).AsObject;
                 if (lWrapDescriptorObject != null)
                 {
                     // The geometry path in the descriptor is resolved relative to the descriptor's
                     // own folder.
-                    _wrapFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(lWrapFilesPath), (string)lWrapDescriptorObject["geometry"]));
+                    _wrapFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(lWrapDescriptorPath), (string)lWrapDescriptorObject["geometry"]));
                     lIsFilled = true;
 
                     // Get group map.
