@@ -53,13 +53,13 @@ namespace QuareRix.Base.Scripts.Common
                 get
                 {
                     List<ObjVElem> _triangles = new List<ObjVElem>();
-                    if (m_elems.Count() >= 3)
+                    if (m_elems.Count >= 3)
                     {
                         _triangles = m_elems.GetRange(0, 3);
                         ObjVElem _savedElem = _triangles[1];
                         _triangles[1] = _triangles[2];
                         _triangles[2] = _savedElem;
-                        for (int i = 3; i < m_elems.Count(); i++)
+                        for (int i = 3; i < m_elems.Count; i++)
                         {
                             _triangles.Add(m_elems[0]);
                             _triangles.Add(m_elems[i]);
@@ -144,7 +144,7 @@ namespace QuareRix.Base.Scripts.Common
             }
         }
 
-        private static float pf(string _str)
+        private static float ParseFloat(string _str)
         {
             return float.Parse(_str, CultureInfo.InvariantCulture);
         }
@@ -202,7 +202,7 @@ namespace QuareRix.Base.Scripts.Common
                 {
                     // Vertex positions use the invariant culture, so "1.5" parses the same on any
                     // locale. Extra fields after the first three are parsed and then ignored.
-                    float[] _p = _line.Substring(2).Split(' ').Select(pf).ToArray();
+                    float[] _p = _line.Substring(2).Split(' ').Select(ParseFloat).ToArray();
                     if (m_isQuarerixObj)
                     {
                         m_v.Add(new Vector3(_p[0], _p[1], _p[2]));
@@ -216,12 +216,12 @@ namespace QuareRix.Base.Scripts.Common
                 }
                 else if (_line.StartsWith("vt "))
                 {
-                    float[] _p = _line.Substring(3).Split(' ').Select(pf).ToArray();
+                    float[] _p = _line.Substring(3).Split(' ').Select(ParseFloat).ToArray();
                     m_vt.Add(new Vector2(_p[0], _p[1]));
                 }
                 else if (_line.StartsWith("vn "))
                 {
-                    float[] _p = _line.Substring(3).Split(' ').Select(pf).ToArray();
+                    float[] _p = _line.Substring(3).Split(' ').Select(ParseFloat).ToArray();
                     if (m_isQuarerixObj)
                     {
                         m_vn.Add(new Vector3(_p[0], _p[1], _p[2]));
@@ -240,10 +240,10 @@ namespace QuareRix.Base.Scripts.Common
                 }
             }
 
-            foreach (var __groupName in m_objGroupByName.Keys)
+            foreach (var _groupName in m_objGroupByName.Keys)
             {
                 ObjGroup _objGroup;
-                if (m_objGroupByName.TryGetValue(__groupName, out _objGroup))
+                if (m_objGroupByName.TryGetValue(_groupName, out _objGroup))
                 {
                     // The lookup cannot fail while iterating the dictionary's own keys, so only
                     // this branch runs.
@@ -251,7 +251,7 @@ namespace QuareRix.Base.Scripts.Common
                 }
                 else
                 {
-                    Debug.LogFormat("Group: \"{0}\" not found", __groupName);
+                    Debug.LogFormat("Group: \"{0}\" not found", _groupName);
                 }
             }
         }

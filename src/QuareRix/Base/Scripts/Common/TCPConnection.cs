@@ -71,13 +71,12 @@ namespace QuareRix.Base.Scripts.Common
             if (!m_socketReady)
                 return;
 
-            String tmpString = theLine + "\r\n";
-            m_writer.Write(tmpString);
+            m_writer.Write(theLine + "\r\n");
             m_writer.Flush();
         }
 
         /// <summary>
-        /// Read the data that arrived in the stream, and append it to our recievedData
+        /// Read the data that arrived in the stream, and append it to our receivedData
         /// string that contains the unparsed messages
         /// </summary>
         public bool readSocket()
@@ -96,7 +95,7 @@ namespace QuareRix.Base.Scripts.Common
                 int read = m_stream.Read(bytes, 0, bytes.Length);
                 if (read >= 0)
                 {
-                    // Append the recieved bytes to our recievedData string
+                    // Append the received bytes to our receivedData string
                     m_receivedData += Encoding.UTF8.GetString(bytes, 0, read);
                     return true;
                 }
@@ -138,7 +137,7 @@ namespace QuareRix.Base.Scripts.Common
                 _poseStr = m_receivedData.Substring(_startIndex,
                     (_endIndex - _startIndex) + m_endLabel.Length);
 
-                // ...and cut it form our buffer
+                // ...and cut it from our buffer
                 m_receivedData = m_receivedData.Substring(_endIndex + m_endLabel.Length);
                 return true;
             }
@@ -163,7 +162,7 @@ namespace QuareRix.Base.Scripts.Common
         }
 
         /// <summary>
-        /// Make sure our steram is still readable; if not, try to set up the
+        /// Make sure our stream is still readable; if not, try to set up the
         /// socket again
         /// </summary>
         public void maintainConnection()

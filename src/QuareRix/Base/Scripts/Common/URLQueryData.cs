@@ -176,7 +176,7 @@ namespace QuareRix.Base.Scripts.Common
                 var _split = _keyValue.Split('=');
                 // Pairs without exactly one '=' are skipped, so "a=b=c" and "flag" are dropped. A
                 // repeated key keeps its last value.
-                if (_split.Count() == 2)
+                if (_split.Length == 2)
                 {
                     _params[_split[0]] = _split[1];
                 }

@@ -132,7 +132,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
                     m_erasedPreviousLogs = true;
                 }
 
-                using (System.IO.StreamWriter lFile = new System.IO.StreamWriter(k_quatLogsFilename, true))
+                using (StreamWriter lFile = new StreamWriter(k_quatLogsFilename, true))
                 {
                     lFile.WriteLine(m_lastPackageReceived);
                 }

@@ -148,8 +148,8 @@ namespace QuareRix.Base.Scripts.MetaMotion
                 && lOnTag >= 0
                 && m_faceTagCorrespondences.Count > lOnTag)
             {
-                var lTagName = m_faceTagCorrespondences.Keys.ToArray()[lOnTag];
-                var lOnTagMessage = "OnTag:" + m_faceTagCorrespondences[lTagName];
+                var lFaceName = m_faceTagCorrespondences.Keys.ToArray()[lOnTag];
+                var lOnTagMessage = "OnTag:" + m_faceTagCorrespondences[lFaceName];
                 SendData(lOnTagMessage);
             }
         }

@@ -16,7 +16,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
     {
         public GameObject m_object;
 
-        private SimpleJSON.JSONArray m_apperances;
+        private SimpleJSON.JSONArray m_appearances;
         private int m_appearanceIndex = 0;
         public bool m_randomizeAppearances = false;
         
@@ -46,7 +46,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
 
         private bool m_positionInitialized;
 
-        private MetaMotionDiceClientTriggerImpl m_internalTrigger = new MetaMotionDiceClientTriggerImpl();
+        private MetaMotionProductWallClientTriggerImpl m_internalTrigger = new MetaMotionProductWallClientTriggerImpl();
 
         protected override ATrigger Trigger
         {
@@ -66,7 +66,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
             using (System.IO.StreamReader r = new System.IO.StreamReader("Appearances.json"))
             {
 	            string  json = r.ReadToEnd();
-	            m_apperances =  (SimpleJSON.JSONArray)SimpleJSON.JSON.Parse(json);
+	            m_appearances =  (SimpleJSON.JSONArray)SimpleJSON.JSON.Parse(json);
             }
 
             if (m_useReplayMode)
@@ -185,7 +185,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
             {
                 // Guard only the N key path returns early, which also skips nothing else since it
                 // is the last step.
-                if (m_apperances == null || m_apperances.Count == 0)
+                if (m_appearances == null || m_appearances.Count == 0)
                 {
                     Debug.LogFormat("Appearances list is null or empty");
                     return;
@@ -199,11 +199,11 @@ namespace QuareRix.Base.Scripts.MetaMotion
 
         private void SetNextAppearance()
         {
-	        if (m_apperances != null && m_apperances.Count > 0)
+	        if (m_appearances != null && m_appearances.Count > 0)
 	        {
 		        // Wraps around, so with 3 appearances the index cycles 1, 2, 0, 1.
-		        m_appearanceIndex = (m_appearanceIndex + 1) % m_apperances.Count;
-		        var parts = m_apperances[m_appearanceIndex]["PartDefinitions"];
+		        m_appearanceIndex = (m_appearanceIndex + 1) % m_appearances.Count;
+		        var parts = m_appearances[m_appearanceIndex]["PartDefinitions"];
 
 		        foreach (var part in parts.Children)
 		        {
@@ -218,17 +218,17 @@ namespace QuareRix.Base.Scripts.MetaMotion
         {
 	        // Needs at least two entries, otherwise the loop below could never find a different
 	        // index.
-	        if (m_apperances != null && m_apperances.Count > 1)
+	        if (m_appearances != null && m_appearances.Count > 1)
 	        {
 		        int newAppearanceIndex = m_appearanceIndex;
 		        // Rerolls until the index differs, so a shake always changes the appearance.
 		        while (newAppearanceIndex == m_appearanceIndex)
 		        {
-			        newAppearanceIndex = UnityEngine.Random.Range(0, m_apperances.Count);
+			        newAppearanceIndex = UnityEngine.Random.Range(0, m_appearances.Count);
 		        }
 		        
 		        m_appearanceIndex = newAppearanceIndex;
-		        var parts = m_apperances[m_appearanceIndex]["PartDefinitions"];
+		        var parts = m_appearances[m_appearanceIndex]["PartDefinitions"];
 
 		        foreach (var part in parts.Children)
 		        {
@@ -440,17 +440,16 @@ namespace QuareRix.Base.Scripts.MetaMotion
             byte[] bytes = null;
             if (_texture != null)
             {
-                var texture = _texture;
-                var texture2D = new Texture2D(texture.width, texture.height);
+                var texture2D = new Texture2D(_texture.width, _texture.height);
 
-                // Read pixles from RenderTexture
-                RenderTexture.active = texture;
-                texture2D.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
+                // Read pixels from RenderTexture
+                RenderTexture.active = _texture;
+                texture2D.ReadPixels(new Rect(0, 0, _texture.width, _texture.height), 0, 0);
                 // The active target is reset so later rendering is not redirected into this
                 // texture.
                 RenderTexture.active = null;
 
-                // Endocde to JPG/PNG
+                // Encode to JPG/PNG
                 if (0 <= _quality && _quality <= 100)
                 {
                     bytes = texture2D.EncodeToJPG(_quality);
@@ -487,7 +486,7 @@ namespace QuareRix.Base.Scripts.MetaMotion
             System.IO.File.WriteAllBytes(_filename + type, bytes);
         }
 
-        class MetaMotionDiceClientTriggerImpl : ATrigger
+        class MetaMotionProductWallClientTriggerImpl : ATrigger
         {
             public override IEnumerable<Type> EmittedTriggerDataTypes
             {

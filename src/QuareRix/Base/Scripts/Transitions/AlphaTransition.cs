@@ -15,7 +15,7 @@ namespace QuareRix.Base.Scripts.Transitions
         public AlphaTransition(URLQueryData _parameters) : base(_parameters)
         {
             if (_parameters != null && _parameters.TryGetParameterValue("transition-alpha-fadeout-old", out int intParameter)) {
-                this.m_fadeOutOld = (intParameter == 0 ? false : true);
+                this.m_fadeOutOld = intParameter != 0;
             }
         }
 

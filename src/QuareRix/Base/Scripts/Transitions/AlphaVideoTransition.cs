@@ -15,7 +15,7 @@ namespace QuareRix.Base.Scripts.Transitions
         float m_transitionDuration = -1;
 
         // Internal
-        private MaterialDefinitions.TransitionVideoClip.TransitionMode m_videoClipIsWhiteToBlack = MaterialDefinitions.TransitionVideoClip.TransitionMode.BlackToWhite;
+        private MaterialDefinitions.TransitionVideoClip.TransitionMode m_videoClipTransitionMode = MaterialDefinitions.TransitionVideoClip.TransitionMode.BlackToWhite;
         private VideoPlayer m_videoPlayer;
         private bool m_isVideoPlayerMaster;
 
@@ -53,7 +53,7 @@ namespace QuareRix.Base.Scripts.Transitions
                 {
                     // The first MaterialDefinitions up the hierarchy that knows the clip name
                     // wins; the lookup uses the lower-cased name from the constructor.
-                    this.m_videoClipIsWhiteToBlack = videoClip.m_transitionMode;
+                    this.m_videoClipTransitionMode = videoClip.m_transitionMode;
                     break;
                 }
             }
@@ -117,7 +117,7 @@ namespace QuareRix.Base.Scripts.Transitions
                 this.NewMesh.sharedMaterial.SetTexture("_Alpha_texture_shader_morph", _source.texture);
                 // The clip's mode is passed as an int so the shader can invert the mask for clips
                 // that run the other way.
-                this.NewMesh.sharedMaterial.SetInt("_Shader_morph_video_invert", (int)this.m_videoClipIsWhiteToBlack);
+                this.NewMesh.sharedMaterial.SetInt("_Shader_morph_video_invert", (int)this.m_videoClipTransitionMode);
                 this.NewMesh.sharedMaterial.SetFloat("_AlphaValue", 1);
             }
         }

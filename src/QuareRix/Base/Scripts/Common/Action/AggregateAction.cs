@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace QuareRix.Base.Scripts.Common.Action
 {
     /// <summary>
-    /// Aggregates several AbstractActions into one
+    /// Aggregates several AActions into one
     /// </summary>
     public class AggregateAction : AAction
     {

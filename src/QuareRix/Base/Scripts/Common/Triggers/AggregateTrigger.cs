@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace QuareRix.Base.Scripts.Common.Triggers
 {
     /// <summary>
-    /// Aggregates several AbstractTriggers into one
+    /// Aggregates several ATriggers into one
     /// 
     /// Current concern: Not very compatible with StateActions, which needs to get the object type of _source;
     ///                  When it gets ATriggerData, the type is always ATriggerData
@@ -59,9 +59,9 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         private void OnSubTriggerFired(ITriggerData _data)
         {
-            if (_data is ATriggerData)
+            if (_data is ATriggerData _triggerData)
             {
-                FireTrigger(_data as ATriggerData);
+                FireTrigger(_triggerData);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void SetColor(string _parentName, string _meshName, Color _color)
         {
-            FireTrigger(new ColorChangeTrigger.ColorChangeTriggerData(_parentName, _meshName, _color));
+            FireTrigger(new ColorChangeTriggerData(_parentName, _meshName, _color));
         }
         
         public class ColorChangeTriggerData : ATriggerData, IColorChangeTriggerData

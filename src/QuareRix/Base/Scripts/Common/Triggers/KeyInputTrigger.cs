@@ -23,7 +23,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void SetKeyInput(char _key, KeyCode _keyCode)
         {
-            FireTrigger(new KeyInputTrigger.KeyInputTriggerData(_key, _keyCode));
+            FireTrigger(new KeyInputTriggerData(_key, _keyCode));
         }
         
         public class KeyInputTriggerData : ATriggerData, IKeyInputTriggerData

@@ -23,7 +23,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void SetMaterial(string _parentName, string _meshName, string _materialName, URLQueryData _query = null, List<VideoTextureInfo> _videoTextureInfos = null)
         {
-            FireTrigger(new MaterialChangeTrigger.MaterialChangeTriggerData(_parentName, _meshName, _materialName, _query, _videoTextureInfos));
+            FireTrigger(new MaterialChangeTriggerData(_parentName, _meshName, _materialName, _query, _videoTextureInfos));
         }
 
         public class MaterialChangeTriggerData : ATriggerData, IMaterialChangeTriggerData

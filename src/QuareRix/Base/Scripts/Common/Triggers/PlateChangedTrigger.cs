@@ -21,7 +21,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void TriggerPlateChanged(int _newPlate)
         {
-            FireTrigger(new PlateChangedTrigger.PlateChangedTriggerData(_newPlate));
+            FireTrigger(new PlateChangedTriggerData(_newPlate));
         }
         
         public class PlateChangedTriggerData : ATriggerData, IPlateChangedTriggerData

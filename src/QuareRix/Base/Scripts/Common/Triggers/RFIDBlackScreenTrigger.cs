@@ -23,7 +23,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void TriggerBlackScreenStatusChanged(bool _isEnabled, int _delayMilliseconds)
         {
-            FireTrigger(new RFIDBlackScreenTrigger.RFIDBlackScreenTriggerData(_isEnabled, _delayMilliseconds));
+            FireTrigger(new RFIDBlackScreenTriggerData(_isEnabled, _delayMilliseconds));
         }
         
         public class RFIDBlackScreenTriggerData : ATriggerData, IRFIDBlackScreenTriggerData

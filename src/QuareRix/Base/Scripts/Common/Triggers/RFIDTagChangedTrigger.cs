@@ -24,17 +24,17 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         /// </summary>
         public void TriggerRFIDTagChanged(string _tag)
         {
-            FireTrigger(new RFIDTagChangedTrigger.RFIDTagChangedTriggerData(_tag));
+            FireTrigger(new RFIDTagChangedTriggerData(_tag));
         }
 
         public void TriggerRFIDTagChanged(string _tag, int _deviceId)
         {
-            FireTrigger(new RFIDTagChangedTrigger.RFIDTagChangedTriggerData(_tag, _deviceId));
+            FireTrigger(new RFIDTagChangedTriggerData(_tag, _deviceId));
         }
 
         public void TriggerRFIDTagChanged(string _tag, int _deviceId, EmitterDeviceType _deviceType)
         {
-            FireTrigger(new RFIDTagChangedTrigger.RFIDTagChangedTriggerData(_tag, _deviceId, _deviceType));
+            FireTrigger(new RFIDTagChangedTriggerData(_tag, _deviceId, _deviceType));
         }
 
         public class RFIDTagChangedTriggerData : ATriggerData, IRFIDTagChangedTriggerData

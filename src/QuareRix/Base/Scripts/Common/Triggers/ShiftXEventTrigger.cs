@@ -24,7 +24,7 @@ namespace QuareRix.Base.Scripts.Common.Triggers
         public void TriggerShiftXEvent(ShiftXAction _action, ShiftXType _type = ShiftXType.None,
             ShiftXAxis _axis = ShiftXAxis.None, float _value = 0.0f, string _tag = null )
         {
-            FireTrigger(new ShiftXEventTrigger.ShiftXEventTriggerData(_action, _type, _axis, _value, _tag));
+            FireTrigger(new ShiftXEventTriggerData(_action, _type, _axis, _value, _tag));
         }
 
         public class ShiftXEventTriggerData : ATriggerData, IShiftXEventTriggerData
