@@ -173,8 +173,8 @@ namespace QuareRix.PVS
                 m_currentProductSceneName = lProductScene.m_sceneName;
                 if (m_writeDebugLogs) Debug.LogFormat("Scene {0} loaded.", m_currentProductSceneName);
 
-                SnapTaker lSnapTakerTmp = Resources.FindObjectsOfTypeAll<SnapTaker>().FirstOrDefault();
-                if (lSnapTakerTmp == null)
+                SnapTaker lSceneSnapTaker = Resources.FindObjectsOfTypeAll<SnapTaker>().FirstOrDefault();
+                if (lSceneSnapTaker == null)
                 {
                     Debug.LogWarningFormat("No snap taker found in scene {0}", lProductScene.m_sceneName);
                     SendResponse(_context, 500);
@@ -207,14 +207,14 @@ namespace QuareRix.PVS
 
                 if (m_writeDebugLogs) Debug.LogFormat("Camera parameters: {0}", lSnapshotParameters.m_cameraParameters);
 
-                if (lSnapTakerTmp != null)
+                if (lSceneSnapTaker != null)
                 {
                     // Each request gets its own id so the screenshot data fetched afterwards
                     // belongs to this snapshot.
                     int lId = m_snapshotRequestId++;
-                    yield return lSnapTakerTmp.GetSnapshotCoroutine(lId, lSnapshotParameters);
+                    yield return lSceneSnapTaker.GetSnapshotCoroutine(lId, lSnapshotParameters);
 
-                    byte[] lSnapData = lSnapTakerTmp.GetScreenshotData(lId);
+                    byte[] lSnapData = lSceneSnapTaker.GetScreenshotData(lId);
                     if (lSnapData != null)
                     {
                         lResponse.ContentLength64 = lSnapData.Length;

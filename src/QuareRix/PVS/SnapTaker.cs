@@ -306,8 +306,8 @@ namespace QuareRix.PVS
                     break;
                 case "jpg":
                 default:
-                    byte[] pixels = GetData(m_snapshotRenderTexture, lQuality);
-                    m_snapshotDataById[_id] = pixels;
+                    byte[] lJpgData = GetData(m_snapshotRenderTexture, lQuality);
+                    m_snapshotDataById[_id] = lJpgData;
                     break;
             }
 
@@ -376,29 +376,28 @@ namespace QuareRix.PVS
         /// </summary>
         private byte[] GetData(RenderTexture _texture,  int _quality = c_defaultPngQuality)
         {
-            byte[] xBytes = null;
+            byte[] lBytes = null;
             if (_texture != null)
             {
-                RenderTexture lRt = _texture;
-                Texture2D lTex = new Texture2D(lRt.width, lRt.height);
+                Texture2D lTex = new Texture2D(_texture.width, _texture.height);
 
-                RenderTexture.active = lRt;
-                lTex.ReadPixels(new Rect(0, 0, lRt.width, lRt.height), 0, 0);
+                RenderTexture.active = _texture;
+                lTex.ReadPixels(new Rect(0, 0, _texture.width, _texture.height), 0, 0);
                 RenderTexture.active = null;
 
                 if (0 <= _quality && _quality <= 100)
                 {
-                    xBytes = lTex.EncodeToJPG(_quality);
+                    lBytes = lTex.EncodeToJPG(_quality);
                 }
                 else
                 {
-                    xBytes = lTex.EncodeToPNG();
+                    lBytes = lTex.EncodeToPNG();
                 }
 
                 Destroy(lTex);
             }
 
-            return xBytes;
+            return lBytes;
         }
 
         /// <summary>
@@ -580,7 +579,7 @@ namespace QuareRix.PVS
 
         private void SaveAsFile(RenderTexture _texture, string _filename, int _quality = c_defaultPngQuality)
         {
-            byte[] pixels = GetData(_texture, _quality);
+            byte[] lData = GetData(_texture, _quality);
             string lExtension = string.Empty;
             // The same 0..100 rule as GetData, so the extension matches the encoding.
             if (0 <= _quality && _quality <= 100)
@@ -591,7 +590,7 @@ namespace QuareRix.PVS
             {
                 lExtension = ".png";
             }
-            File.WriteAllBytes(_filename + lExtension, pixels);
+            File.WriteAllBytes(_filename + lExtension, lData);
         }
 
         // -----------------------------------------------------------------------------------

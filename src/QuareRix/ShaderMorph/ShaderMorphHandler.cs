@@ -71,14 +71,14 @@ namespace QuareRix.ShaderMorph
                         {
                             var lPath = value.Split('/');
                             // Only manage a folder depth of 2 for the moment
-                            if (lPath.Count() == 2)
+                            if (lPath.Length == 2)
                             {
                                 // Resources.FindObjectsOfTypeAll also returns inactive objects,
                                 // and the first name match wins when names repeat.
                                 m_gameObject =
                                     Resources.FindObjectsOfTypeAll(typeof(GameObject)).FirstOrDefault(o =>
-                                        o is GameObject && o.name == lPath[lPath.Count() - 1] && (o as GameObject).transform != null 
-                                        && (o as GameObject).transform.parent != null && (o as GameObject).transform.parent.name == lPath[lPath.Count()-2]) as GameObject;
+                                        o is GameObject lGameObject && o.name == lPath[lPath.Length - 1] && lGameObject.transform != null 
+                                        && lGameObject.transform.parent != null && lGameObject.transform.parent.name == lPath[lPath.Length-2]) as GameObject;
                             }
                         }
 
@@ -187,16 +187,16 @@ namespace QuareRix.ShaderMorph
             {
                 get
                 {
-                    StateInfo[] Result = null;
+                    StateInfo[] lResult = null;
                     if (m_states != null)
                     {
-                        Result = new StateInfo[m_states.Count()];
+                        lResult = new StateInfo[m_states.Count];
                         for (int i = 0; i < m_states.Count; i++)
                         {
-                            Result[i] = m_states[i];
+                            lResult[i] = m_states[i];
                         }
                     }
-                    return Result;
+                    return lResult;
                 }
                 set
                 {

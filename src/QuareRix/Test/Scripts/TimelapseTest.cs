@@ -19,12 +19,12 @@ namespace QuareRix.Test.Scripts
 	{
 		public bool m_isEnabled = false;
 
-		private SceneManagerTriggerImpl m_internalTrigger = new SceneManagerTriggerImpl();
+		private NextObjectTriggerImpl m_internalTrigger = new NextObjectTriggerImpl();
 		protected override ATrigger Trigger { get { return m_internalTrigger; } }
 
 		private List<Camera> m_quareRixCameras = new List<Camera>();
 
-		private ObjectManagerTriggerAction m_sceneManager = null;
+		private ObjectManagerTriggerAction m_objectManager = null;
 
 		private string m_baseFolder = "";
 		private string m_currentOutputFolder = "";
@@ -42,13 +42,13 @@ namespace QuareRix.Test.Scripts
 			string[] _args = Environment.GetCommandLineArgs();
 			if (_args.Contains("-test"))
 			{
-				for (int i = 0; i < _args.Count(); ++i)
+				for (int i = 0; i < _args.Length; ++i)
 				{
 					if (_args[i] == "-test")
 					{
 						float timeScale = 2.0f;
 						m_isEnabled = true;
-						if (i + 1 < _args.Count())
+						if (i + 1 < _args.Length)
 						{
 							float parsedTimeScale;
 							if (float.TryParse(_args[i + 1], out parsedTimeScale))
@@ -85,12 +85,12 @@ namespace QuareRix.Test.Scripts
 
 				m_htmlReferencePath = "../../Reference";
 
-				m_sceneManager = FindObjectOfType<ObjectManagerTriggerAction>();
-				if (m_sceneManager != null)
+				m_objectManager = FindObjectOfType<ObjectManagerTriggerAction>();
+				if (m_objectManager != null)
 				{
 					// Skips ahead so the run starts at m_firstObj, which also offsets the folder
 					// numbers.
-					m_sceneManager.SkipNextObjects(m_firstObj);
+					m_objectManager.SkipNextObjects(m_firstObj);
 				}
 
 				foreach (Camera _camera in Camera.allCameras)
@@ -129,18 +129,18 @@ namespace QuareRix.Test.Scripts
 					m_lastScreenShotDate = float.MinValue;
 					m_currentSnapCount = 0;
 
-					if (m_sceneManager != null)
+					if (m_objectManager != null)
 					{
 						if (!m_objectChangePending)
 						{
-							m_objectChangeFrom = m_sceneManager.ActiveObject;
+							m_objectChangeFrom = m_objectManager.ActiveObject;
 							m_internalTrigger.TriggerNextObject();
 						}
 						// A switch to an entry with a scene ends frames later, once that scene is
 						// loaded; until then the previous object is still the active one. A single
 						// entry's switch to itself ends at once.
-						m_objectChangePending = m_sceneManager.ActiveObject == m_objectChangeFrom
-							&& (m_objectChangeFrom == null || m_sceneManager.m_objectByTag.Length > 1);
+						m_objectChangePending = m_objectManager.ActiveObject == m_objectChangeFrom
+							&& (m_objectChangeFrom == null || m_objectManager.m_objectByTag.Length > 1);
 						if (m_objectChangePending)
 						{
 							return;
@@ -149,9 +149,9 @@ namespace QuareRix.Test.Scripts
 						string _objName = string.Empty;
 						// The run ends when an object repeats (the cycle has wrapped) or the count
 						// limit is reached; m_objCount is incremented only when the object is new.
-						if (m_objects.Add(m_sceneManager.ActiveObject) && m_objCount++ < m_maxObjCountEditor)
+						if (m_objects.Add(m_objectManager.ActiveObject) && m_objCount++ < m_maxObjCountEditor)
 						{
-							_objName = m_sceneManager.ActiveObject.m_object.name;
+							_objName = m_objectManager.ActiveObject.m_object.name;
 						}
 						else
 						{
@@ -217,7 +217,7 @@ namespace QuareRix.Test.Scripts
 		private string m_htmlCompareFilename = string.Empty;
 		private string m_htmlReferencePath = string.Empty;
 
-		private class SceneManagerTriggerImpl : ATrigger
+		private class NextObjectTriggerImpl : ATrigger
 		{
 			public override IEnumerable<Type> EmittedTriggerDataTypes
 			{
