@@ -98,10 +98,13 @@ public class MotionTests : StandInTest
         });
         Player.Start("dice");
         Assert.True(Player.StepUntil(() => lConnected.IsSet));
+        // The pad drops what it sends before its own side of the connection is open.
+        var lPadSocket = typeof(MetaMotionDiceCraftPadInterface).GetField("m_clientWebSocket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.True(Player.StepUntil(() => ((ClientWebSocket)lPadSocket.GetValue(Find<MetaMotionDiceCraftPadInterface>("Sensor"))).State == WebSocketState.Open));
         Turn(90, Vector3.right);
-        Assert.True(lMessages.TryTake(out string lFirst, 5000));
+        string lFirst = null, lSecond = null;
+        Assert.True(Player.StepUntil(() => lMessages.TryTake(out lFirst)));
         Type("1");
-        string lSecond = null;
         Assert.True(Player.StepUntil(() => lMessages.TryTake(out lSecond)));
         Assert.Equal(new[] { "DiceTag:front", "OnTag:front" }, new[] { lFirst, lSecond });
         lServer.Close();
