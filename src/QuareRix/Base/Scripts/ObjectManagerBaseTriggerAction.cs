@@ -333,10 +333,6 @@ namespace QuareRix.Base.Scripts
                 if (_object.m_object != null)
                 {
                     VirtualObjectBeforeActivated(_object);
-                }
-
-                if (_object.m_object != null)
-                {
                     _object.m_object.SetActive(true);
                 }
             }
